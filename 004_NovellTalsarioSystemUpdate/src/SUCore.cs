@@ -5,7 +5,6 @@ using System.IO;
 
 namespace Novell.Talsario.SystemUpdate
 {
-	public delegate bool SetDeviceStatusDelegate(string updateId, UpdateStatus status, StatusMessage message, string statusParams);
 
     public class SUCore
 	{

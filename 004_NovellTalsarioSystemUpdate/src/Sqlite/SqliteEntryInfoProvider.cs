@@ -3,6 +3,7 @@ using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using Mono.Data.Sqlite;
 using System.Globalization;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -289,7 +290,7 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 				cmd.ExecuteNonQuery();
 				if (insertAction)
 				{
-					entryId = ((SqliteConnection)dbConn).LastInsertRowId;
+					entryId = (long)new SqliteCommand("select last_insert_rowid()", (SqliteConnection)dbConn).ExecuteScalar();
 				}
 			}
 			
@@ -310,7 +311,7 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 														EscapeString(ed.Value), 
 														EscapeString(ed.Owner.RemoteId));
 					cmd.ExecuteNonQuery();
-					ed._Id = ((SqliteConnection)dbConn).LastInsertRowId;
+					ed._Id = (long)new SqliteCommand("select last_insert_rowid()", (SqliteConnection)dbConn).ExecuteScalar();
 				}
 			}
 			entry._EntryId = entryId;
@@ -697,7 +698,7 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 							EscapeString(UserContext.PublicUser.RemoteId),
 							EscapeString(key),
 							EscapeString(owner.RemoteId));
-						IDbCommand selectCommand = new SqliteCommand(query, conn, sqliteTransaction);
+						IDbCommand selectCommand = new SqliteCommand(query, conn, (Mono.Data.Sqlite.SqliteTransaction)sqliteTransaction);
 						int lastAccessTimeDescId = 0;
 						using(IDataReader rs = selectCommand.ExecuteReader(CommandBehavior.SingleResult | CommandBehavior.KeyInfo | CommandBehavior.SingleRow))
 						{

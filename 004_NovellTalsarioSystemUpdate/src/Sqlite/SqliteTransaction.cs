@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using Mono.Data.Sqlite;
 
 namespace Novell.Talsario.SystemUpdate.Sqlite
 {

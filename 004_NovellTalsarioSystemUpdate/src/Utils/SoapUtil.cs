@@ -8,6 +8,7 @@ using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using Novell.Talsario.SystemUpdate.Utils;
 using SystemUpdate.Logger;
+using Novell.Talsario.Resolver;
 using System.Xml.Serialization;
 
 namespace Novell.Talsario.SystemUpdate.Utils

@@ -329,7 +329,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
         {
             // before installing, check if the the SKIP_IF_INSTALLED has been specified, in this case deploy an agent will not
             //Zen policy deploy an agent, so it doesn't run the zmd msi with skip if installed flag
-            if (command.hasZENOption(OPTION_SKIP_IF_INSTALLED))
+            if (this.command.hasZENOption(OPTION_SKIP_IF_INSTALLED))
             {
                 debugMessage("SKIP_IF_INSTALLED is set to true for this MSI, testing if it is installed");
                 if (newerVersionInstalled())

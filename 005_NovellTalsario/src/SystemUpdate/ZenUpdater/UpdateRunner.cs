@@ -89,8 +89,10 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater
                 foreach (UpdateCommand command in update.commands)
                 {
                     Content[] contents = command.content;
-                    // A command whose content array is null is not guarded here, and the foreach
-                    // over it would throw.
+                    if (contents == null)
+                    {
+                        continue;
+                    }
                     foreach (Content content in contents)
                     {
                         string location = content.location;
@@ -357,7 +359,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater
 			if ( ! SharedUtilities.IsCertificateUpdate(update.uid) )
 			{
 				ZENUpdater.setStatus(UpdateStatus.INSTALLING, StatusMessage.INSTALLING_PERCENTAGE,
-					completionPct.ToString());
+					new string[] { completionPct.ToString() });
 			}
 		}
 
