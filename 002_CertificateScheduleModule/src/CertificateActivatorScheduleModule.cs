@@ -257,8 +257,8 @@ namespace CertificateScheduleModule
 		/// <summary>
 		/// Builds the command line for the device type and runs it, returning the process exit
 		/// code. Primary servers get -D style properties for the configure action; Windows devices
-		/// get the activator switches, including alt host names and proxy. Null values are appended
-		/// as empty text after their switch.
+		/// get the activator switches, including alt host names and proxy; a switch whose value is
+		/// missing is left out. On primary servers null values are appended as empty text.
 		/// </summary>
 		public int LaunchActivator(DeviceType deviceType, string updateGUID, string altHostNames, bool checkCertificate, string CAtype, string remintType, string zoneCAExpired, string commonName, string RemintMode, string httpProxy)
 		{
@@ -290,11 +290,15 @@ namespace CertificateScheduleModule
 				activatorExecutable = CertificateScheduleModule.Utilities.Utilities.getActivatorExecutable();
 
 				args.Append(" -s")
-					.Append(" -g " + updateGUID)
-					.Append(" -a " + altHostNames)
-					.Append(" -catype " + CAtype)
-					.Append(" -reminttype " + remintType)
-					.Append(" -caexpired " + zoneCAExpired);
+					.Append(" -g " + updateGUID);
+				if (!String.IsNullOrEmpty(altHostNames))
+					args.Append(" -a " + altHostNames);
+				if (!String.IsNullOrEmpty(CAtype))
+					args.Append(" -catype " + CAtype);
+				if (!String.IsNullOrEmpty(remintType))
+					args.Append(" -reminttype " + remintType);
+				if (!String.IsNullOrEmpty(zoneCAExpired))
+					args.Append(" -caexpired " + zoneCAExpired);
 				if (!String.IsNullOrEmpty(RemintMode))
 				{
 					args.Append(" -rmode " + RemintMode);
@@ -341,6 +345,7 @@ namespace CertificateScheduleModule
 		private long verificationScheduleId;
 		private long postRemintCleanUpScheduleId;
 		private ModuleStatus _moduleStatus;
+		private CertificateActivatiorScheduleHandler scheduleHandler;
 
 		public char GenerateChar(Random rng)
 		{
@@ -436,7 +441,7 @@ namespace CertificateScheduleModule
 
 			RefreshManager.RegisterRefreshHandler(CertificateActivatorScheduleModule.Instance, new string[] { "GeneralRefresh" });
 
-			CertificateActivatiorScheduleHandler scheduleHandler = new CertificateActivatiorScheduleHandler();
+			scheduleHandler = new CertificateActivatiorScheduleHandler();
 			EventManager.Register(ACTIVATE_CERTIFICATE_EVENT_ID, null, scheduleHandler, null);
 			EventManager.Register(VERIFY_CERTIFICATE_EVENT_ID, null, scheduleHandler, null);
 			EventManager.Register(POST_REMINT_CLEANUP_EVENT_ID, null, scheduleHandler, null);
@@ -450,6 +455,10 @@ namespace CertificateScheduleModule
 		public ModuleStopResponse Stop(ModuleStopReason reason)
 		{
 			ModuleStatus = ModuleStatus.Unloading;
+			RefreshManager.UnregisterRefreshHandler(CertificateActivatorScheduleModule.Instance);
+			EventManager.Unregister(ACTIVATE_CERTIFICATE_EVENT_ID, scheduleHandler);
+			EventManager.Unregister(VERIFY_CERTIFICATE_EVENT_ID, scheduleHandler);
+			EventManager.Unregister(POST_REMINT_CLEANUP_EVENT_ID, scheduleHandler);
 			ZenLogger.Debug(null, CertificateActivatorScheduleModule.Name, "[CertificateScheduleModule_DEBUG]" + ModuleStatus.ToString() + "[CertificateScheduleModule_DEBUG]");
 
 			ModuleStatus = ModuleStatus.Stopped;
@@ -623,7 +632,7 @@ namespace CertificateScheduleModule
 					ZenLogger.Debug(session, CertificateActivatorScheduleModule.Name, "There is no schedule file");
 				}
 			}
-			return RefreshResult.Success;
+			return toReturn;
 		}
 
 		string IRefreshHandler.RefreshHandlerName

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Novell.Talsario;
 using Novell.Talsario.Zmd;
 using System.Diagnostics;
 using System.ServiceProcess;
