@@ -1,4 +1,7 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
 public class ScheduleModuleTests
@@ -81,6 +84,68 @@ public class ScheduleModuleTests
             Assert.Contains("Error adding Activation/Verification schedule to agent scheduler", output);
             Assert.Contains("Refresh CertificateSchedulerRefreshHandler: Failure", output);
             Assert.DoesNotContain("Scheduled", output);
+        }
+    }
+
+    private static string Keytool(string arguments)
+    {
+        ProcessStartInfo psi = new ProcessStartInfo("keytool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+        using (Process p = Process.Start(psi))
+        {
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            Assert.True(p.ExitCode == 0, "keytool " + arguments + "\n" + output);
+            return output;
+        }
+    }
+
+    [Fact]
+    public void CleanupRemovesTheOldCACertificateFromTheKeystoresAndTheMachineStore()
+    {
+        using (AgentHome home = new AgentHome())
+        using (X509Store root = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
+        {
+            home.Write("services/ZENServer", "Status=Running");
+            Directory.CreateDirectory(home.PathOf("share", "java", "bin"));
+            Process.Start("ln", "-s /usr/bin/keytool " + home.PathOf("share", "java", "bin", "keytool.exe")).WaitForExit();
+            string der = home.PathOf("old.der");
+            Process.Start(new ProcessStartInfo("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout " + home.PathOf("old.key") +
+                " -subj \"/CN=Old Zone CA\" -days 2 -outform DER -out " + der) { UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
+            X509Certificate2 old = new X509Certificate2(der);
+            string zenStore = home.PathOf("conf", "security", "zenCaCertStore");
+            string zeusStore = home.PathOf("ZeUS", "conf", "security", "zeustruststore");
+            home.Write("conf/security/zenCacertPassphrase.txt", "zen store pass\n");
+            Directory.CreateDirectory(Path.GetDirectoryName(zeusStore));
+            foreach (string alias in new[] { "zenca_0", "zenca_" + old.SerialNumber })
+            {
+                Keytool("-importcert -noprompt -storetype jks -keystore " + zenStore + " -storepass zenstorepass -alias " + alias + " -file " + der);
+            }
+            Keytool("-importcert -noprompt -storetype jks -keystore " + zeusStore + " -storepass \"<zeus-truststore-password>\" -alias \"zeusOld Zone CA__Old Zone CA__" +
+                old.SerialNumber + "\" -file " + der);
+            root.Open(OpenFlags.ReadWrite);
+            root.Add(old);
+            home.Write("conf/PostRemintCleanUp.xml", "<PostRemint><OldCACertificate>-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(old.RawData, Base64FormattingOptions.InsertLineBreaks) +
+                "\n-----END CERTIFICATE-----</OldCACertificate><CertCleanUpSchedule>" + Schedule("CLEANUP", "2020-01-01T00:00:00") + "</CertCleanUpSchedule></PostRemint>");
+            try
+            {
+                string output = RunHost(home);
+                Assert.Contains("Firing PostRemintCleanUpEvent to 1 callback(s)", output);
+                Assert.DoesNotContain("Exception", output);
+                Assert.Contains("zenCACertStore Cert Deletion call Exit Code: 0", output);
+                Assert.Contains("ZEUScaTrustStore Cert Deletion call Exit Code: 0", output);
+                Assert.Contains("Your keystore contains 0 entries", Keytool("-list -keystore " + zenStore + " -storepass zenstorepass"));
+                Assert.Contains("Your keystore contains 0 entries", Keytool("-list -keystore " + zeusStore + " -storepass \"<zeus-truststore-password>\""));
+                using (X509Store after = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
+                {
+                    after.Open(OpenFlags.ReadOnly);
+                    Assert.Empty(after.Certificates.Find(X509FindType.FindByThumbprint, old.Thumbprint, false));
+                }
+                Assert.False(File.Exists(home.PathOf("conf", "PostRemintCleanUp.xml")));
+            }
+            finally
+            {
+                root.Remove(old);
+            }
         }
     }
 }
