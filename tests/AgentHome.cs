@@ -26,6 +26,7 @@ public sealed class AgentHome : IDisposable
             Link(file, Path.Combine(Bin, Path.GetFileName(file)));
         }
         Directory.CreateDirectory(Path.Combine(Prefix, "services"));
+        Link(Path.Combine(BuildBin, "..", "share"), Path.Combine(Prefix, "share"));
     }
 
     public string PathOf(params string[] parts)
