@@ -32,8 +32,6 @@ import re
 import secrets
 import ssl
 import subprocess
-import sys
-import tempfile
 import threading
 import xml.etree.ElementTree as ET
 from xml.sax.saxutils import escape
@@ -76,8 +74,13 @@ def openssl(*args, input=None):
     return subprocess.run(["openssl", *args], input=input, capture_output=True, check=True).stdout
 
 
+def plain_name(name):
+    """A GUID or UID that can name a file of the data folder."""
+    return bool(name) and re.fullmatch(r"[0-9A-Za-z-]+", name) is not None
+
+
 def device_known(guid):
-    return bool(guid) and re.fullmatch(r"[0-9A-Za-z-]+", guid) is not None and os.path.isfile(path("devices", guid))
+    return plain_name(guid) and os.path.isfile(path("devices", guid))
 
 
 def device_password(guid):
@@ -125,7 +128,7 @@ def element(name, content):
 # ---- system-update service ----------------------------------------------------------------------
 
 def load_update(uid):
-    if not uid or not re.fullmatch(r"[0-9A-Za-z-]+", uid) or not os.path.isfile(path("updates", uid + ".xml")):
+    if not plain_name(uid) or not os.path.isfile(path("updates", uid + ".xml")):
         return None
     return ET.parse(path("updates", uid + ".xml")).getroot()
 
@@ -180,7 +183,7 @@ def set_device_update_status(request):
     device = field(request, SU_TYPES, "DeviceUID")
     uid = field(request, SU_TYPES, "UpdateUID")
     status = field(request, SU_TYPES, "Status")
-    if not device_known(device) or not uid or not re.fullmatch(r"[0-9A-Za-z-]+", uid) or not status:
+    if not device_known(device) or not plain_name(uid) or not status:
         result = FAILED
     else:
         append_line(status_file(device, uid), "\t".join(
@@ -206,8 +209,10 @@ def reset_assigned_system_updates(request):
 def get_system_updates(request):
     uid = field(request, SU_TYPES, "UpdateUID")
     device = field(request, SU_TYPES, "DeviceID")
-    uids = [uid] if uid else sorted(f[:-4] for f in os.listdir(path("updates")) if f.endswith(".xml")) \
-        if os.path.isdir(path("updates")) else []
+    if not uid:
+        uids = sorted(f[:-4] for f in os.listdir(path("updates")) if f.endswith(".xml")) if os.path.isdir(path("updates")) else []
+    else:
+        uids = [uid]
     return element("AssignedSystemUpdatesResponse", "".join(describe_update(u, device) for u in uids))
 
 
@@ -260,16 +265,12 @@ def make_ca():
 
 def sign(csr_der):
     """The certificate (PEM) the CA issues for a request (DER); Refused when it is not a valid request."""
-    with tempfile.NamedTemporaryFile(suffix=".csr") as csr:
-        csr.write(csr_der)
-        csr.flush()
-        try:
-            openssl("req", "-inform", "DER", "-in", csr.name, "-verify", "-noout")
-            return openssl("x509", "-req", "-inform", "DER", "-in", csr.name, "-CA", ca_file("ca.cert"), "-CAkey",
-                           ca_file("ca.key"), "-CAserial", ca_file("serial"), "-CAcreateserial", "-days", "730",
-                           "-copy_extensions", "copy")
-        except subprocess.CalledProcessError:
-            raise Refused("Not a valid certificate signing request")
+    try:
+        openssl("req", "-inform", "DER", "-verify", "-noout", input=csr_der)
+        return openssl("x509", "-req", "-inform", "DER", "-CA", ca_file("ca.cert"), "-CAkey", ca_file("ca.key"), "-CAserial",
+                       ca_file("serial"), "-CAcreateserial", "-days", "730", "-copy_extensions", "copy", input=csr_der)
+    except subprocess.CalledProcessError:
+        raise Refused("Not a valid certificate signing request")
 
 
 def pem_blocks(pem):
@@ -310,7 +311,7 @@ def requester(request):
     token = field(request, CA_TYPES, "authToken")
     tokens = read_lines(ca_file("tokens"))
     for line in tokens:
-        if token and line.split()[0] == token:
+        if line.split()[0] == token:
             tokens.remove(line)
             with open(ca_file("tokens"), "w") as f:
                 f.write("".join(l + "\n" for l in tokens))
@@ -449,13 +450,13 @@ OPERATIONS["{%s}GetCanceledRemintsRequest" % CA_NS] = (
     CA_NS, CA_TYPES, "http://novell.com/talsario/webservice/caservice/soap/getCanceledRemints", get_canceled_remints)
 
 
-def envelope(body, service_ns="", types_ns=""):
+def envelope(body, service_ns=SOAP_NS, types_ns=SOAP_NS):
     return ('<?xml version="1.0" encoding="utf-8"?><soap:Envelope xmlns:soap="%s" xmlns:s="%s" xmlns:t="%s"><soap:Body>%s'
             '</soap:Body></soap:Envelope>' % (SOAP_NS, service_ns, types_ns, body)).encode("utf-8")
 
 
 def fault(code, message):
-    return envelope("<soap:Fault><faultcode>soap:%s</faultcode><faultstring>%s</faultstring></soap:Fault>" % (code, escape(message)))
+    return envelope("<soap:Fault><faultcode>soap:%s</faultcode><faultstring>%s</faultstring><detail/></soap:Fault>" % (code, escape(message)))
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
