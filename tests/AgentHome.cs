@@ -55,6 +55,10 @@ public sealed class AgentHome : IDisposable
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = PathOf("registry");
         psi.EnvironmentVariables["HOME"] = PathOf("home");
+        psi.EnvironmentVariables["SERVICE_STATE_DIR"] = PathOf("services");
+        psi.EnvironmentVariables["MSI_PRODUCT_DIR"] = PathOf("products");
+        psi.EnvironmentVariables["WTS_SESSION_DIR"] = PathOf("sessions");
+        psi.EnvironmentVariables["REBOOT_RECORD"] = PathOf("reboot-requests.log");
         StringBuilder sb = new StringBuilder();
         using (Process p = new Process())
         {

@@ -1,8 +1,9 @@
 // Stand-in for the Windows service control manager. Each service is a file in the service state
 // folder, named after the service, of key=value lines: DisplayName, Status (Running or Stopped),
 // StartType (Disabled refuses to start), Command (a program that runs while the service runs,
-// started through /bin/sh) and ProcessId (of that program, 0 when stopped). The folder is the
-// SERVICE_STATE_DIR environment variable, else "services" beside the bin folder of this assembly.
+// started through /bin/sh, which waits for it) and ProcessId (of that program, 0 when stopped).
+// The folder is the SERVICE_STATE_DIR environment variable, else "services" beside the bin folder
+// of this assembly.
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -81,9 +82,12 @@ namespace System.ServiceProcess
             int pid = 0;
             if (state.TryGetValue("Command", out value) && value.Length > 0)
             {
-                ProcessStartInfo psi = new ProcessStartInfo("/bin/sh", "-c \"exec " + value.Replace("\"", "\\\"") + "\"");
+                // The shell hosts the service: it prints the program's process id and waits for
+                // it, so the process is gone as soon as the program ends.
+                ProcessStartInfo psi = new ProcessStartInfo("/bin/sh", "-c \"exec </dev/null 2>/dev/null; " + value.Replace("\"", "\\\"") + " >/dev/null & echo $!; exec >/dev/null; wait\"");
                 psi.UseShellExecute = false;
-                pid = Process.Start(psi).Id;
+                psi.RedirectStandardOutput = true;
+                pid = int.Parse(Process.Start(psi).StandardOutput.ReadLine());
             }
             state["Status"] = "Running";
             state["ProcessId"] = pid.ToString();
@@ -103,7 +107,17 @@ namespace System.ServiceProcess
             {
                 try
                 {
-                    Process.GetProcessById(int.Parse(value)).Kill();
+                    using (Process process = Process.GetProcessById(int.Parse(value)))
+                    {
+                        process.Kill();
+                    }
+                    // The service is stopped once its process has ended (Mono finds a process
+                    // while a handle to it is open, so each look closes its handle).
+                    for (int i = 0; i < 100; i++)
+                    {
+                        Process.GetProcessById(int.Parse(value)).Dispose();
+                        Thread.Sleep(50);
+                    }
                 }
                 catch (ArgumentException)
                 {

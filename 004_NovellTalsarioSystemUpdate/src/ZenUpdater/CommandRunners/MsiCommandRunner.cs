@@ -686,6 +686,9 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
             bool success = true;
             //try and install the MSI and handle reboot errors
             msiExecReturnCode = launchProcess(command, arguments, null, timeout);
+            // Under Linux an exit code arrives as its low byte: the codes checked below are taken back.
+            foreach (int code in new int[] { 1603, 1605, 1618, 1638, 1641, 3010 })
+                if (msiExecReturnCode == (code & 0xFF)) msiExecReturnCode = code;
 
             //check return code and throw exceptions when we need to reboot
             if (msiExecReturnCode != 0) // Not successfully installed

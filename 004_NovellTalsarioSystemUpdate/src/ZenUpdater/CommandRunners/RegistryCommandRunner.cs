@@ -175,7 +175,8 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
 				parentKey=hive.OpenSubKey(commandArray[1], true);
 				try
 				{
-					kind = parentKey.GetValueKind(commandArray[2]);
+					// Mono gives Unknown for a missing value where Windows throws.
+					kind = parentKey.GetValue(commandArray[2]) == null ? kind : parentKey.GetValueKind(commandArray[2]);
 				}
 				catch(IOException)
 				{
@@ -240,6 +241,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
 		/// <param name="commandArray"></param>
 		protected bool createRegistry(String[] commandArray)
 		{
+			this.getHive(commandArray[0]).CreateSubKey(commandArray[1]).Close();
 			if(commandArray.Length == 4)
 			{
 				//We are creating a key
