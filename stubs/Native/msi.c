@@ -33,7 +33,7 @@ static gpointer get_handle(intptr_t handle)
 
 uint32_t MsiOpenDatabase(const char *path, intptr_t persist, intptr_t *database)
 {
-    LibmsiDatabase *db = libmsi_database_new(path, persist == 0 ? LIBMSI_DB_FLAGS_READONLY : LIBMSI_DB_FLAGS_TRANSACT, NULL, NULL);
+    LibmsiDatabase *db = libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, NULL);
     *database = new_handle(db);
     return *database != 0 ? ERROR_SUCCESS : ERROR_OPEN_FAILED;
 }
@@ -78,7 +78,7 @@ uint32_t MsiViewFetch(intptr_t view, intptr_t *record)
     return *record != 0 ? ERROR_SUCCESS : ERROR_NO_MORE_ITEMS;
 }
 
-/* The length of a string field in characters; 4 for an integer field. */
+/* The length of a field's text in characters. */
 uint32_t MsiRecordDataSize(intptr_t record, uint32_t field)
 {
     LibmsiRecord *rec = get_handle(record);
