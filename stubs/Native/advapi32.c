@@ -32,7 +32,7 @@ int32_t RegCreateKeyEx(intptr_t key, const char *subkey, int32_t reserved, const
     char *root;
     const char *store = getenv("MONO_REGISTRY_PATH");
     if ((uint32_t)key == HKEY_LOCAL_MACHINE)
-        root = g_build_filename(store != NULL ? store : "/usr/share/.mono/registry", "LocalMachine", NULL);
+        root = g_build_filename(store != NULL ? store : "/etc/mono/registry", "LocalMachine", NULL);
     else if ((uint32_t)key == HKEY_CURRENT_USER)
         root = g_build_filename(g_get_home_dir(), ".mono", "registry", "CurrentUser", NULL);
     else
