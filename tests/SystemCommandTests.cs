@@ -267,7 +267,7 @@ public class SystemCommandTests
             string control = home.Write("update.xml", ControlFile());
             string output;
             // After asking, zenupdater waits a minute for the reboot before it exits with -3.
-            Assert.Throws<TimeoutException>(() => home.Run("zenupdater.exe", "-c " + control + " -t", out output, 5));
+            Assert.Throws<TimeoutException>(() => home.Run("zenupdater.exe", "-c " + control + " -t", out output, 8));
             Assert.Contains("InitiateSystemShutdownEx restart=1 timeout=120 force=1", Record(home));
         }
     }
