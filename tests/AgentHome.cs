@@ -26,6 +26,7 @@ public sealed class AgentHome : IDisposable
             Link(file, Path.Combine(Bin, Path.GetFileName(file)));
         }
         Directory.CreateDirectory(Path.Combine(Prefix, "services"));
+        Link(Path.Combine(BuildBin, "..", "share"), Path.Combine(Prefix, "share"));
     }
 
     public string PathOf(params string[] parts)
@@ -56,6 +57,9 @@ public sealed class AgentHome : IDisposable
         psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = PathOf("registry");
         psi.EnvironmentVariables["HOME"] = PathOf("home");
         psi.EnvironmentVariables["SERVICE_STATE_DIR"] = PathOf("services");
+        psi.EnvironmentVariables["MSI_PRODUCT_DIR"] = PathOf("products");
+        psi.EnvironmentVariables["WTS_SESSION_DIR"] = PathOf("sessions");
+        psi.EnvironmentVariables["REBOOT_RECORD"] = PathOf("reboot-requests.log");
         StringBuilder sb = new StringBuilder();
         using (Process p = new Process())
         {
