@@ -106,8 +106,6 @@ public class ScheduleModuleTests
         using (X509Store root = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
         {
             home.Write("services/ZENServer", "Status=Running");
-            Directory.CreateDirectory(home.PathOf("share", "java", "bin"));
-            Process.Start("ln", "-s /usr/bin/keytool " + home.PathOf("share", "java", "bin", "keytool.exe")).WaitForExit();
             string der = home.PathOf("old.der");
             Process.Start(new ProcessStartInfo("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout " + home.PathOf("old.key") +
                 " -subj \"/CN=Old Zone CA\" -days 2 -outform DER -out " + der) { UseShellExecute = false, RedirectStandardError = true }).WaitForExit();
