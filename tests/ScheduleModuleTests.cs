@@ -87,6 +87,27 @@ public class ScheduleModuleTests
         }
     }
 
+    [Fact]
+    public void OnAPrimaryServerTheEventsRunTheConfigureCommand()
+    {
+        using (AgentHome home = new AgentHome())
+        {
+            home.Write("services/ZENServer", "Status=Running");
+            home.Write("conf/CertificateActivator.xml", RemintFile(
+                "<UpdateGUID>" + UpdateId + "</UpdateGUID><CAType>Internal</CAType><RemintType>ZONE</RemintType><ZoneCAExpired>false</ZoneCAExpired>",
+                "<CertActivationSchedule>" + Schedule("ACTIVATE", "2020-01-01T02:00:00") + "</CertActivationSchedule>",
+                "<CertVerificationSchedule>" + Schedule("VERIFY", "2020-01-02T02:00:00") + "</CertVerificationSchedule>"));
+
+            string output = RunHost(home);
+            Assert.Contains("Refreshing CertificateSchedulerRefreshHandler, dependencies: \n", output);
+            string[] runs = File.ReadAllLines(home.PathOf("logs", "novell-talsario-configure.log"));
+            string settings = "-c ActivateCertificate -Dsuguid=" + UpdateId + " -DcaType=Internal -DremintType=ZONE -DcaExpired=false";
+            Assert.Equal(2, runs.Length);
+            Assert.EndsWith(settings, runs[0]);
+            Assert.EndsWith(settings + " -DcheckCert=true", runs[1]);
+        }
+    }
+
     private static string Keytool(string arguments)
     {
         ProcessStartInfo psi = new ProcessStartInfo("keytool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
