@@ -12,3 +12,9 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.Utility { }
 namespace SystemUpdate.Logger { }
 namespace Debug { }
 namespace Novell.Talsario.Zmd { }
+namespace Novell.Talsario.SystemUpdate.BC { }
+namespace Novell.Talsario.SystemUpdate.NormalizedConfigDB { }
+namespace Novell.Talsario.SystemUpdate.UpdateTransfer { }
+namespace Novell.Talsario.SystemUpdateService.Channel { }
+namespace Novell.Talsario.SystemUpdateService.ClientApp { }
+namespace Novell.Talsario.SatelliteRoles { }

@@ -73,7 +73,16 @@ namespace Novell.Talsario.SystemUpdate
         /// <summary>
         /// The update finished successfully.
         /// </summary>
-        FINISHED
+        FINISHED,
+
+        /// <summary>
+        /// Written by the standalone updater; None is no status yet.
+        /// </summary>
+        FailedAndCleanupCompleted,
+        StatusInfo,
+        INFORMATION,
+        FAILURE,
+        None
     }
 
     /// <summary>
@@ -130,7 +139,8 @@ namespace Novell.Talsario.SystemUpdate
         USER_PERMISSION_GRANTED,
         USER_PERMISSION_DENIED,
         FINISHED,
-        UNKNOWN
+        UNKNOWN,
+        None
     }
 
     public enum CertificateOpStatus

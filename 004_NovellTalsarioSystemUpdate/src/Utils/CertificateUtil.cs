@@ -239,5 +239,13 @@ namespace Novell.Talsario.SystemUpdate.Utils
                 store.Close();
             }
         }
+
+        /// <summary>
+        /// Whether the certificate's validity has ended.
+        /// </summary>
+        public static bool IsCertificateExpired(X509Certificate2 cert)
+        {
+            return cert.NotAfter < DateTime.Now;
+        }
     }
 }

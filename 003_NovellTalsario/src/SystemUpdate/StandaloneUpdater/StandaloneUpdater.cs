@@ -82,8 +82,8 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
             Logger.DebugMessage += Logger.SystemUpdateLogDebugDelegateImpl;
             Logger.LogMessage += Logger.SystemUpdateLogDelegateImpl;
             Logger.DumpDebugException += Logger.SystemUpdateLogDumpExceptionDelegageImpl;
-            Logger.GeneralDebugMessage += new Novell.Talsario.Registration.GeneralDebugMessageDelegate(StandaloneUpdater.GeneralDebugMessageImpl);
-            Logger.DumpGeneralDebugException += new Novell.Talsario.Registration.DumpGeneralDebugExceptionDelegate(StandaloneUpdater.GeneralDebugExceptionImpl);
+            Logger.GeneralDebugMessage += new Novell.Talsario.SystemUpdate.GeneralDebugMessageDelegate(StandaloneUpdater.GeneralDebugMessageImpl);
+            Logger.DumpGeneralDebugException += new Novell.Talsario.SystemUpdate.DumpGeneralDebugExceptionDelegate(StandaloneUpdater.GeneralDebugExceptionImpl);
             CommandRunner.debugMessage += StandaloneUpdater.GeneralDebugMessageImpl;
             ControlFileGenerator.GenerateCommandContent += new ControlFileGenerator.GenerateCommandContentDelegate(StandaloneUpdater.GenerateCommandContent);
             SystemUpdateRunner.HandleUpdateException += new SystemUpdateRunner.HandleUpdateExceptionDelegate(StandaloneUpdater.HandleUpdateException);
@@ -325,10 +325,10 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
             // as completed.
             UpdateStatusReader.readLastStatus(new FileInfo(Paths.GetUpdateLog(systemUpdate.UpdateUID)),
                                                     systemUpdate.UpdateUID,
-                                                    ref lastStatus,
-                                                    ref LastStatusCode,
-                                                    ref updateStatusMessage);
-            if (lastStatus == UpdateStatus.CompleteAndRebootRequired)
+                                                    out lastStatus,
+                                                    out LastStatusCode,
+                                                    out updateStatusMessage);
+            if (lastStatus == UpdateStatus.AWAITING_REBOOT)
             {
                 AppliedSystemUpdateManager.Instance.addCompletedUpdate(systemUpdate.UpdateUID);
             }
