@@ -303,7 +303,7 @@ namespace Novell.Talsario.SystemUpdate
         {
             string retVal = string.Empty;
             if(!string.IsNullOrEmpty(NewZoneCertsDir)){
-                retVal = " -z " + NewZoneCertsDir;
+                retVal = " -z \"" + NewZoneCertsDir + "\"";
             }
             return retVal;
         }
@@ -372,11 +372,11 @@ namespace Novell.Talsario.SystemUpdate
             //need to include the option to show notifications, default is to show status notifications
             int delaySeconds = 0;
             ProcessStartInfo startInfo = new ProcessStartInfo();
-            startInfo.FileName = "\"" + Path.Combine(ZenUpdaterDir, "zenupdater") + "\"";
+            startInfo.FileName = Path.Combine(ZenUpdaterDir, "zenupdater.exe");
             // The argument string is a plain concatenation; the reboot, URL and zone-cert parts
             // each carry their own leading space, and the watcher part is empty when the updater
             // launches the watcher itself.
-            startInfo.Arguments = this.GetWatcherArg() + "-v -c \"" + info.ToString() + "\" -g " + GetDeviceID() + GetServiceURLArg() + " " + "-d " + delaySeconds + rebootOption + this.GetNewZoneCertsDirArg();
+            startInfo.Arguments = this.GetWatcherArg() + "-v -c \"" + info.ToString() + "\" -g " + GetDeviceID() + GetServiceURLArg() + " " + "-d " + delaySeconds + rebootOption + this.GetNewZoneCertsDirArg() + " -f \"" + Paths.GetUpdateLog(updateUID) + "\"";
             startInfo.UseShellExecute = false;
 
             Logger.DebugMessage("Launching ZENUpdater with argmuments: " + startInfo.Arguments, updateUID);
@@ -386,18 +386,20 @@ namespace Novell.Talsario.SystemUpdate
             // Blocks this thread until the updater exits; the exit code drives the reboot message
             // and the caller's success test.
             updaterProcess.WaitForExit();
+            // The updater's codes are small signed numbers; on Linux they arrive as one byte (-2 as 254).
+            int exitCode = (sbyte)updaterProcess.ExitCode;
 
-            Logger.GeneralDebugMessage("ZENUpdater returned with code " + updaterProcess.ExitCode);
-            if (updaterProcess.ExitCode == (int)UpdateExitCodes.REBOOT_REQUIRED)
+            Logger.GeneralDebugMessage("ZENUpdater returned with code " + exitCode);
+            if (exitCode == (int)UpdateExitCodes.REBOOT_REQUIRED)
             {
                 SendMessageToNotifiers("To complete the TalsaRio system update, a reboot is required");
             }
 
-            this.UpdaterExitCode = updaterProcess.ExitCode;
-            return updaterProcess.ExitCode;
+            this.UpdaterExitCode = exitCode;
+            return exitCode;
         }
 
-        private int _updaterExitCode;
+        private int _updaterExitCode = -1;
         public int UpdaterExitCode
         {
             get { return _updaterExitCode; }
@@ -583,7 +585,7 @@ namespace Novell.Talsario.SystemUpdate
                 // This is reached whenever the UID was already in CurrentDownloads, so the
                 // caller's queue moves on to other updates instead of waiting on one that is
                 // already running or awaiting a reboot.
-                updateResult = true; //update is currently running, return true immediately so that the queue will proceed with updating other updates
+                updateResult = !shouldProcess; //update is currently running, return true immediately so that the queue will proceed with updating other updates
                 //we are using this currentDownloads data structure as a way to avoid starting the update twice if the user kicks off an update, and during the
                 //update runs, they decide run it again
             }

@@ -54,7 +54,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
             }
         }
 
-        private List<string> closestServersIP;
+        private List<string> closestServersIP = new List<string>();
 
         private SUServiceManager()
         {
@@ -108,6 +108,8 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
                     {
                         sus = (SystemUpdateServiceService)SoapUtil.CreateProxy(uri,
                             typeof(SystemUpdateServiceService),StandaloneUpdater.HttpProxy);
+                        // A proxy given on the command line (proxy=, username=, password=) comes first.
+                        if (WebProxy.Instance.Uri != null) sus.Proxy = WebProxy.Instance.GetProxy();
                        
                         Logger.GeneralDebugMessage("attempting to ping the service to validate its up");
                         sus.ping("p");
@@ -168,7 +170,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
             serviceSpecificUri = serverUri;
           }
 
-          if (badServerIPs.Contains(serviceSpecificUri))
+          if (badServerIPs.Contains(serverUri))
             return true;
 
           return false;

@@ -156,7 +156,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
 
         private static void GeneralDebugExceptionImpl(Exception e, string message, object[] paramArray)
         {
-            Console.WriteLine(string.Format(message, paramArray) + " : " + e.ToString());
+            Console.WriteLine((paramArray == null ? message : string.Format(message, paramArray)) + " : " + e.ToString());
             Logger.DumpDebugException(e, message, paramArray, CurrentUpdateUid);
         }
 
@@ -475,7 +475,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
         /// </summary>
         private static bool ApplyUpdate(AssignedSystemUpdatesResponseAssignedSystemUpdate update, string newZoneCertsDir, out int updaterExitCode)
         {
-            updaterExitCode = RETURN_VALUE_SUCCESS;
+            updaterExitCode = RETURN_VALUE_GENERIC_ERROR;
             bool isApplied = false;
             try
             {
@@ -766,7 +766,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
                 return false;
             }
             PrerequisiteStatus status = CheckPrerequisites(preReqsFile, PrereqCheckerUtil.CARemintPrereqCheckers, out prereqFailMessage);
-            if (PrerequisiteStatus.SUCCESS == status)
+            if (PrerequisiteStatus.FAILURE != status)
             {
                 status = CheckPrerequisites(preReqsFile, PrereqCheckerUtil.DevicePrereqCheckers, out prereqFailMessage);
                 if (status == PrerequisiteStatus.SUCCESS)
@@ -774,7 +774,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
                     UsedDevicePrerequisites = true;
                 }
             }
-            if (PrerequisiteStatus.SUCCESS == status)
+            if (PrerequisiteStatus.FAILURE != status)
             {
                 status = CheckPrerequisites(preReqsFile, PrereqCheckerUtil.OSTargetPrereqCheckers, out prereqFailMessage);
             }
