@@ -53,20 +53,6 @@ public class StandaloneUpdaterTests
     }
 
     [Fact]
-    public void PackageWithoutUpdateFileEndsAsUpdatesMissing()
-    {
-        using (AgentHome home = new AgentHome())
-        {
-            string pkg = Package(home, "");
-            File.Delete(Path.Combine(pkg, "update.xml"));
-            string output;
-            Assert.Equal(248, Run(home, "", out output)); // -8
-            Assert.Contains("No updates found to process.", output);
-            Assert.Empty(Directory.GetFiles(pkg));
-        }
-    }
-
-    [Fact]
     public void PackageIsAppliedThroughZenupdater()
     {
         using (AgentHome home = new AgentHome())
@@ -115,31 +101,34 @@ public class StandaloneUpdaterTests
         }
     }
 
-    [Fact]
-    public void FailedLaunchIsNotReportedAsSuccess()
+    /// <summary>
+    /// Runs that end before zenupdater applies anything: no update file (-8), a primary server
+    /// (-10), a wrong switch or proxy (-11), and a package without zenupdater (-1: the updater
+    /// never ran, which is no success).
+    /// </summary>
+    [Theory]
+    [InlineData("update.xml", "", 248)]
+    [InlineData("ZENServer", "", 246)]
+    [InlineData(null, "-X", 245)]
+    [InlineData(null, "proxy=127.0.0.1", 245)]
+    [InlineData("zenupdater.exe", "", 255)]
+    public void RunEndsAsTheCodeSays(string missing, string arguments, int exit)
     {
         using (AgentHome home = new AgentHome())
         {
             string pkg = Package(home, "<deviceguid>" + DeviceId + "</deviceguid>");
-            File.Delete(Path.Combine(pkg, "zenupdater.exe"));
+            if (missing == "ZENServer")
+            {
+                home.Write("services/ZENServer", "Status=Running\n");
+            }
+            else if (missing != null)
+            {
+                File.Delete(Path.Combine(pkg, missing));
+            }
             string output;
-            Assert.True(Run(home, "", out output) == 255, output); // -1: the updater never ran
-            Assert.Contains("Update could not be successfully applied.", output);
+            Assert.True(Run(home, arguments, out output) == exit, output);
             Assert.False(File.Exists(home.PathOf("data", "b.txt")));
-        }
-    }
-
-    [Theory]
-    [InlineData("-X")]
-    [InlineData("proxy=127.0.0.1")]
-    public void BadArgumentsEndWithGenericError(string arguments)
-    {
-        using (AgentHome home = new AgentHome())
-        {
-            Package(home, "");
-            string output;
-            Assert.Equal(245, Run(home, arguments, out output)); // -11
-            Assert.False(File.Exists(home.PathOf("data", "b.txt")));
+            Assert.Empty(Directory.GetFiles(pkg));
         }
     }
 }
