@@ -9,12 +9,14 @@ public class StandaloneUpdaterTests
     private const string Ns = "http://www.novell.com/talsario/webservice/systemupdate";
     private const string TypeNs = "http://www.vendor.example/talsario/webservice/systemupdate";
 
+    private const string Product = "<t:Type>msi</t:Type><t:Name>Test Product</t:Name>";
+
     /// <summary>
-    /// The package folder PREFIX/pkg: a copy of StandaloneUpdater.exe (it reads its own folder, and
-    /// Mono would resolve a link to build/bin) beside links to the other build files, the update
-    /// with its prerequisites, and one FILE_MOVE command of data/a.txt to data/b.txt.
+    /// The package folder PREFIX/pkg: copies of the build files (StandaloneUpdater.exe reads its own
+    /// folder; Mono would take a link's target folder), the update with its identifiers and
+    /// prerequisites, and one FILE_MOVE command of data/a.txt to data/b.txt.
     /// </summary>
-    private static string Package(AgentHome home, string prerequisites, string updateId = UpdateId)
+    private static string Package(AgentHome home, string prerequisites, string identifiers = "", string rebootControl = "SuppressReboot")
     {
         string pkg = home.PathOf("pkg");
         Directory.CreateDirectory(pkg);
@@ -25,8 +27,9 @@ public class StandaloneUpdaterTests
         File.Copy(Path.Combine(AgentHome.BuildBin, "StandaloneUpdater.exe"), Path.Combine(pkg, "StandaloneUpdater.exe"));
         home.Write("conf/DeviceGuid", DeviceId);
         home.Write("data/a.txt", "a");
-        home.Write("pkg/update.xml", "<AssignedSystemUpdate xmlns=\"" + Ns + "\"><UpdateUID>" + updateId + "</UpdateUID><Name>Test</Name>" +
-            "<UpdateAvailable>true</UpdateAvailable><RebootControl>SuppressReboot</RebootControl></AssignedSystemUpdate>");
+        home.Write("pkg/update.xml", "<AssignedSystemUpdate xmlns=\"" + Ns + "\" xmlns:t=\"" + TypeNs + "\"><UpdateUID>" + UpdateId + "</UpdateUID>" +
+            "<Name>Test</Name><UpdateAvailable>true</UpdateAvailable><Identifiers>" + identifiers + "</Identifiers>" +
+            "<RebootControl>" + rebootControl + "</RebootControl></AssignedSystemUpdate>");
         home.Write("pkg/update_commands_response.xml", "<Commands xmlns=\"" + Ns + "\" xmlns:t=\"" + TypeNs + "\"><SystemUpdateCommand>" +
             "<t:CommandUID>c1</t:CommandUID><t:Command>" + home.PathOf("data", "a.txt") + ";" + home.PathOf("data", "b.txt") + "</t:Command>" +
             "<t:Type>FILE_MOVE</t:Type></SystemUpdateCommand></Commands>");
@@ -45,6 +48,17 @@ public class StandaloneUpdaterTests
     private static int Run(AgentHome home, string arguments, out string output)
     {
         return home.Run("../pkg/StandaloneUpdater.exe", "-B " + arguments, out output);
+    }
+
+    private static void Installed(AgentHome home, string name, string version)
+    {
+        home.Write("products/{11111111-2222-3333-4444-000000000009}", "InstalledProductName=" + name + "\nVersionString=" + version + "\n");
+    }
+
+    private static string Record(AgentHome home, string name)
+    {
+        string file = home.PathOf("work", "system-update", name);
+        return File.Exists(file) ? File.ReadAllText(file) : "";
     }
 
     private static string StatusLog(AgentHome home)
@@ -68,26 +82,88 @@ public class StandaloneUpdaterTests
             string[] last = lines.Last(l => l[0] != "DEBUG");
             Assert.Equal(new[] { "zenupdater", "FINISHED" }, new[] { last[3], last[8] });
             Assert.Contains(lines, l => l[7].StartsWith("Launching ZENUpdater with argmuments: -v -c \"" + home.PathOf("Logs", "system-update", UpdateId, "update_commands.xml")));
-            Assert.False(File.Exists(home.PathOf("work", "system-update", "updates-inprocess")));
+            Assert.Equal("", Record(home, "updates-inprocess"));
+            // The package's files were marked for deletion at reboot first, then deleted at the end.
+            Assert.Contains("MoveFileEx delete-at-reboot " + Path.Combine(pkg, "update.xml"), File.ReadAllText(home.PathOf("reboot-requests.log")));
             Assert.Empty(Directory.GetFiles(pkg));
         }
     }
 
+    /// <summary>
+    /// An MSI that schedules a reboot, the reboot suppressed: zenupdater's -2 is read back, the last
+    /// status AWAITING_REBOOT marks the update completed, and it stays in process until the reboot.
+    /// </summary>
+    [Fact]
+    public void MsiUpdateNeedingARebootIsRecorded()
+    {
+        using (AgentHome home = new AgentHome())
+        {
+            Package(home, "<deviceguid>" + DeviceId + "</deviceguid>");
+            home.Write("registry/LocalMachine/software/novell/zcm/systemupdate/values.xml", "<values><value name=\"WaitForWatcher\" type=\"string\">False</value></values>");
+            home.Write("a.txt", "installed");
+            home.Write("rb.wxs", "<Wix xmlns='http://schemas.microsoft.com/wix/2006/wi'><Product Id='11111111-2222-3333-4444-000000000003' Name='Test Product' " +
+                "Version='3.0.0' Manufacturer='Test' UpgradeCode='AAAAAAAA-BBBB-CCCC-DDDD-EEEEEEEEEEEE' Language='1033'><Package InstallerVersion='200' Compressed='yes'/>" +
+                "<Media Id='1' Cabinet='a.cab' EmbedCab='yes'/><Directory Id='TARGETDIR' Name='SourceDir'><Directory Id='INSTALLDIR' Name='Test'><Component Id='C1' " +
+                "Guid='99999999-2222-3333-4444-555555555555'><File Id='F1' Source='a.txt'/></Component></Directory></Directory><Feature Id='Main' Level='1'>" +
+                "<ComponentRef Id='C1'/></Feature><InstallExecuteSequence><ScheduleReboot After='InstallFinalize'/></InstallExecuteSequence></Product></Wix>");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("wixl", "-o pkg/rb.msi rb.wxs") { WorkingDirectory = home.Prefix, UseShellExecute = false }).WaitForExit();
+            home.Write("pkg/update_commands_response.xml", "<Commands xmlns=\"" + Ns + "\" xmlns:t=\"" + TypeNs + "\"><SystemUpdateCommand><t:CommandUID>c1</t:CommandUID>" +
+                "<t:Command>/i \"${content.0.path}\"</t:Command><t:Type>MSI</t:Type><t:Content><t:ContentUID>m1</t:ContentUID><t:Name>rb.msi</t:Name></t:Content></SystemUpdateCommand></Commands>");
+            string output;
+            Assert.True(Run(home, "", out output) == 0, output);
+            Assert.Contains("ZENUpdater returned with code -2", output);
+            Assert.Contains("Update is applied and requires a reboot", output);
+            Assert.Contains("VersionString=3.0.0", File.ReadAllText(home.PathOf("products", "{11111111-2222-3333-4444-000000000003}")));
+            Assert.Equal("AWAITING_REBOOT", ZenUpdaterTests.StatusLines(StatusLog(home)).Last(l => l[0] != "DEBUG")[8]);
+            Assert.Equal(UpdateId, Record(home, "updates-inprocess").Trim());
+            Assert.Equal(UpdateId, Record(home, "updates-completed").Trim());
+        }
+    }
+
+    /// <summary>
+    /// The update's MSI identifier against the installed product: older or missing applies it, the
+    /// same version too as a standalone update; a newer one makes it not applicable, recorded as
+    /// completed without running zenupdater.
+    /// </summary>
     [Theory]
-    [InlineData("<deviceguid>ffffffffffffffffffffffffffffffff</deviceguid>", false, 250, "Device GUID " + DeviceId + " does not match the required GUID value ffffffffffffffffffffffffffffffff")]
-    [InlineData("<isRemintUpdate>true</isRemintUpdate><targetDeviceGuids>aa," + DeviceId + "</targetDeviceGuids>", false, 0, "Update is applied successfully.")]
-    [InlineData("<isRemintUpdate>true</isRemintUpdate><targetDeviceGuids>aa</targetDeviceGuids>", false, 250, "UpdateTargetDevice prerequisite check failed. Error : Update is not applicable for the current device")]
-    [InlineData("<ostarget>win10</ostarget>", false, 0, "Prerequisite target platform win10 matches device platform win10")]
-    [InlineData("<ostarget>win7</ostarget>", false, 250, "Prerequisite target platform win7 does not match device platform win10")]
-    [InlineData("<roles>Content</roles>", true, 0, "Update is applied successfully.")]
-    [InlineData("<roles>Content</roles>", false, 250, "No satellite roles detected on device. Required roles are Content")]
-    [InlineData(null, false, 250, "update-prerequisites.xml does not exist. Cannot proceed.")]
-    public void PrerequisitesDecideTheRun(string prerequisites, bool contentRole, int exit, string message)
+    [InlineData("1.0", true)]
+    [InlineData("2.0", true)]
+    [InlineData("3.0", false)]
+    public void MsiIdentifierDecidesApplicability(string installed, bool applied)
+    {
+        using (AgentHome home = new AgentHome())
+        {
+            Package(home, "<deviceguid>" + DeviceId + "</deviceguid>", "<Identifier>" + Product + "<t:Version>2.0</t:Version></Identifier>");
+            Installed(home, "Test Product", installed);
+            string output;
+            Assert.True(Run(home, "", out output) == 0, output);
+            Assert.Equal(applied, File.Exists(home.PathOf("data", "b.txt")));
+            Assert.Equal(applied ? "" : UpdateId, Record(home, "updates-completed").Trim());
+        }
+    }
+
+    [Theory]
+    [InlineData("<requiredVersion>11.4</requiredVersion>", "agent", 0, "Installed agent version 11.4.1 greater than or equal to required version 11.4")]
+    [InlineData("<requiredVersion>12.0</requiredVersion>", "agent", 250, "Installed agent version 11.4.1 lesser than required version 12.0")]
+    [InlineData("<requiredVersion>11.4</requiredVersion>", null, 250, "No package found to detect agent version")]
+    [InlineData("<deviceguid>ffffffffffffffffffffffffffffffff</deviceguid>", null, 250, "Device GUID " + DeviceId + " does not match the required GUID value ffffffffffffffffffffffffffffffff")]
+    [InlineData("<isRemintUpdate>true</isRemintUpdate><targetDeviceGuids>aa," + DeviceId + "</targetDeviceGuids>", null, 0, "Update is applied successfully.")]
+    [InlineData("<isRemintUpdate>true</isRemintUpdate><targetDeviceGuids>aa</targetDeviceGuids>", null, 250, "UpdateTargetDevice prerequisite check failed. Error : Update is not applicable for the current device")]
+    [InlineData("<ostarget>win10</ostarget>", null, 0, "Prerequisite target platform win10 matches device platform win10")]
+    [InlineData("<ostarget>win7</ostarget>", null, 250, "Prerequisite target platform win7 does not match device platform win10")]
+    [InlineData("<roles>Content</roles>", "role", 0, "Update is applied successfully.")]
+    [InlineData("<roles>Content</roles>", null, 250, "No satellite roles detected on device. Required roles are Content")]
+    [InlineData(null, null, 250, "update-prerequisites.xml does not exist. Cannot proceed.")]
+    public void PrerequisitesDecideTheRun(string prerequisites, string installed, int exit, string message)
     {
         using (AgentHome home = new AgentHome())
         {
             Package(home, prerequisites);
-            if (contentRole)
+            if (installed == "agent")
+            {
+                Installed(home, "TalsaRio Version Information", "11.4.1");
+            }
+            else if (installed == "role")
             {
                 home.Write("conf/Satellite/Content.lock", "ENABLED");
             }

@@ -120,6 +120,7 @@ namespace Novell.Talsario.SystemUpdate
                             // the server accepts FINISHED, so a failed report lets it be checked
                             // again later.
                             Logger.GeneralDebugMessage("Update is not applicable to this device, marking it as FINISHED");
+                            UpdaterExitCode = (int)UpdateExitCodes.SUCCESS;
 
                             //if we are unable to tell the server that this update has been completed, don't add it to that list
                             if (SUCore.SetDeviceStatus(update.UpdateUID, UpdateStatus.FINISHED, StatusMessage.FINISHED, null))
