@@ -1,11 +1,18 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 public class StandaloneUpdaterTests
 {
     private const string DeviceId = "0123456789abcdef0123456789abcdef";
     private const string UpdateId = "C100D143446F4084983F7A1B722B7024";
+    private const string CertUpdateId = "5000000000000000000000000000ABCD";
     private const string Ns = "http://www.novell.com/talsario/webservice/systemupdate";
     private const string TypeNs = "http://www.vendor.example/talsario/webservice/systemupdate";
 
@@ -16,7 +23,7 @@ public class StandaloneUpdaterTests
     /// folder; Mono would take a link's target folder), the update with its identifiers and
     /// prerequisites, and one FILE_MOVE command of data/a.txt to data/b.txt.
     /// </summary>
-    private static string Package(AgentHome home, string prerequisites, string identifiers = "", string rebootControl = "SuppressReboot")
+    private static string Package(AgentHome home, string prerequisites, string identifiers = "", string updateId = UpdateId)
     {
         string pkg = home.PathOf("pkg");
         Directory.CreateDirectory(pkg);
@@ -27,9 +34,9 @@ public class StandaloneUpdaterTests
         File.Copy(Path.Combine(AgentHome.BuildBin, "StandaloneUpdater.exe"), Path.Combine(pkg, "StandaloneUpdater.exe"));
         home.Write("conf/DeviceGuid", DeviceId);
         home.Write("data/a.txt", "a");
-        home.Write("pkg/update.xml", "<AssignedSystemUpdate xmlns=\"" + Ns + "\" xmlns:t=\"" + TypeNs + "\"><UpdateUID>" + UpdateId + "</UpdateUID>" +
+        home.Write("pkg/update.xml", "<AssignedSystemUpdate xmlns=\"" + Ns + "\" xmlns:t=\"" + TypeNs + "\"><UpdateUID>" + updateId + "</UpdateUID>" +
             "<Name>Test</Name><UpdateAvailable>true</UpdateAvailable><Identifiers>" + identifiers + "</Identifiers>" +
-            "<RebootControl>" + rebootControl + "</RebootControl></AssignedSystemUpdate>");
+            "<RebootControl>SuppressReboot</RebootControl></AssignedSystemUpdate>");
         home.Write("pkg/update_commands_response.xml", "<Commands xmlns=\"" + Ns + "\" xmlns:t=\"" + TypeNs + "\"><SystemUpdateCommand>" +
             "<t:CommandUID>c1</t:CommandUID><t:Command>" + home.PathOf("data", "a.txt") + ";" + home.PathOf("data", "b.txt") + "</t:Command>" +
             "<t:Type>FILE_MOVE</t:Type></SystemUpdateCommand></Commands>");
@@ -61,10 +68,59 @@ public class StandaloneUpdaterTests
         return File.Exists(file) ? File.ReadAllText(file) : "";
     }
 
-    private static string StatusLog(AgentHome home)
+    private static string StatusLog(AgentHome home, string updateId = UpdateId)
     {
-        return home.PathOf("Logs", "system-update", UpdateId, "system-update.log");
+        return home.PathOf("Logs", "system-update", updateId, "system-update.log");
     }
+
+    private static string Shell(string script)
+    {
+        ProcessStartInfo psi = new ProcessStartInfo("bash", "-e") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+        using (Process p = Process.Start(psi))
+        {
+            p.StandardInput.Write(script);
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output.Trim();
+        }
+    }
+
+    private static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>
+    /// A certificate update of a registered device (it has an initial-web-service file); its
+    /// commands come from the server, which knows the device, when there are no device
+    /// prerequisites. The package then holds no commands of its own.
+    /// </summary>
+    private static void CertificateUpdate(AgentHome home, StubServer server)
+    {
+        string pkg = Package(home, "<isRemintUpdate>true</isRemintUpdate>", updateId: CertUpdateId);
+        home.Write("conf/initial-web-service", "");
+        if (server != null)
+        {
+            File.Delete(Path.Combine(pkg, "update_commands_response.xml"));
+            server.AddDevice(DeviceId, "device-password", home, CertUpdateId);
+            server.Write("updates/" + CertUpdateId + ".xml", "<Update><Name>Test</Name><SystemUpdateCommand><CommandUID>s1</CommandUID><Command>" +
+                home.PathOf("data", "a.txt") + ";" + home.PathOf("data", "b.txt") + "</Command><Type>FILE_MOVE</Type><CommandLocation>INSTALL</CommandLocation></SystemUpdateCommand></Update>");
+        }
+    }
+
+    /// <summary>A CA and the server's certificate it signed for 127.0.0.1, both expired in 2021.</summary>
+    private const string ExpiredCA = @"mkdir -p db && touch db/index.txt
+printf '[ca]\ndefault_ca=d\n[d]\ndatabase=db/index.txt\nnew_certs_dir=db\ndefault_md=sha256\npolicy=p\nrand_serial=yes\n[p]\ncommonName=supplied\n[v3_ca]\nbasicConstraints=critical,CA:TRUE\n' > ca.cnf
+openssl req -new -newkey rsa:2048 -nodes -keyout ca.key -subj /CN=ExpiredCA -out ca.csr 2>/dev/null
+openssl ca -batch -config ca.cnf -selfsign -keyfile ca.key -in ca.csr -out ca.cert -extensions v3_ca -notext -startdate 20200101000000Z -enddate 20210101000000Z 2>/dev/null
+openssl req -new -newkey rsa:2048 -nodes -keyout https.key -subj /CN=127.0.0.1 -out https.csr 2>/dev/null
+openssl ca -batch -config ca.cnf -cert ca.cert -keyfile ca.key -in https.csr -out https.cert -notext -startdate 20200101000000Z -enddate 20210101000000Z 2>/dev/null
+";
 
     [Fact]
     public void PackageIsAppliedThroughZenupdater()
@@ -106,7 +162,7 @@ public class StandaloneUpdaterTests
                 "<Media Id='1' Cabinet='a.cab' EmbedCab='yes'/><Directory Id='TARGETDIR' Name='SourceDir'><Directory Id='INSTALLDIR' Name='Test'><Component Id='C1' " +
                 "Guid='99999999-2222-3333-4444-555555555555'><File Id='F1' Source='a.txt'/></Component></Directory></Directory><Feature Id='Main' Level='1'>" +
                 "<ComponentRef Id='C1'/></Feature><InstallExecuteSequence><ScheduleReboot After='InstallFinalize'/></InstallExecuteSequence></Product></Wix>");
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("wixl", "-o pkg/rb.msi rb.wxs") { WorkingDirectory = home.Prefix, UseShellExecute = false }).WaitForExit();
+            Shell("cd " + home.Prefix + " && wixl -o pkg/rb.msi rb.wxs");
             home.Write("pkg/update_commands_response.xml", "<Commands xmlns=\"" + Ns + "\" xmlns:t=\"" + TypeNs + "\"><SystemUpdateCommand><t:CommandUID>c1</t:CommandUID>" +
                 "<t:Command>/i \"${content.0.path}\"</t:Command><t:Type>MSI</t:Type><t:Content><t:ContentUID>m1</t:ContentUID><t:Name>rb.msi</t:Name></t:Content></SystemUpdateCommand></Commands>");
             string output;
@@ -205,6 +261,107 @@ public class StandaloneUpdaterTests
             Assert.True(Run(home, arguments, out output) == exit, output);
             Assert.False(File.Exists(home.PathOf("data", "b.txt")));
             Assert.Empty(Directory.GetFiles(pkg));
+        }
+    }
+
+    /// <summary>
+    /// server= names two URLs: the first answers nothing, so its ping fails and the second gives
+    /// the commands.
+    /// </summary>
+    [Fact]
+    public void CommandsComeFromTheServerAfterAFailedUrl()
+    {
+        using (AgentHome home = new AgentHome())
+        using (StubServer server = new StubServer())
+        {
+            CertificateUpdate(home, server);
+            string dead = "http://127.0.0.1:" + FreePort() + "/";
+            string output;
+            Assert.True(Run(home, "server=" + dead + "," + server.HttpUrl, out output) == 0, output);
+            Assert.Contains("trying uri: " + dead + "talsario-systemupdate/\nattempting to ping the service to validate its up\nCould not ping service", output.Replace("\r", ""));
+            Assert.Contains("Fetching commands from " + server.HttpUrl + "talsario-systemupdate/", output);
+            Assert.Equal("a", File.ReadAllText(home.PathOf("data", "b.txt")));
+            Assert.True(File.Exists(home.PathOf("Logs", "system-update", CertUpdateId, "update_commands_from_server.xml")));
+        }
+    }
+
+    /// <summary>
+    /// The zone CA has expired, and the server's chain with it: only -a with that CA lets the
+    /// certificate update reach the server of closest_servers.txt, whose commands then run and to
+    /// which zenupdater reports. Without -a the package has no commands to fall back on.
+    /// </summary>
+    [Theory]
+    [InlineData(true, 0)]
+    [InlineData(false, 245)]
+    public void ExpiredServerChainIsAcceptedWithA(bool accept, int exit)
+    {
+        using (AgentHome home = new AgentHome())
+        using (StubServer server = new StubServer(data => Shell("mkdir -p " + data + "/ca && cd " + data + "/ca\n" + ExpiredCA)))
+        {
+            CertificateUpdate(home, server);
+            home.Write("pkg/closest_servers.txt", server.HttpsUrl + "\n");
+            // The device trusts its zone CA: Mono's trust store of the user, in the tree's HOME.
+            string ca = server.PathOf("ca", "ca.cert");
+            home.Write("home/.config/.mono/new-certs/Trust/" + Shell("openssl x509 -in " + ca + " -noout -subject_hash") + ".0", File.ReadAllText(ca));
+            string output;
+            Assert.True(Run(home, accept ? "-a " + ca : "", out output) == exit, output);
+            Assert.Equal(accept, File.Exists(home.PathOf("data", "b.txt")));
+            string statuses = server.PathOf("statuses", DeviceId, CertUpdateId);
+            Assert.Equal(accept ? "FINISHED" : null, File.Exists(statuses) ? File.ReadAllLines(statuses).Last().Split('\t')[0] : null);
+        }
+    }
+
+    /// <summary>
+    /// proxy=, username= and password= take the server calls through that proxy: here a listener
+    /// that asks for the proxy credentials, then refuses the call, so the certificate update goes
+    /// on with the package's own commands.
+    /// </summary>
+    [Fact]
+    public void ServerCallsGoThroughTheGivenProxy()
+    {
+        using (AgentHome home = new AgentHome())
+        {
+            CertificateUpdate(home, null);
+            TcpListener proxy = new TcpListener(IPAddress.Loopback, 0);
+            proxy.Start();
+            StringBuilder seen = new StringBuilder();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        using (TcpClient client = proxy.AcceptTcpClient())
+                        using (StreamReader reader = new StreamReader(client.GetStream(), Encoding.ASCII))
+                        {
+                            string line, request = "";
+                            int length = 0;
+                            while (!string.IsNullOrEmpty(line = reader.ReadLine()))
+                            {
+                                request += line + "\n";
+                                length = line.StartsWith("Content-Length:") ? int.Parse(line.Substring(15)) : length;
+                            }
+                            for (char[] body = new char[length]; length > 0; length -= reader.Read(body, 0, length)) { }
+                            lock (seen) seen.Append(request);
+                            byte[] answer = Encoding.ASCII.GetBytes((request.Contains("Proxy-Authorization:") ? "HTTP/1.1 502 Bad Gateway\r\n" :
+                                "HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"proxy\"\r\n") + "Content-Length: 0\r\nConnection: close\r\n\r\n");
+                            client.GetStream().Write(answer, 0, answer.Length);
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            // The proxy is bypassed for local addresses: a name that only the proxy sees.
+            string server = "http://server.example/";
+            string output;
+            int exit = Run(home, "server=" + server + " proxy=127.0.0.1:" + ((IPEndPoint)proxy.LocalEndpoint).Port + " username=u password=p", out output);
+            proxy.Stop();
+            Assert.True(exit == 0, output);
+            Assert.Contains("POST " + server + "talsario-systemupdate/ HTTP/1.1", seen.ToString());
+            Assert.Contains("Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("u:p")), seen.ToString());
+            Assert.Equal("a", File.ReadAllText(home.PathOf("data", "b.txt")));
         }
     }
 }

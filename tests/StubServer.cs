@@ -17,10 +17,15 @@ public sealed class StubServer : IDisposable
     public readonly string HttpsUrl;
     private readonly Process process;
 
-    public StubServer()
+    /// <param name="prepare">Fills the data folder before the server starts, e.g. with ca/ files of its own.</param>
+    public StubServer(Action<string> prepare = null)
     {
         Data = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Data);
+        if (prepare != null)
+        {
+            prepare(Data);
+        }
         ProcessStartInfo psi = new ProcessStartInfo("python3", "\"" + Script + "\" --data \"" + Data + "\"");
         psi.UseShellExecute = false;
         psi.RedirectStandardOutput = true;
