@@ -86,6 +86,18 @@ public class StandaloneUpdaterTests
         }
     }
 
+    /// <summary>A package PREFIX/pkg/name of product 3.0.0 number product, built with msitools' wixl.</summary>
+    private static void Msi(AgentHome home, string name, int product, string more = "")
+    {
+        home.Write("a.txt", "installed");
+        home.Write("p.wxs", "<Wix xmlns='http://schemas.microsoft.com/wix/2006/wi'><Product Id='11111111-2222-3333-4444-00000000000" + product + "' Name='Test Product' " +
+            "Version='3.0.0' Manufacturer='Test' UpgradeCode='AAAAAAAA-BBBB-CCCC-DDDD-00000000000" + product + "' Language='1033'><Package InstallerVersion='200' Compressed='yes'/>" +
+            "<Media Id='1' Cabinet='a.cab' EmbedCab='yes'/><Directory Id='TARGETDIR' Name='SourceDir'><Directory Id='INSTALLDIR' Name='Test'><Component Id='C1' " +
+            "Guid='99999999-2222-3333-4444-555555555555'><File Id='F1' Source='a.txt'/></Component></Directory></Directory><Feature Id='Main' Level='1'>" +
+            "<ComponentRef Id='C1'/></Feature>" + more + "</Product></Wix>");
+        Shell("cd " + home.Prefix + " && wixl -o pkg/" + name + " p.wxs");
+    }
+
     private static int FreePort()
     {
         TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -156,13 +168,7 @@ openssl ca -batch -config ca.cnf -cert ca.cert -keyfile ca.key -in https.csr -ou
         {
             Package(home, "<deviceguid>" + DeviceId + "</deviceguid>");
             home.Write("registry/LocalMachine/software/novell/zcm/systemupdate/values.xml", "<values><value name=\"WaitForWatcher\" type=\"string\">False</value></values>");
-            home.Write("a.txt", "installed");
-            home.Write("rb.wxs", "<Wix xmlns='http://schemas.microsoft.com/wix/2006/wi'><Product Id='11111111-2222-3333-4444-000000000003' Name='Test Product' " +
-                "Version='3.0.0' Manufacturer='Test' UpgradeCode='AAAAAAAA-BBBB-CCCC-DDDD-EEEEEEEEEEEE' Language='1033'><Package InstallerVersion='200' Compressed='yes'/>" +
-                "<Media Id='1' Cabinet='a.cab' EmbedCab='yes'/><Directory Id='TARGETDIR' Name='SourceDir'><Directory Id='INSTALLDIR' Name='Test'><Component Id='C1' " +
-                "Guid='99999999-2222-3333-4444-555555555555'><File Id='F1' Source='a.txt'/></Component></Directory></Directory><Feature Id='Main' Level='1'>" +
-                "<ComponentRef Id='C1'/></Feature><InstallExecuteSequence><ScheduleReboot After='InstallFinalize'/></InstallExecuteSequence></Product></Wix>");
-            Shell("cd " + home.Prefix + " && wixl -o pkg/rb.msi rb.wxs");
+            Msi(home, "rb.msi", 3, "<InstallExecuteSequence><ScheduleReboot After='InstallFinalize'/></InstallExecuteSequence>");
             home.Write("pkg/update_commands_response.xml", "<Commands xmlns=\"" + Ns + "\" xmlns:t=\"" + TypeNs + "\"><SystemUpdateCommand><t:CommandUID>c1</t:CommandUID>" +
                 "<t:Command>/i \"${content.0.path}\"</t:Command><t:Type>MSI</t:Type><t:Content><t:ContentUID>m1</t:ContentUID><t:Name>rb.msi</t:Name></t:Content></SystemUpdateCommand></Commands>");
             string output;
@@ -173,6 +179,25 @@ openssl ca -batch -config ca.cnf -cert ca.cert -keyfile ca.key -in https.csr -ou
             Assert.Equal("AWAITING_REBOOT", ZenUpdaterTests.StatusLines(StatusLog(home)).Last(l => l[0] != "DEBUG")[8]);
             Assert.Equal(UpdateId, Record(home, "updates-inprocess").Trim());
             Assert.Equal(UpdateId, Record(home, "updates-completed").Trim());
+        }
+    }
+
+    /// <summary>
+    /// The OS target is found with the VC runtime of the package installed, which is removed again.
+    /// </summary>
+    [Fact]
+    public void OSTargetIsFoundWithTheRuntimeInstalledForTheTime()
+    {
+        using (AgentHome home = new AgentHome())
+        {
+            Package(home, "<ostarget>win10</ostarget>");
+            Msi(home, "novell-talsario-vc110-redist-x86_64.msi", 4);
+            string output;
+            Assert.True(Run(home, "", out output) == 0, output);
+            Assert.Contains("Installed MSi :" + home.PathOf("pkg", "novell-talsario-vc110-redist-x86_64.msi"), output);
+            Assert.Contains("Uninstalled VC 110 Redistributable, MSi code:{11111111-2222-3333-4444-000000000004}", output);
+            Assert.Empty(Directory.GetFiles(home.PathOf("products")));
+            Assert.True(File.Exists(home.PathOf("data", "b.txt")));
         }
     }
 
