@@ -400,6 +400,7 @@ namespace Novell.Talsario.SystemUpdate
             return exitCode;
         }
 
+        // -1 until the updater has run.
         private int _updaterExitCode = -1;
         public int UpdaterExitCode
         {
@@ -583,9 +584,9 @@ namespace Novell.Talsario.SystemUpdate
                             break;
                     }
                 }
-                // This is reached whenever the UID was already in CurrentDownloads, so the
-                // caller's queue moves on to other updates instead of waiting on one that is
-                // already running or awaiting a reboot.
+                // This is reached whenever the UID was already in CurrentDownloads; unless the
+                // update is restarted, the caller's queue moves on to other updates instead of
+                // waiting on one that is already running or awaiting a reboot.
                 updateResult = !shouldProcess; //update is currently running, return true immediately so that the queue will proceed with updating other updates
                 //we are using this currentDownloads data structure as a way to avoid starting the update twice if the user kicks off an update, and during the
                 //update runs, they decide run it again

@@ -8,8 +8,8 @@ namespace Novell.Talsario.Registration
 {
     /// <summary>
     /// A node of an ostarget's detect tree, checked on this machine by Evaluate:
-    /// &lt;and&gt;, &lt;or&gt; and &lt;not&gt; combine the nodes inside them (not = none of them
-    /// all holds); &lt;file&gt;path&lt;/file&gt; holds when the file or folder exists;
+    /// &lt;and&gt;, &lt;or&gt; and &lt;not&gt; combine the nodes inside them (&lt;not&gt; holds when
+    /// they do not all hold); &lt;file&gt;path&lt;/file&gt; holds when the file or folder exists;
     /// &lt;osversion&gt;6.1&lt;/osversion&gt; when the OS version starts with the text;
     /// &lt;registryvalue key="HKEY_LOCAL_MACHINE\..." name="..."&gt;value&lt;/registryvalue&gt;
     /// when the value exists and, if a text is given, equals it.
