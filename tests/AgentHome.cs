@@ -60,6 +60,7 @@ public sealed class AgentHome : IDisposable
         psi.EnvironmentVariables["MSI_PRODUCT_DIR"] = PathOf("products");
         psi.EnvironmentVariables["WTS_SESSION_DIR"] = PathOf("sessions");
         psi.EnvironmentVariables["REBOOT_RECORD"] = PathOf("reboot-requests.log");
+        psi.EnvironmentVariables["WINDIR"] = PathOf("windows");
         StringBuilder sb = new StringBuilder();
         using (Process p = new Process())
         {
