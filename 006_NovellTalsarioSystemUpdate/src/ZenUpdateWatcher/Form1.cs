@@ -380,7 +380,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
                   try
                   {
                      // Each bracketed field of the status line becomes one entry of args. This
-                     // code reads args[1] as the message id, args[7] as the resource key, args[8]
+                     // code reads args[7] as the message id and resource key, args[8]
                      // as the state name and args[9] as comma-separated parameters. A line with
                      // fewer than nine fields, or an unknown state name, throws here and lands in
                      // the catch below, so nothing is shown.
@@ -400,7 +400,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
                         case UpdateStatus.AWAITING_REBOOT:
                            // The marker file must be checked before the reboot thread starts,
                            // because rebootPrompt reads suppressReboot as its first step.
-                           if (File.Exists(Path.Combine(ZENUpdateWatcher.UpdateDir, "reboot_needed_but_suppressed")))
+                           if (File.Exists(Path.Combine(Path.GetDirectoryName(configFile), "reboot_needed_but_suppressed")))
                            {
                               Logger.debug("Detected the presence of the file reboot_needed_but_suppressed.");
                               suppressReboot = true;
@@ -450,7 +450,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
                            icon = ToolTipIcon.Error;
                            // An install error keeps the error icon but shows no message for this
                            // specific id.
-                           if (args[1].Equals(StatusMessage.ERROR_DURING_INSTALL.ToString()))
+                           if (args[7].Equals(StatusMessage.ERROR_DURING_INSTALL.ToString()))
                            {
                               break;
                            }
@@ -852,12 +852,12 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
             }
             else if (postponesLeft == 1)
             {
-               appendedMessage = "\r\n\r\n" + Res.getFormattedString("PERMISSION_MSG_POSTPONES_ONE_REMAINING", postponesLeft + "");
+               formattedMessage = Res.getFormattedString("PERMISSION_MSG_POSTPONES_ONE_REMAINING", timeoutMinutes, postponesLeft + "");
                appendedMessage = appendedMessage + "\r\n\r\n" + Res.getString("RESUME_UPDATE_LATER");
             }
             else
             {
-               appendedMessage = "\r\n\r\n" + Res.getFormattedString("PERMISSION_MSG_POSTPONES_REMAINING", postponesLeft + "");
+               formattedMessage = Res.getFormattedString("PERMISSION_MSG_POSTPONES_REMAINING", timeoutMinutes, postponesLeft + "");
                appendedMessage = appendedMessage + "\r\n\r\n" + Res.getString("RESUME_UPDATE_LATER");
             }
          }
@@ -1352,11 +1352,11 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
             }
             else if (postponesLeft == 1)
             {
-               appendedMessage = "\n\n" + Res.getFormattedString("REBOOT_MSG_POSTPONES_ONE_REMAINING", postponesLeft + "");
+               formattedMessage = Res.getFormattedString("REBOOT_MSG_POSTPONES_ONE_REMAINING", timeoutMinutes, postponesLeft + "");
             }
             else
             {
-               appendedMessage = "\n\n" + Res.getFormattedString("REBOOT_MSG_POSTPONES_REMAINING", postponesLeft + "");
+               formattedMessage = Res.getFormattedString("REBOOT_MSG_POSTPONES_REMAINING", timeoutMinutes, postponesLeft + "");
             }
          }
       }
@@ -1412,9 +1412,9 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
                   // user chose Cancel. The nag restarts only when the abort succeeded.
                   if (rebootInitiated && shouldContinue > 0)
                   {
-                     RebootController rc = new RebootController();
+                     RebootController rbc = new RebootController();
                      // Attempt to cancel any in-progress shutdown.
-                     if (rc.abortShutdown())
+                     if (rbc.abortShutdown())
                      {
                         rebootInitiated = false;
                         userCanceledReboot();

@@ -71,7 +71,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
             }
         }
 
-        public static void debug(string messageKey, string msgParams)
+        public static void debug(string messageKey, string msgParams = null)
         {
             logMessage(DEBUG, messageKey, msgParams);
         }
@@ -81,7 +81,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
             logMessage(DEBUG, messageKey, msgParams, component, logger);
         }
 
-        public static void info(string messageKey, string msgParams)
+        public static void info(string messageKey, string msgParams = null)
         {
             logMessage(INFO, messageKey, msgParams);
         }

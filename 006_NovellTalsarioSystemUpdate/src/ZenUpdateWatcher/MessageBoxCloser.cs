@@ -27,7 +27,9 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
         {
             foreach (ProcessThread pT in Process.GetCurrentProcess().Threads)
             {
-                EnumThreadWindows(pT.Id, new EnumThreadDelegate(closeDialog), IntPtr.Zero);
+                // Mono lists the threads without filling them in (null entries).
+                if (pT != null)
+                    EnumThreadWindows(pT.Id, new EnumThreadDelegate(closeDialog), IntPtr.Zero);
             }
         }
 
