@@ -28,6 +28,9 @@ public sealed class AgentHome : IDisposable
         Directory.CreateDirectory(Path.Combine(Prefix, "services"));
     }
 
+    /// <summary>More environment for the programs this tree starts (e.g. DISPLAY).</summary>
+    public readonly System.Collections.Generic.Dictionary<string, string> Env = new System.Collections.Generic.Dictionary<string, string>();
+
     public string PathOf(params string[] parts)
     {
         return Path.Combine(Prefix, Path.Combine(parts));
@@ -55,6 +58,7 @@ public sealed class AgentHome : IDisposable
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = PathOf("registry");
         psi.EnvironmentVariables["HOME"] = PathOf("home");
+        foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         StringBuilder sb = new StringBuilder();
         using (Process p = new Process())
         {
@@ -73,6 +77,19 @@ public sealed class AgentHome : IDisposable
             output = sb.ToString();
             return p.ExitCode;
         }
+    }
+
+    /// <summary>Starts a program of the bin folder with the environment Run gives, without waiting for it.</summary>
+    public Process Start(string exe, string arguments)
+    {
+        ProcessStartInfo psi = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(Bin, exe) + "\" " + arguments);
+        psi.WorkingDirectory = Bin;
+        psi.UseShellExecute = false;
+        psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+        psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = PathOf("registry");
+        psi.EnvironmentVariables["HOME"] = PathOf("home");
+        foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
+        return Process.Start(psi);
     }
 
     private static void Link(string target, string link)

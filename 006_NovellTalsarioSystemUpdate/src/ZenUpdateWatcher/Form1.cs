@@ -440,6 +440,9 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
                            // process ends.
                            Thread.Sleep(1000);
 
+                           // The icon is taken down first, as on the other exits, on the UI
+                           // thread that owns it.
+                           Invoke(new MethodInvoker(delegate { updateWatcherIcon.Visible = false; }));
                            Application.Exit();
                            // Environment.Exit is needed because refreshConfig runs on a foreground
                            // thread that never returns and would keep the process alive.
@@ -1503,7 +1506,8 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
       private void waitAndExitWorker_DoWork(object sender, DoWorkEventArgs e)
       {
          Thread.Sleep(5000);
-         updateWatcherIcon.Visible = false;
+         // The icon belongs to the UI thread; this runs on a worker.
+         Invoke(new MethodInvoker(delegate { updateWatcherIcon.Visible = false; }));
          this.Close();
          Environment.Exit(0);
       }

@@ -134,6 +134,15 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
 
                 argsInLog.AppendLine("LogFile : " + fileToWatch);
                 
+                // With -c the pending shutdown is aborted and the form is never shown, so the
+                // process exits right after.
+                if (cancelReboot)
+                {
+                    RebootController rbc = new RebootController();
+                    rbc.abortShutdown();
+                    return;
+                }
+
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Form1 fm = new Form1(fileToWatch);
@@ -150,17 +159,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
                 }
                 fm.promptTimeout = promptTimeout;
                 LogSURebootSettings(fm);
-                // With -c the pending shutdown is aborted and the form is never shown, so the
-                // process exits right after.
-                if (cancelReboot)
-                {
-                    RebootController rbc = new RebootController();
-                    rbc.abortShutdown();
-                }
-                else
-                {
-                    Application.Run(fm);                
-                }
+                Application.Run(fm);                
             }
             catch (Exception ex1)
             {

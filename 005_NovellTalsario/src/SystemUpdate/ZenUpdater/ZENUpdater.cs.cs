@@ -1062,6 +1062,8 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater {
 			try
 			{
                                 Process[] ZENUpdateWatcherProcesses = Process.GetProcessesByName("ZENUpdateWatcher");
+                                // Under Mono the watcher runs as mono-sgen; its command line names the program.
+                                if (ZENUpdateWatcherProcesses.Length == 0) ZENUpdateWatcherProcesses = Array.FindAll(Process.GetProcessesByName("mono-sgen"), p => File.Exists("/proc/" + p.Id + "/cmdline") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains("ZENUpdateWatcher.exe"));
                                 return ((ZENUpdateWatcherProcesses != null) && (ZENUpdateWatcherProcesses.Length > 0));
                         }
                         catch (Exception)
