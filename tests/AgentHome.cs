@@ -26,6 +26,7 @@ public sealed class AgentHome : IDisposable
             Link(file, Path.Combine(Bin, Path.GetFileName(file)));
         }
         Directory.CreateDirectory(Path.Combine(Prefix, "services"));
+        Link(Path.Combine(BuildBin, "..", "share"), Path.Combine(Prefix, "share"));
     }
 
     /// <summary>More environment for the programs this tree starts (e.g. DISPLAY).</summary>
@@ -58,6 +59,10 @@ public sealed class AgentHome : IDisposable
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = PathOf("registry");
         psi.EnvironmentVariables["HOME"] = PathOf("home");
+        psi.EnvironmentVariables["SERVICE_STATE_DIR"] = PathOf("services");
+        psi.EnvironmentVariables["MSI_PRODUCT_DIR"] = PathOf("products");
+        psi.EnvironmentVariables["WTS_SESSION_DIR"] = PathOf("sessions");
+        psi.EnvironmentVariables["REBOOT_RECORD"] = PathOf("reboot-requests.log");
         foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         StringBuilder sb = new StringBuilder();
         using (Process p = new Process())
@@ -88,6 +93,10 @@ public sealed class AgentHome : IDisposable
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = PathOf("registry");
         psi.EnvironmentVariables["HOME"] = PathOf("home");
+        psi.EnvironmentVariables["SERVICE_STATE_DIR"] = PathOf("services");
+        psi.EnvironmentVariables["MSI_PRODUCT_DIR"] = PathOf("products");
+        psi.EnvironmentVariables["WTS_SESSION_DIR"] = PathOf("sessions");
+        psi.EnvironmentVariables["REBOOT_RECORD"] = PathOf("reboot-requests.log");
         foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         return Process.Start(psi);
     }
