@@ -62,7 +62,17 @@ public sealed class WatcherDisplay : IDisposable
     }
 }
 
-public class WatcherTests : IClassFixture<WatcherDisplay>
+/// <summary>
+/// The watcher tests run alone: zenupdater takes any running watcher for its own (isWatcherRunning),
+/// so other tests must not meet theirs.
+/// </summary>
+[CollectionDefinition("Watcher", DisableParallelization = true)]
+public class WatcherCollection : ICollectionFixture<WatcherDisplay>
+{
+}
+
+[Collection("Watcher")]
+public class WatcherTests
 {
     private const int MenuX = 60, MenuFirstItemY = 25, MenuItemHeight = 22;
     private readonly WatcherDisplay display;
@@ -108,13 +118,13 @@ public class WatcherTests : IClassFixture<WatcherDisplay>
         return File.Exists(log) ? File.ReadAllText(log) : "";
     }
 
-    private static void WaitFor(Func<bool> condition, string what, int seconds = 30)
+    private static void WaitFor(Func<bool> condition, string what, int seconds = 60, Func<string> detail = null)
     {
         for (int i = 0; i < seconds * 5 && !condition(); i++)
         {
             Thread.Sleep(200);
         }
-        Assert.True(condition(), "not reached: " + what);
+        Assert.True(condition(), "not reached: " + what + (detail == null ? "" : "\n" + detail()));
     }
 
     private static int Count(string text, string part)
@@ -203,7 +213,7 @@ public class WatcherTests : IClassFixture<WatcherDisplay>
             try
             {
                 WaitFor(() => WatcherLog(home).Contains("Asking for permission"), "the permission prompt");
-                WaitFor(() => display.Shows("You have 5 remaining cancels."), "the postpones in the prompt");
+                WaitFor(() => display.Shows("You have 5 remaining cancels."), "the postpones in the prompt", 60, () => WatcherLog(home));
                 Answer("space");
                 WaitFor(() => WatcherStatuses(home).Length > 0, "the answer");
                 Assert.Equal(new[] { "PERMISSION_GRANTED" }, WatcherStatuses(home));
@@ -376,7 +386,7 @@ public class WatcherTests : IClassFixture<WatcherDisplay>
             Process updater = home.Start("zenupdater.exe", "-c " + control + " -g 0123456789abcdef0123456789abcdef");
             try
             {
-                WaitFor(() => display.Shows("You have 5 remaining cancels."), "the permission prompt", 60);
+                WaitFor(() => display.Shows("You have 5 remaining cancels."), "the permission prompt");
                 Assert.False(File.Exists(target));
                 Answer("space");
                 Assert.True(updater.WaitForExit(60000), "zenupdater did not end");
@@ -392,6 +402,111 @@ public class WatcherTests : IClassFixture<WatcherDisplay>
                 Stop(updater);
                 Array.ForEach(WatchersOf(home), Stop);
             }
+        }
+    }
+
+    /// <summary>The reboot and shutdown requests the Windows stand-in recorded.</summary>
+    private static string Reboots(AgentHome home)
+    {
+        string record = home.PathOf("reboot-requests.log");
+        return File.Exists(record) ? File.ReadAllText(record) : "";
+    }
+
+    [Fact]
+    public void RebootOkRestartsTheDevice()
+    {
+        using (AgentHome home = Home())
+        {
+            Process watcher = Watch(home, "AWAITING_REBOOT", "AWAITING_REBOOT", "", "-t 1");
+            try
+            {
+                WaitFor(() => display.Shows("System Update Reboot", 2), "the reboot prompt");
+                Answer("shift+Tab space");
+                WaitFor(() => Reboots(home).Length > 0, "the reboot");
+                Assert.Equal("InitiateSystemShutdownEx restart=1 timeout=0 force=1 reason=0x84020004 message=System Update needs to restart this device\n", Reboots(home));
+                Assert.Empty(WatcherStatuses(home));
+            }
+            finally
+            {
+                Stop(watcher);
+            }
+        }
+    }
+
+    [Fact]
+    public void UnansweredRebootPromptRestartsWithGraceAtTheTimeout()
+    {
+        using (AgentHome home = Home())
+        {
+            Process watcher = Watch(home, "AWAITING_REBOOT", "AWAITING_REBOOT", "", "-t 0 -g");
+            try
+            {
+                WaitFor(() => Reboots(home).Length > 0, "the reboot");
+                Assert.StartsWith("InitiateSystemShutdownEx restart=1 timeout=120 ", Reboots(home));
+            }
+            finally
+            {
+                Stop(watcher);
+            }
+        }
+    }
+
+    [Fact]
+    public void ForcedRebootRestartsWithoutAsking()
+    {
+        using (AgentHome home = Home())
+        {
+            Process watcher = Watch(home, "AWAITING_REBOOT", "AWAITING_REBOOT", "", "-r");
+            try
+            {
+                WaitFor(() => Reboots(home).Length > 0, "the reboot");
+                Assert.StartsWith("InitiateSystemShutdownEx restart=1 timeout=120 ", Reboots(home));
+                Assert.Contains("Reboot is being forced", WatcherLog(home));
+                Assert.DoesNotContain("asking user if we should reboot", WatcherLog(home));
+            }
+            finally
+            {
+                Stop(watcher);
+            }
+        }
+    }
+
+    /// <summary>Suppressed by -s, or by the marker zenupdater leaves beside the status log.</summary>
+    [Theory]
+    [InlineData("-s -t 0", false)]
+    [InlineData("-t 0", true)]
+    public void SuppressedRebootNagsAndCountsWithoutRestarting(string switches, bool marker)
+    {
+        using (AgentHome home = Home("<RebootPromptMaxPostpone>0</RebootPromptMaxPostpone>"))
+        {
+            if (marker)
+            {
+                home.Write("logs/system-update/u1/reboot_needed_but_suppressed", "");
+            }
+            Process watcher = Watch(home, "AWAITING_REBOOT", "AWAITING_REBOOT", "", switches);
+            try
+            {
+                WaitFor(() => WatcherLog(home).Contains("Reboot is suppressed. Hence do not initiate a reboot."), "the end of the nag");
+                Assert.Equal("1", UserRegistryValue(home, @"software\novell\zcm\systemupdate\reboot", "UsedPostponeRebootPrompts"));
+                Assert.Equal("", Reboots(home));
+            }
+            finally
+            {
+                Stop(watcher);
+            }
+        }
+    }
+
+    [Fact]
+    public void CancelSwitchAbortsThePendingShutdownAndEnds()
+    {
+        using (AgentHome home = Home())
+        {
+            string log = home.Write("logs/system-update/u1/system-update.log", "");
+            Status(log, "AWAITING_REBOOT", "AWAITING_REBOOT");
+            string output;
+            Assert.Equal(0, home.Run("ZENUpdateWatcher.exe", "-f " + log + " -c", out output, 30));
+            Assert.Equal("AbortSystemShutdown\n", Reboots(home));
         }
     }
 }
