@@ -63,6 +63,7 @@ public sealed class AgentHome : IDisposable
         psi.EnvironmentVariables["MSI_PRODUCT_DIR"] = PathOf("products");
         psi.EnvironmentVariables["WTS_SESSION_DIR"] = PathOf("sessions");
         psi.EnvironmentVariables["REBOOT_RECORD"] = PathOf("reboot-requests.log");
+        psi.EnvironmentVariables["WINDIR"] = PathOf("windows");
         foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         StringBuilder sb = new StringBuilder();
         using (Process p = new Process())
@@ -97,6 +98,7 @@ public sealed class AgentHome : IDisposable
         psi.EnvironmentVariables["MSI_PRODUCT_DIR"] = PathOf("products");
         psi.EnvironmentVariables["WTS_SESSION_DIR"] = PathOf("sessions");
         psi.EnvironmentVariables["REBOOT_RECORD"] = PathOf("reboot-requests.log");
+        psi.EnvironmentVariables["WINDIR"] = PathOf("windows");
         foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         return Process.Start(psi);
     }

@@ -82,8 +82,8 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
             Logger.DebugMessage += Logger.SystemUpdateLogDebugDelegateImpl;
             Logger.LogMessage += Logger.SystemUpdateLogDelegateImpl;
             Logger.DumpDebugException += Logger.SystemUpdateLogDumpExceptionDelegageImpl;
-            Logger.GeneralDebugMessage += new Novell.Talsario.Registration.GeneralDebugMessageDelegate(StandaloneUpdater.GeneralDebugMessageImpl);
-            Logger.DumpGeneralDebugException += new Novell.Talsario.Registration.DumpGeneralDebugExceptionDelegate(StandaloneUpdater.GeneralDebugExceptionImpl);
+            Logger.GeneralDebugMessage += new Novell.Talsario.SystemUpdate.GeneralDebugMessageDelegate(StandaloneUpdater.GeneralDebugMessageImpl);
+            Logger.DumpGeneralDebugException += new Novell.Talsario.SystemUpdate.DumpGeneralDebugExceptionDelegate(StandaloneUpdater.GeneralDebugExceptionImpl);
             CommandRunner.debugMessage += StandaloneUpdater.GeneralDebugMessageImpl;
             ControlFileGenerator.GenerateCommandContent += new ControlFileGenerator.GenerateCommandContentDelegate(StandaloneUpdater.GenerateCommandContent);
             SystemUpdateRunner.HandleUpdateException += new SystemUpdateRunner.HandleUpdateExceptionDelegate(StandaloneUpdater.HandleUpdateException);
@@ -156,7 +156,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
 
         private static void GeneralDebugExceptionImpl(Exception e, string message, object[] paramArray)
         {
-            Console.WriteLine(string.Format(message, paramArray) + " : " + e.ToString());
+            Console.WriteLine((paramArray == null ? message : string.Format(message, paramArray)) + " : " + e.ToString());
             Logger.DumpDebugException(e, message, paramArray, CurrentUpdateUid);
         }
 
@@ -325,10 +325,10 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
             // as completed.
             UpdateStatusReader.readLastStatus(new FileInfo(Paths.GetUpdateLog(systemUpdate.UpdateUID)),
                                                     systemUpdate.UpdateUID,
-                                                    ref lastStatus,
-                                                    ref LastStatusCode,
-                                                    ref updateStatusMessage);
-            if (lastStatus == UpdateStatus.CompleteAndRebootRequired)
+                                                    out lastStatus,
+                                                    out LastStatusCode,
+                                                    out updateStatusMessage);
+            if (lastStatus == UpdateStatus.AWAITING_REBOOT)
             {
                 AppliedSystemUpdateManager.Instance.addCompletedUpdate(systemUpdate.UpdateUID);
             }
@@ -475,7 +475,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
         /// </summary>
         private static bool ApplyUpdate(AssignedSystemUpdatesResponseAssignedSystemUpdate update, string newZoneCertsDir, out int updaterExitCode)
         {
-            updaterExitCode = RETURN_VALUE_SUCCESS;
+            updaterExitCode = RETURN_VALUE_GENERIC_ERROR;
             bool isApplied = false;
             try
             {
@@ -766,7 +766,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
                 return false;
             }
             PrerequisiteStatus status = CheckPrerequisites(preReqsFile, PrereqCheckerUtil.CARemintPrereqCheckers, out prereqFailMessage);
-            if (PrerequisiteStatus.SUCCESS == status)
+            if (PrerequisiteStatus.FAILURE != status)
             {
                 status = CheckPrerequisites(preReqsFile, PrereqCheckerUtil.DevicePrereqCheckers, out prereqFailMessage);
                 if (status == PrerequisiteStatus.SUCCESS)
@@ -774,7 +774,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
                     UsedDevicePrerequisites = true;
                 }
             }
-            if (PrerequisiteStatus.SUCCESS == status)
+            if (PrerequisiteStatus.FAILURE != status)
             {
                 status = CheckPrerequisites(preReqsFile, PrereqCheckerUtil.OSTargetPrereqCheckers, out prereqFailMessage);
             }
