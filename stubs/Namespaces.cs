@@ -12,3 +12,4 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.Utility { }
 namespace SystemUpdate.Logger { }
 namespace Debug { }
 namespace Novell.Talsario.Zmd { }
+namespace Novell.Talsario.SystemUpdate.VO.V1 { }

@@ -1,4 +1,5 @@
 using Novell.Talsario.Resolver;
+using Novell.Talsario.SystemUpdate;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -59,6 +60,15 @@ namespace Novell.Talsario.CertificateActivator
 
         private static int processId = Process.GetCurrentProcess().Id;
 
+        /// <summary>
+        /// The level comes from the system-update settings (CertificateActivatorLogLevel); without
+        /// one the current level stays.
+        /// </summary>
+        public static void init(string filename, string logpath)
+        {
+            init(filename, logpath, SharedUtilities.getSetting("CertificateActivatorLogLevel", logLevelSet));
+        }
+
         public static void init(string filename, string logpath, int logLevel)
         {
             // Lower numbers log more: 0 writes everything, 4 only errors.
@@ -68,9 +78,7 @@ namespace Novell.Talsario.CertificateActivator
             {
                 Directory.CreateDirectory(logfilePath);
             }
-            // The path is joined with a backslash, so the folder must be given without a trailing
-            // separator.
-            logfileName = logfilePath + "\\" + filename;
+            logfileName = Path.Combine(logfilePath, filename);
             // The result of this check is discarded; the file is created by the first append.
             File.Exists(logfileName);
         }

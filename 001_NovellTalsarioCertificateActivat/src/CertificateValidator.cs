@@ -1,4 +1,5 @@
 using Novell.Talsario.CertificateActivator.Utils;
+using Novell.Talsario.Resolver;
 using Novell.Talsario.SystemUpdate;
 using Novell.Talsario.SystemUpdate.Utils;
 using System;

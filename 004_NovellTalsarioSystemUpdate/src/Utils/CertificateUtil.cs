@@ -103,6 +103,61 @@ namespace Novell.Talsario.SystemUpdate.Utils
             return CreateService(uri, httpProxy).setCertificateOpStatus(request).result;
         }
 
+        // The certificate activator's calls.
+
+        /// <summary>
+        /// The device's certificates as the CA service holds them; isFutureCert asks for the
+        /// renewed one that is not active yet.
+        /// </summary>
+        public static Certificates[] GetCertificate(string uri, string deviceGuid, bool isFutureCert, string httpProxy)
+        {
+            GetCertificateRequest request = new GetCertificateRequest();
+            request.deviceGUID = deviceGuid;
+            request.isFutureCert = isFutureCert;
+            GetCertificateResponse response = CreateService(uri, httpProxy).getCertificate(request);
+            return response == null ? null : response.Certificates;
+        }
+
+        /// <summary>
+        /// Writes the certificates one after another in PEM form into one file, in the given order.
+        /// </summary>
+        public static void WriteCertsToFile(X509Certificate[] certs, string path)
+        {
+            StringBuilder pem = new StringBuilder();
+            foreach (X509Certificate cert in certs)
+            {
+                pem.Append("-----BEGIN CERTIFICATE-----" + Environment.NewLine +
+                    Convert.ToBase64String(cert.GetRawCertData(), Base64FormattingOptions.InsertLineBreaks) + Environment.NewLine +
+                    "-----END CERTIFICATE-----" + Environment.NewLine);
+            }
+            File.WriteAllText(path, pem.ToString());
+        }
+
+        /// <summary>
+        /// Has the CA service switch this device to its renewed certificate; true when it did.
+        /// </summary>
+        public static bool ActivateCertificate(string uri, string httpProxy)
+        {
+            ActivateCertificateRequest request = new ActivateCertificateRequest();
+            request.deviceGUID = SharedUtilities.GetDeviceGuid();
+            ActivateCertificateResponse response = CreateService(uri, httpProxy).activateCertificate(request);
+            return response != null && response.result;
+        }
+
+        /// <summary>
+        /// Registers a certificate signed by an outside CA as this device's renewed certificate,
+        /// with the token the CA service issued; 2 means it was taken.
+        /// </summary>
+        public static int ImportCertificate(string uri, Certificates certificates, string token, string httpProxy)
+        {
+            ImportCertificateRequest request = new ImportCertificateRequest();
+            request.deviceGUID = SharedUtilities.GetDeviceGuid();
+            request.Certificates = certificates;
+            request.isFutureCert = true;
+            request.Any = token;
+            return CreateService(uri, httpProxy).importCertificate(request).result;
+        }
+
         private static CSR ReadCSR(string csrFile)
         {
             CSR csr = new CSR();
