@@ -285,8 +285,11 @@ namespace Novell.Talsario.CertificateActivator
                 throw new CertificateActivatorException(CertificateActivatorException.ERROR_MISSING_COMMAND_LINE_ARGS, "Unable to parse commandline arguments to retrieve server uri");
             }            
 
-            // These options are read only in this mode. Otherwise CAType, RemintMode, CaCommonName
-            // and CertificateCheck keep their defaults.
+            // Parse certificate check
+            ParseCertificateCheck();
+
+            // These options are read only in this mode. Otherwise CAType, RemintMode and
+            // CaCommonName keep their defaults.
             if (CertificateActivator.IsAuthSatellite)
             {
                 // parse cert type
@@ -294,9 +297,6 @@ namespace Novell.Talsario.CertificateActivator
 
                 //parse ca common name
                 ParseCACommonName();
-
-                // Parse certificate check
-                ParseCertificateCheck();
 
             }            
         }

@@ -137,9 +137,8 @@ namespace Novell.Talsario.CertificateActivator
             try
             {
                 CertificateActivatorLogger.Info(CertificateActivator.COMPONENT_NAME, "Updating CA information in registry...");
-                // This comparison is case-sensitive, unlike the OrdinalIgnoreCase checks
-                // elsewhere. It writes 1 or 0 as a DWORD.
-                bool isExternalCA = ArgumentParser.CAType.Equals(CertificateActivatorConstants.CA_TYPE_EXTERNAL) ? true : false;
+                // It writes 1 or 0 as a DWORD.
+                bool isExternalCA = ArgumentParser.CAType.Equals(CertificateActivatorConstants.CA_TYPE_EXTERNAL, StringComparison.OrdinalIgnoreCase) ? true : false;
                 Registry.SetValue(CertificateActivatorConstants.IS_EXTERNAL_CA_REGISTRY_KEY, CertificateActivatorConstants.IS_EXTERNAL_CA_REGISTRY_VALUE, isExternalCA ? 1 : 0, RegistryValueKind.DWord);
             }
             catch (Exception e)

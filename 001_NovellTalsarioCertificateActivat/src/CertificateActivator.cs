@@ -334,8 +334,10 @@ namespace Novell.Talsario.CertificateActivator
                 // The port resets to 443 on every entry. Without the reset, a URI with no port
                 // would inherit the port of the entry before it.
                 int port = 443;
-                foreach (string uri in urilist)
+                foreach (string line in urilist)
                 {
+                    // Lines in host:port form are read as https addresses.
+                    string uri = line.Contains("://") ? line : "https://" + line;
                     port = 443;
                     if (SharedUtilities.GetPortFromURI(uri) > 0)
                     {
@@ -377,10 +379,10 @@ namespace Novell.Talsario.CertificateActivator
                     catch (CertificateActivatorException e)
                     {
                         CertificateActivatorLogger.Info(COMPONENT_NAME, "Certificate verification failed for authentication satellite... Exception Message " + e.ToString());
-                        // The exception message is used as a StatusMessage enum name. Enum.Parse
-                        // throws if the message is not one, and that exception leaves this method
-                        // uncaught.
-                        UpdateSuStatus(UpdateStatus.CERTIFICATE_VERIFICATION_FAILED.ToString(), Enum.Parse(typeof(StatusMessage), e.Message).ToString(), null, true);
+                        // The exception message is used as a StatusMessage enum name; any other
+                        // message is sent as ERROR_GENERIC.
+                        StatusMessage message;
+                        UpdateSuStatus(UpdateStatus.CERTIFICATE_VERIFICATION_FAILED.ToString(), (Enum.TryParse(e.Message, out message) ? message : StatusMessage.ERROR_GENERIC).ToString(), null, true);
                         success = false;
                     }
                 }

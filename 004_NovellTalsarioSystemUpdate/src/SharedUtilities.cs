@@ -716,7 +716,7 @@ namespace Novell.Talsario.SystemUpdate
                         {
                             if (component != null)
                             {
-                                if (line.IndexOf("[" + component + "]") != -1)
+                                if (line.IndexOf("[" + component + "]", StringComparison.OrdinalIgnoreCase) != -1)
                                 {
                                     savedLine = line;
                                 }
