@@ -145,8 +145,9 @@ namespace Novell.Talsario.SystemUpdate.Utils
         }
 
         /// <summary>
-        /// Registers a certificate signed by an outside CA as this device's renewed certificate,
-        /// with the token the CA service issued; 2 means it was taken.
+        /// Registers a certificate signed by an outside CA as this device's renewed certificate; 2
+        /// means it was taken. The request names the device by its GUID and has no place for the
+        /// token the caller was issued.
         /// </summary>
         public static int ImportCertificate(string uri, Certificates certificates, string token, string httpProxy)
         {
@@ -154,7 +155,6 @@ namespace Novell.Talsario.SystemUpdate.Utils
             request.deviceGUID = SharedUtilities.GetDeviceGuid();
             request.Certificates = certificates;
             request.isFutureCert = true;
-            request.Any = token;
             return CreateService(uri, httpProxy).importCertificate(request).result;
         }
 
