@@ -55,6 +55,7 @@ public sealed class AgentHome : IDisposable
         psi.EnvironmentVariables["MONO_IOMAP"] = "all";
         psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = PathOf("registry");
         psi.EnvironmentVariables["HOME"] = PathOf("home");
+        psi.EnvironmentVariables["SERVICE_STATE_DIR"] = PathOf("services");
         StringBuilder sb = new StringBuilder();
         using (Process p = new Process())
         {

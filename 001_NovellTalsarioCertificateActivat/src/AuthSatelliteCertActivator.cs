@@ -16,6 +16,7 @@ namespace Novell.Talsario.CertificateActivator
     public class AuthSatelliteCertActivator : ICertActivator
     {
         private static bool isExternalCertRegisteredMarked = false;
+        private bool certificateFilesRenamed = false;
 
         public static string[] FilesToSwitchOver { get; set; }
 
@@ -331,6 +332,7 @@ namespace Novell.Talsario.CertificateActivator
 
                 // For each file, the .SWITCHOVER_FILE_EXT backup is restored if it exists. The
                 // current file is pushed back to the temp name first, so the new copy is not lost.
+                // A file without a backup counts as new only once the files were renamed.
                 foreach (string origFileName in FilesToSwitchOver)
                 {
                     FileInfo origFileInfo = new FileInfo(origFileName);
@@ -348,7 +350,7 @@ namespace Novell.Talsario.CertificateActivator
                         File.Move(oldFileName, origFileName);
                         CertificateActivatorLogger.Info(CertificateActivator.COMPONENT_NAME, "Renamed " + oldFileName + " to " + origFileName + "...");
                     }
-                    else if (!File.Exists(newFileName) && File.Exists(origFileName))
+                    else if (certificateFilesRenamed && !File.Exists(newFileName) && File.Exists(origFileName))
                     {
                         File.Move(origFileName, newFileName);
                         CertificateActivatorLogger.Info(CertificateActivator.COMPONENT_NAME, "Renamed " + origFileName + " to " + newFileName + "...");
@@ -432,6 +434,7 @@ namespace Novell.Talsario.CertificateActivator
         public void RenameCertificateFiles()
         {
             CertificateActivatorLogger.Debug(CertificateActivator.COMPONENT_NAME, "Renaming certificate files");
+            certificateFilesRenamed = true;
             BackUpExistingCertFiles();
             ActivateNewCertFiles();
         }
