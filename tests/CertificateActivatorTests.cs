@@ -1,14 +1,108 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 
+/// <summary>
+/// The certificate activator started as the schedule module starts it, against the stand-in
+/// server, on an install tree with a schedule file, certificates and keystores made here.
+/// </summary>
 public class CertificateActivatorTests
 {
+    private const string DeviceId = "0123456789abcdef0123456789abcdef";
     private const string UpdateId = "5000000000fc50000000201408261026";
+    private const string Satellite = "Satellite";
+    private static readonly string[] SecurityFiles = { "jetty.keystore", "ats-client-store.jks", "casaSigning.cer" };
 
     /// <summary>The schedule file that CREATESCHEDULE writes and the activator needs to start.</summary>
     private static void Schedule(AgentHome home, string extra = "")
     {
         home.Write("conf/CertificateActivator.xml", "<Remint><UpdateGUID>" + UpdateId + "</UpdateGUID>" + extra + "</Remint>");
+    }
+
+    /// <summary>
+    /// A device of the server whose certificate the tree trusts, with the agent's services running,
+    /// debug logging and the schedule file; a satellite also gets its role and Jetty settings.
+    /// </summary>
+    private static void Device(AgentHome home, StubServer server, bool satellite, string schedule = "")
+    {
+        server.AddDevice(DeviceId, "device-password", home, UpdateId);
+        Run("cert-sync", "--user " + server.PathOf("ca", "ca.cert"), home.PathOf("home"));
+        home.Write("cache/zmd/settings/SystemUpdate.xml", "<SystemUpdate><CertificateActivatorLogLevel>0</CertificateActivatorLogLevel></SystemUpdate>");
+        foreach (string service in new[] { "TalsarioAgentService", "TalsarioRemoteManagementService", "TalsarioJettyService" })
+        {
+            home.Write("services/" + service, "DisplayName=" + service + "\nStatus=Running\n");
+        }
+        Schedule(home, schedule);
+        if (satellite)
+        {
+            home.Write("conf/Satellite/Authentication.lock", "Status=ENABLED");
+            home.Write("conf/security/jetty.properties", "keystore.path=" + home.PathOf("conf", "security", "jetty.keystore") +
+                "\nkeystore.password=store-pass\nkey.password=key-pass\nkey.alias=jetty\n");
+            foreach (string file in SecurityFiles)
+            {
+                home.Write("conf/security/" + file, "in use");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Starts the activator as the schedule module does (-s -g -a -catype -reminttype -caexpired
+    /// -p ...), the server given as the alternative name of its own address.
+    /// </summary>
+    private static string Activate(AgentHome home, StubServer server, string arguments)
+    {
+        string hostPort = new Uri(server.HttpsUrl).Authority;
+        string output;
+        int exit = home.Run("CertificateActivator.exe", "-s -g " + UpdateId + " -a srv.example[" + hostPort + "] " + arguments +
+            " -p PROXYNOTCONFIGURED", out output);
+        Assert.True(exit == 0, output);
+        return File.ReadAllText(home.PathOf("logs", "system-update", UpdateId, "certificate-activator.log"));
+    }
+
+    private static string[] Statuses(StubServer server)
+    {
+        string file = server.PathOf("statuses", DeviceId, UpdateId);
+        return File.Exists(file) ? File.ReadAllLines(file).Select(l => l.Split('\t')[0] + " " + l.Split('\t')[1]).ToArray() : new string[0];
+    }
+
+    private static string Registry(AgentHome home, string key)
+    {
+        string file = home.PathOf("registry", "LocalMachine", key, "values.xml");
+        return File.Exists(file) ? File.ReadAllText(file) : "";
+    }
+
+    private static string Run(string program, string arguments, string homeDir = null)
+    {
+        ProcessStartInfo psi = new ProcessStartInfo(program, arguments);
+        psi.UseShellExecute = false;
+        psi.RedirectStandardOutput = true;
+        psi.RedirectStandardError = true;
+        if (homeDir != null)
+        {
+            psi.EnvironmentVariables["HOME"] = homeDir;
+        }
+        using (Process p = Process.Start(psi))
+        {
+            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            Assert.True(p.ExitCode == 0, program + " " + arguments + ": " + output);
+            return output;
+        }
+    }
+
+    /// <summary>A CA of an outside authority and a server certificate with its key (DER) that it signed.</summary>
+    private static void ExternalCertificates(AgentHome home, string caName)
+    {
+        string dir = home.PathOf("external");
+        Directory.CreateDirectory(dir);
+        Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -subj \"/CN=" + caName + "/O=Outside\" -addext basicConstraints=critical,CA:TRUE" +
+            " -keyout " + dir + "/ca.key -out " + dir + "/ca.pem");
+        Run("openssl", "req -newkey rsa:2048 -nodes -subj /CN=satellite.example -keyout " + dir + "/server.key -out " + dir + "/server.csr");
+        Run("openssl", "x509 -req -days 20 -in " + dir + "/server.csr -CA " + dir + "/ca.pem -CAkey " + dir + "/ca.key -CAcreateserial -out " + dir + "/server.pem");
+        Run("openssl", "pkey -in " + dir + "/server.key -outform DER -out " + dir + "/key.der");
     }
 
     [Fact]
@@ -36,5 +130,48 @@ public class CertificateActivatorTests
             Assert.True(File.Exists(home.PathOf("conf", "CertificateActivator.xml")));
             Assert.False(Directory.Exists(home.PathOf("logs", "system-update")));
         }
+    }
+
+    [Fact]
+    public void AgentActivationOnAZoneRemint()
+    {
+        using (AgentHome home = new AgentHome())
+        using (StubServer server = new StubServer())
+        {
+            Device(home, server, false, "<CurrentCACert>old-ca</CurrentCACert><CertCleanUpSchedule>" +
+                "<Schedule xmlns=\"http://www.novell.com/TalsaRio/v1.0\"><RunOnce>2030-01-01</RunOnce></Schedule></CertCleanUpSchedule>");
+            // The new zone CA is the server's; the old one is in the registry export of the update.
+            home.Write("remint-repo/ca.cert", File.ReadAllText(server.PathOf("ca", "ca.cert")));
+            home.Write("logs/system-update/" + UpdateId + "/RegistryOut.txt", "CN=Old Zone CA, O=Talsario\n");
+            string oldCert = Convert.ToBase64String(new X509Certificate2(server.PathOf("ca", "ca.cert")).RawData);
+            string webService = home.Write("conf/initial-web-service", server.HttpsUrl + "zenworks-registration/registration\nregistration-key\n" +
+                "-----BEGIN CERTIFICATE-----\n" + oldCert + "\n-----END CERTIFICATE-----\n");
+            // The agent restart (and its wait of 5 minutes) was done by an earlier run.
+            home.Write("conf/security/" + UpdateId + "/agentActivationCPR", "AGENT_SERVICE_RESTART=True\n");
+
+            string log = Activate(home, server, "-catype Internal -reminttype Zone -caexpired false");
+
+            Assert.Contains("Starting service...TalsarioRemoteManagementService", log);
+            Assert.Contains("CN=Stand-in CA, O=Talsario", Registry(home, "software/wow6432node/novell/zcm"));
+            string[] lines = File.ReadAllLines(webService);
+            Assert.Equal(server.HttpsUrl + "zenworks-registration/registration", lines[0]);
+            Assert.Equal("registration-key", lines[1]);
+            X509Certificate2 served = CertificatesOf(server.PathOf("ca", "https.cert"))[0];
+            Assert.Equal(Convert.ToBase64String(served.RawData), string.Concat(lines.Skip(3).TakeWhile(l => !l.StartsWith("-----"))));
+            Assert.True(File.Exists(webService + ".bak"));
+            string cleanup = File.ReadAllText(home.PathOf("conf", "PostRemintCleanUp.xml"));
+            Assert.Contains("<OldCACertificate>old-ca</OldCACertificate>", cleanup);
+            Assert.Contains("<RunOnce>2030-01-01</RunOnce>", cleanup);
+            Assert.False(File.Exists(home.PathOf("conf", "CertificateActivator.xml")));
+            Assert.Empty(Directory.GetFiles(home.PathOf("remint-repo")));
+            Assert.False(Directory.Exists(home.PathOf("conf", "security")));
+        }
+    }
+
+    private static X509Certificate2[] CertificatesOf(string pemFile)
+    {
+        return File.ReadAllText(pemFile).Split(new[] { "-----END CERTIFICATE-----" }, StringSplitOptions.RemoveEmptyEntries)
+            .Where(b => b.Contains("BEGIN")).Select(b => new X509Certificate2(Convert.FromBase64String(
+                b.Substring(b.IndexOf("-----BEGIN CERTIFICATE-----") + 27)))).ToArray();
     }
 }
