@@ -168,6 +168,106 @@ public class CertificateActivatorTests
         }
     }
 
+    /// <summary>
+    /// A satellite's switch-over: the new files wait in the update's security folder; -caexpired
+    /// with no initial-web-service file holds the agent restart (and its wait of 5 minutes) back.
+    /// </summary>
+    [Fact]
+    public void SatelliteActivationWithTheInternalCA()
+    {
+        using (AgentHome home = new AgentHome())
+        using (StubServer server = new StubServer())
+        {
+            Device(home, server, true);
+            foreach (string file in SecurityFiles)
+            {
+                home.Write("conf/security/" + UpdateId + "/" + file + ".tmp", "new " + file);
+            }
+            string renewed = server.Write("ca/certs/" + DeviceId + "/future.pem", File.ReadAllText(server.PathOf("ca", "https.cert")));
+
+            string log = Activate(home, server, "-catype Internal -reminttype Server -caexpired true");
+
+            foreach (string file in SecurityFiles)
+            {
+                Assert.Equal("new " + file, File.ReadAllText(home.PathOf("conf", "security", file)));
+            }
+            Assert.Equal(File.ReadAllText(renewed), File.ReadAllText(server.PathOf("ca", "certs", DeviceId, "current.pem")));
+            Assert.Contains("<value name=\"CAIsExternal\"\ntype=\"int\">0</value>", Registry(home, "software/novell/zcm"));
+            Assert.Equal(new[] { "FINISHED FINISHED" }, Statuses(server));
+            Assert.Contains(UpdateId, File.ReadAllText(home.PathOf("work", "system-update", "updates-completed")));
+            Assert.Contains("Stopping service...TalsarioJettyService", log);
+            Assert.Contains("Starting service...TalsarioJettyService", log);
+            // The agent's part waits for the next run.
+            Assert.True(File.Exists(home.PathOf("conf", "CertificateActivator.xml")));
+        }
+    }
+
+    [Fact]
+    public void SatelliteActivationRollsBackWhenTheServerHasNoRenewedCertificate()
+    {
+        using (AgentHome home = new AgentHome())
+        using (StubServer server = new StubServer())
+        {
+            Device(home, server, true);
+            foreach (string file in SecurityFiles)
+            {
+                home.Write("conf/security/" + UpdateId + "/" + file + ".tmp", "new " + file);
+            }
+
+            string log = Activate(home, server, "-catype internal -reminttype Server -caexpired true");
+
+            Assert.Contains("Rolling back the files", log);
+            foreach (string file in SecurityFiles)
+            {
+                Assert.Equal("in use", File.ReadAllText(home.PathOf("conf", "security", file)));
+                Assert.Equal("new " + file, File.ReadAllText(home.PathOf("conf", "security", UpdateId, file + ".tmp")));
+            }
+            Assert.Equal(new[] { "CERTIFICATE_ACTIVATION_FAILED CERTIFICATE_ACTIVATION_FAILED" }, Statuses(server));
+            Assert.Equal("", Registry(home, "software/novell/zcm"));
+        }
+    }
+
+    /// <summary>
+    /// An outside CA: its certificate, the server certificate and the key wait in the remint
+    /// repository; the CA is in the machine's trust store, as IMPORTCA leaves it.
+    /// </summary>
+    [Fact]
+    public void SatelliteActivationWithAnExternalCA()
+    {
+        using (AgentHome home = new AgentHome())
+        using (StubServer server = new StubServer())
+        {
+            Device(home, server, true);
+            ExternalCertificates(home, "Outside Root CA");
+            home.Write("conf/security/" + UpdateId + "/externalRemintInProgress", "EXTERNAL_CERT_REGISTERED=false\n");
+            home.Write("remint-repo/ca.pem", File.ReadAllText(home.PathOf("external", "ca.pem")));
+            home.Write("remint-repo/server.pem", File.ReadAllText(home.PathOf("external", "server.pem")));
+            File.Copy(home.PathOf("external", "key.der"), home.PathOf("remint-repo", "key.der"));
+            X509Certificate2 ca = new X509Certificate2(home.PathOf("external", "ca.pem"));
+            X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(ca);
+            try
+            {
+                Activate(home, server, "-catype External -rmode manual -cn Outside@123#Root@123#CA -reminttype Server -caexpired true");
+            }
+            finally
+            {
+                store.Remove(ca);
+                store.Close();
+            }
+
+            X509Certificate2 serverCert = new X509Certificate2(home.PathOf("external", "server.pem"));
+            Assert.Equal(new[] { "PENDING_CERTIFICATE_ACTIVATION PENDING_CERTIFICATE_ACTIVATION", "FINISHED FINISHED" }, Statuses(server));
+            Assert.Equal(new[] { "NEW_CERTIFICATE_UPLOADED" }, File.ReadAllLines(server.PathOf("ca", "op-status", DeviceId)));
+            Assert.Equal(serverCert.Thumbprint, CertificatesOf(server.PathOf("ca", "certs", DeviceId, "current.pem"))[0].Thumbprint);
+            Assert.Equal(serverCert.Thumbprint, new X509Certificate2(home.PathOf("conf", "security", "casaSigning.cer")).Thumbprint);
+            Assert.Contains("jetty", Run("keytool", "-list -keystore " + home.PathOf("conf", "security", "jetty.keystore") + " -storepass store-pass"));
+            Assert.Contains("signing", Run("keytool", "-list -keystore " + home.PathOf("conf", "security", "ats-client-store.jks") + " -storepass changeit"));
+            Assert.Contains("<value name=\"CAIsExternal\"\ntype=\"int\">1</value>", Registry(home, "software/novell/zcm"));
+        }
+    }
+
     private static X509Certificate2[] CertificatesOf(string pemFile)
     {
         return File.ReadAllText(pemFile).Split(new[] { "-----END CERTIFICATE-----" }, StringSplitOptions.RemoveEmptyEntries)
