@@ -183,7 +183,8 @@ public class CertificateActivatorTests
             {
                 home.Write("conf/security/" + UpdateId + "/" + file + ".tmp", "new " + file);
             }
-            string renewed = server.Write("ca/certs/" + DeviceId + "/future.pem", File.ReadAllText(server.PathOf("ca", "https.cert")));
+            string renewed = File.ReadAllText(server.PathOf("ca", "https.cert"));
+            server.Write("ca/certs/" + DeviceId + "/future.pem", renewed);
 
             string log = Activate(home, server, "-catype Internal -reminttype Server -caexpired true");
 
@@ -191,7 +192,7 @@ public class CertificateActivatorTests
             {
                 Assert.Equal("new " + file, File.ReadAllText(home.PathOf("conf", "security", file)));
             }
-            Assert.Equal(File.ReadAllText(renewed), File.ReadAllText(server.PathOf("ca", "certs", DeviceId, "current.pem")));
+            Assert.Equal(renewed, File.ReadAllText(server.PathOf("ca", "certs", DeviceId, "current.pem")));
             Assert.Contains("<value name=\"CAIsExternal\"\ntype=\"int\">0</value>", Registry(home, "software/novell/zcm"));
             Assert.Equal(new[] { "FINISHED FINISHED" }, Statuses(server));
             Assert.Contains(UpdateId, File.ReadAllText(home.PathOf("work", "system-update", "updates-completed")));
