@@ -269,6 +269,90 @@ public class CertificateActivatorTests
         }
     }
 
+    /// <summary>
+    /// -checkCert, as the module sends it on a verification event, only validates: here an uploaded
+    /// certificate whose key does not match, then one whose marker file cannot be read.
+    /// </summary>
+    [Fact]
+    public void VerifyOnlyReportsWhatTheValidationFound()
+    {
+        using (AgentHome home = new AgentHome())
+        using (StubServer server = new StubServer())
+        {
+            Device(home, server, true);
+            ExternalCertificates(home, "Outside Root CA");
+            string marker = home.Write("conf/security/" + UpdateId + "/externalRemintInProgress", "EXTERNAL_CERT_REGISTERED=false\n");
+            home.Write("remint-repo/ca.pem", File.ReadAllText(home.PathOf("external", "ca.pem")));
+            home.Write("remint-repo/server.pem", File.ReadAllText(home.PathOf("external", "server.pem")));
+            Run("openssl", "genpkey -algorithm RSA -outform DER -out " + home.PathOf("remint-repo", "key.der"));
+
+            string log = Activate(home, server, "-catype External -rmode manual -cn Outside@123#Root@123#CA -reminttype Server -caexpired false -checkCert");
+            File.WriteAllText(marker, "EXTERNAL_CERT_REGISTERED=maybe\n");
+            Activate(home, server, "-catype External -rmode manual -cn Outside@123#Root@123#CA -reminttype Server -caexpired false -checkCert");
+
+            Assert.Contains("Key Pair validation returns false", log);
+            Assert.Equal(new[] { "CERTIFICATE_VERIFICATION_FAILED KEY_PAIR_VALIDATION_FAILED", "CERTIFICATE_VERIFICATION_FAILED ERROR_GENERIC" }, Statuses(server));
+            Assert.DoesNotContain("Stopping service", log);
+            Assert.Equal("in use", File.ReadAllText(home.PathOf("conf", "security", "jetty.keystore")));
+            Assert.False(File.Exists(server.PathOf("ca", "op-status", DeviceId)));
+        }
+    }
+
+    /// <summary>
+    /// The server lists the remint as cancelled: its schedule file and the security folders of the
+    /// cancelled remints go. The server is found through the configuration-servers file once the
+    /// server of the command line does not answer.
+    /// </summary>
+    [Fact]
+    public void CancelledRemintIsCleanedUp()
+    {
+        using (AgentHome home = new AgentHome())
+        using (StubServer server = new StubServer())
+        {
+            Device(home, server, false);
+            string other = "5000000000fc50000000201401010000";
+            server.Write("canceled-remints", UpdateId + " REMINT_CANCEL_SUCCESS\n" + other + " REMINT_CANCEL_SUCCESS\n");
+            home.Write("conf/security/" + UpdateId + "/agentActivationCPR", "");
+            home.Write("conf/security/" + other + "/server.csr", "");
+            home.Write("logs/system-update/" + UpdateId + "/configuration-servers.txt",
+                "Configuration servers\n---------------------\n" + new Uri(server.HttpsUrl).Authority + "\n");
+
+            string output;
+            Assert.Equal(0, home.Run("CertificateActivator.exe", "-s -g " + UpdateId + " -a srv.example[127.0.0.1:1] -catype Internal" +
+                " -reminttype Zone -caexpired false -p PROXYNOTCONFIGURED", out output));
+
+            Assert.False(File.Exists(home.PathOf("conf", "CertificateActivator.xml")));
+            Assert.Equal(new[] { "TalsarioAgentService", "TalsarioJettyService", "TalsarioRemoteManagementService" },
+                Directory.GetDirectories(home.PathOf("conf", "security")).Concat(Directory.GetFiles(home.PathOf("services"))).Select(Path.GetFileName).OrderBy(n => n).ToArray());
+            Assert.Empty(Statuses(server));
+        }
+    }
+
+    [Fact]
+    public void StartedCancelAndFailedUpdateLeaveTheRemintAlone()
+    {
+        using (AgentHome home = new AgentHome())
+        using (StubServer server = new StubServer())
+        {
+            Device(home, server, false);
+            home.Write("conf/security/" + UpdateId + "/agentActivationCPR", "");
+            server.Write("canceled-remints", UpdateId + " REMINT_CANCEL_STARTED\n");
+            string log = Activate(home, server, "-catype Internal -reminttype Zone -caexpired false");
+            Assert.Contains("The remint cancel has been initiated and is in progress", log);
+
+            // The update's status log ends with zenupdater's error.
+            server.Write("canceled-remints", "");
+            home.Write("logs/system-update/" + UpdateId + "/system-update.log", "[ERROR] [12/01/2026 10:00:00.000] [42] [zenupdater] [] [root] " +
+                "[SystemUpdate] [ERROR_DURING_INSTALL] [ERROR] [] [] [] [TalsaRio] \n");
+            log = Activate(home, server, "-catype Internal -reminttype Zone -caexpired false");
+            Assert.Contains("System Update failed with errors", log);
+
+            Assert.True(File.Exists(home.PathOf("conf", "CertificateActivator.xml")));
+            Assert.True(File.Exists(home.PathOf("conf", "security", UpdateId, "agentActivationCPR")));
+            Assert.DoesNotContain("Stopping service", log);
+        }
+    }
+
     private static X509Certificate2[] CertificatesOf(string pemFile)
     {
         return File.ReadAllText(pemFile).Split(new[] { "-----END CERTIFICATE-----" }, StringSplitOptions.RemoveEmptyEntries)
