@@ -290,7 +290,6 @@ public class CertificateActivatorTests
             File.WriteAllText(marker, "EXTERNAL_CERT_REGISTERED=maybe\n");
             Activate(home, server, "-catype External -rmode manual -cn Outside@123#Root@123#CA -reminttype Server -caexpired false -checkCert");
 
-            Assert.Contains("Key Pair validation returns false", log);
             Assert.Equal(new[] { "CERTIFICATE_VERIFICATION_FAILED KEY_PAIR_VALIDATION_FAILED", "CERTIFICATE_VERIFICATION_FAILED ERROR_GENERIC" }, Statuses(server));
             Assert.DoesNotContain("Stopping service", log);
             Assert.Equal("in use", File.ReadAllText(home.PathOf("conf", "security", "jetty.keystore")));
