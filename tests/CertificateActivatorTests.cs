@@ -244,19 +244,8 @@ public class CertificateActivatorTests
             home.Write("remint-repo/ca.pem", File.ReadAllText(home.PathOf("external", "ca.pem")));
             home.Write("remint-repo/server.pem", File.ReadAllText(home.PathOf("external", "server.pem")));
             File.Copy(home.PathOf("external", "key.der"), home.PathOf("remint-repo", "key.der"));
-            X509Certificate2 ca = new X509Certificate2(home.PathOf("external", "ca.pem"));
-            X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-            store.Open(OpenFlags.ReadWrite);
-            store.Add(ca);
-            try
-            {
-                Activate(home, server, "-catype External -rmode manual -cn Outside@123#Root@123#CA -reminttype Server -caexpired true");
-            }
-            finally
-            {
-                store.Remove(ca);
-                store.Close();
-            }
+            WithMachineTrust(home.PathOf("external", "ca.pem"), () =>
+                Activate(home, server, "-catype External -rmode manual -cn Outside@123#Root@123#CA -reminttype Server -caexpired true"));
 
             X509Certificate2 serverCert = new X509Certificate2(home.PathOf("external", "server.pem"));
             Assert.Equal(new[] { "PENDING_CERTIFICATE_ACTIVATION PENDING_CERTIFICATE_ACTIVATION", "FINISHED FINISHED" }, Statuses(server));
@@ -270,8 +259,9 @@ public class CertificateActivatorTests
     }
 
     /// <summary>
-    /// -checkCert, as the module sends it on a verification event, only validates: here an uploaded
-    /// certificate whose key does not match, then one whose marker file cannot be read.
+    /// -checkCert, as the module sends it on a verification event, only validates and registers the
+    /// uploaded certificate; then the same with a key that does not match, and with a marker file
+    /// that cannot be read.
     /// </summary>
     [Fact]
     public void VerifyOnlyReportsWhatTheValidationFound()
@@ -284,16 +274,23 @@ public class CertificateActivatorTests
             string marker = home.Write("conf/security/" + UpdateId + "/externalRemintInProgress", "EXTERNAL_CERT_REGISTERED=false\n");
             home.Write("remint-repo/ca.pem", File.ReadAllText(home.PathOf("external", "ca.pem")));
             home.Write("remint-repo/server.pem", File.ReadAllText(home.PathOf("external", "server.pem")));
-            Run("openssl", "genpkey -algorithm RSA -outform DER -out " + home.PathOf("remint-repo", "key.der"));
+            File.Copy(home.PathOf("external", "key.der"), home.PathOf("remint-repo", "key.der"));
+            string arguments = "-catype External -rmode manual -cn Outside@123#Root@123#CA -reminttype Server -caexpired false -checkCert";
+            string log = null;
+            WithMachineTrust(home.PathOf("external", "ca.pem"), () =>
+            {
+                log = Activate(home, server, arguments);
+                Run("openssl", "genpkey -algorithm RSA -outform DER -out " + home.PathOf("remint-repo", "key.der"));
+                Activate(home, server, arguments);
+                File.WriteAllText(marker, "EXTERNAL_CERT_REGISTERED=maybe\n");
+                Activate(home, server, arguments);
+            });
 
-            string log = Activate(home, server, "-catype External -rmode manual -cn Outside@123#Root@123#CA -reminttype Server -caexpired false -checkCert");
-            File.WriteAllText(marker, "EXTERNAL_CERT_REGISTERED=maybe\n");
-            Activate(home, server, "-catype External -rmode manual -cn Outside@123#Root@123#CA -reminttype Server -caexpired false -checkCert");
-
-            Assert.Equal(new[] { "CERTIFICATE_VERIFICATION_FAILED KEY_PAIR_VALIDATION_FAILED", "CERTIFICATE_VERIFICATION_FAILED ERROR_GENERIC" }, Statuses(server));
+            Assert.Equal(new[] { "PENDING_CERTIFICATE_ACTIVATION PENDING_CERTIFICATE_ACTIVATION",
+                "CERTIFICATE_VERIFICATION_FAILED KEY_PAIR_VALIDATION_FAILED", "CERTIFICATE_VERIFICATION_FAILED ERROR_GENERIC" }, Statuses(server));
+            Assert.Equal(new[] { "NEW_CERTIFICATE_UPLOADED" }, File.ReadAllLines(server.PathOf("ca", "op-status", DeviceId)));
             Assert.DoesNotContain("Stopping service", log);
             Assert.Equal("in use", File.ReadAllText(home.PathOf("conf", "security", "jetty.keystore")));
-            Assert.False(File.Exists(server.PathOf("ca", "op-status", DeviceId)));
         }
     }
 
@@ -349,6 +346,24 @@ public class CertificateActivatorTests
             Assert.True(File.Exists(home.PathOf("conf", "CertificateActivator.xml")));
             Assert.True(File.Exists(home.PathOf("conf", "security", UpdateId, "agentActivationCPR")));
             Assert.DoesNotContain("Stopping service", log);
+        }
+    }
+
+    /// <summary>Runs the action with the CA in the machine's trust store, as IMPORTCA leaves it.</summary>
+    private static void WithMachineTrust(string caFile, Action action)
+    {
+        X509Certificate2 ca = new X509Certificate2(caFile);
+        X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(ca);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            store.Remove(ca);
+            store.Close();
         }
     }
 
