@@ -230,7 +230,8 @@ public class CertificateActivatorTests
 
     /// <summary>
     /// An outside CA: its certificate, the server certificate and the key wait in the remint
-    /// repository; the CA is in the machine's trust store, as IMPORTCA leaves it.
+    /// repository. The first run cannot build the keystore (keytool refuses the short key
+    /// password) and leaves the files in use; the second, with the password set right, switches.
     /// </summary>
     [Fact]
     public void SatelliteActivationWithAnExternalCA()
@@ -244,12 +245,21 @@ public class CertificateActivatorTests
             home.Write("remint-repo/ca.pem", File.ReadAllText(home.PathOf("external", "ca.pem")));
             home.Write("remint-repo/server.pem", File.ReadAllText(home.PathOf("external", "server.pem")));
             File.Copy(home.PathOf("external", "key.der"), home.PathOf("remint-repo", "key.der"));
+            string arguments = "-catype external -rmode manual -cn Outside@123#Root@123#CA -reminttype Server -caexpired true";
+            string settings = File.ReadAllText(home.PathOf("conf", "security", "jetty.properties"));
             WithMachineTrust(home.PathOf("external", "ca.pem"), () =>
-                Activate(home, server, "-catype External -rmode manual -cn Outside@123#Root@123#CA -reminttype Server -caexpired true"));
+            {
+                home.Write("conf/security/jetty.properties", settings.Replace("key-pass", "short"));
+                Activate(home, server, arguments);
+                Assert.Equal("in use", File.ReadAllText(home.PathOf("conf", "security", "jetty.keystore")));
+                home.Write("conf/security/jetty.properties", settings);
+                Activate(home, server, arguments);
+            });
 
             X509Certificate2 serverCert = new X509Certificate2(home.PathOf("external", "server.pem"));
-            Assert.Equal(new[] { "PENDING_CERTIFICATE_ACTIVATION PENDING_CERTIFICATE_ACTIVATION", "FINISHED FINISHED" }, Statuses(server));
-            Assert.Equal(new[] { "NEW_CERTIFICATE_UPLOADED" }, File.ReadAllLines(server.PathOf("ca", "op-status", DeviceId)));
+            Assert.Equal(new[] { "PENDING_CERTIFICATE_ACTIVATION PENDING_CERTIFICATE_ACTIVATION", "CERTIFICATE_ACTIVATION_FAILED CERTIFICATE_ACTIVATION_FAILED",
+                "PENDING_CERTIFICATE_ACTIVATION PENDING_CERTIFICATE_ACTIVATION", "FINISHED FINISHED" }, Statuses(server));
+            Assert.Equal(new[] { "NEW_CERTIFICATE_UPLOADED", "NEW_CERTIFICATE_UPLOADED" }, File.ReadAllLines(server.PathOf("ca", "op-status", DeviceId)));
             Assert.Equal(serverCert.Thumbprint, CertificatesOf(server.PathOf("ca", "certs", DeviceId, "current.pem"))[0].Thumbprint);
             Assert.Equal(serverCert.Thumbprint, new X509Certificate2(home.PathOf("conf", "security", "casaSigning.cer")).Thumbprint);
             Assert.Contains("jetty", Run("keytool", "-list -keystore " + home.PathOf("conf", "security", "jetty.keystore") + " -storepass store-pass"));
@@ -324,8 +334,12 @@ public class CertificateActivatorTests
         }
     }
 
+    /// <summary>
+    /// A cancel in progress, a failed update and a verification event on a plain agent each leave
+    /// the remint as it is.
+    /// </summary>
     [Fact]
-    public void StartedCancelAndFailedUpdateLeaveTheRemintAlone()
+    public void StartedCancelFailedUpdateAndVerificationLeaveTheRemintAlone()
     {
         using (AgentHome home = new AgentHome())
         using (StubServer server = new StubServer())
@@ -342,6 +356,9 @@ public class CertificateActivatorTests
                 "[SystemUpdate] [ERROR_DURING_INSTALL] [ERROR] [] [] [] [TalsaRio] \n");
             log = Activate(home, server, "-catype Internal -reminttype Zone -caexpired false");
             Assert.Contains("System Update failed with errors", log);
+
+            File.Delete(home.PathOf("logs", "system-update", UpdateId, "system-update.log"));
+            log = Activate(home, server, "-catype Internal -reminttype Zone -caexpired false -checkCert");
 
             Assert.True(File.Exists(home.PathOf("conf", "CertificateActivator.xml")));
             Assert.True(File.Exists(home.PathOf("conf", "security", UpdateId, "agentActivationCPR")));
