@@ -13,7 +13,6 @@ public class CertificateActivatorTests
 {
     private const string DeviceId = "0123456789abcdef0123456789abcdef";
     private const string UpdateId = "5000000000fc50000000201408261026";
-    private const string Satellite = "Satellite";
     private static readonly string[] SecurityFiles = { "jetty.keystore", "ats-client-store.jks", "casaSigning.cer" };
 
     /// <summary>The schedule file that CREATESCHEDULE writes and the activator needs to start.</summary>
