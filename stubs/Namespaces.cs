@@ -13,3 +13,9 @@ namespace SystemUpdate.Logger { }
 namespace Debug { }
 namespace Novell.Talsario.Zmd { }
 namespace Novell.Talsario.SystemUpdate.VO.V1 { }
+namespace Novell.Talsario.SystemUpdate.BC { }
+namespace Novell.Talsario.SystemUpdate.NormalizedConfigDB { }
+namespace Novell.Talsario.SystemUpdate.UpdateTransfer { }
+namespace Novell.Talsario.SystemUpdateService.Channel { }
+namespace Novell.Talsario.SystemUpdateService.ClientApp { }
+namespace Novell.Talsario.SatelliteRoles { }
