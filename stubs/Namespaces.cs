@@ -12,6 +12,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.Utility { }
 namespace SystemUpdate.Logger { }
 namespace Debug { }
 namespace Novell.Talsario.Zmd { }
+namespace Novell.Talsario.SystemUpdate.VO.V1 { }
 namespace Novell.Talsario.SystemUpdate.BC { }
 namespace Novell.Talsario.SystemUpdate.NormalizedConfigDB { }
 namespace Novell.Talsario.SystemUpdate.UpdateTransfer { }

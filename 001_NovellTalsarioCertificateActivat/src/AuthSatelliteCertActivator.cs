@@ -16,6 +16,7 @@ namespace Novell.Talsario.CertificateActivator
     public class AuthSatelliteCertActivator : ICertActivator
     {
         private static bool isExternalCertRegisteredMarked = false;
+        private bool certificateFilesRenamed = false;
 
         public static string[] FilesToSwitchOver { get; set; }
 
@@ -137,9 +138,8 @@ namespace Novell.Talsario.CertificateActivator
             try
             {
                 CertificateActivatorLogger.Info(CertificateActivator.COMPONENT_NAME, "Updating CA information in registry...");
-                // This comparison is case-sensitive, unlike the OrdinalIgnoreCase checks
-                // elsewhere. It writes 1 or 0 as a DWORD.
-                bool isExternalCA = ArgumentParser.CAType.Equals(CertificateActivatorConstants.CA_TYPE_EXTERNAL) ? true : false;
+                // It writes 1 or 0 as a DWORD.
+                bool isExternalCA = ArgumentParser.CAType.Equals(CertificateActivatorConstants.CA_TYPE_EXTERNAL, StringComparison.OrdinalIgnoreCase) ? true : false;
                 Registry.SetValue(CertificateActivatorConstants.IS_EXTERNAL_CA_REGISTRY_KEY, CertificateActivatorConstants.IS_EXTERNAL_CA_REGISTRY_VALUE, isExternalCA ? 1 : 0, RegistryValueKind.DWord);
             }
             catch (Exception e)
@@ -332,6 +332,7 @@ namespace Novell.Talsario.CertificateActivator
 
                 // For each file, the .SWITCHOVER_FILE_EXT backup is restored if it exists. The
                 // current file is pushed back to the temp name first, so the new copy is not lost.
+                // A file without a backup counts as new only once the files were renamed.
                 foreach (string origFileName in FilesToSwitchOver)
                 {
                     FileInfo origFileInfo = new FileInfo(origFileName);
@@ -349,7 +350,7 @@ namespace Novell.Talsario.CertificateActivator
                         File.Move(oldFileName, origFileName);
                         CertificateActivatorLogger.Info(CertificateActivator.COMPONENT_NAME, "Renamed " + oldFileName + " to " + origFileName + "...");
                     }
-                    else if (!File.Exists(newFileName) && File.Exists(origFileName))
+                    else if (certificateFilesRenamed && !File.Exists(newFileName) && File.Exists(origFileName))
                     {
                         File.Move(origFileName, newFileName);
                         CertificateActivatorLogger.Info(CertificateActivator.COMPONENT_NAME, "Renamed " + origFileName + " to " + newFileName + "...");
@@ -433,6 +434,7 @@ namespace Novell.Talsario.CertificateActivator
         public void RenameCertificateFiles()
         {
             CertificateActivatorLogger.Debug(CertificateActivator.COMPONENT_NAME, "Renaming certificate files");
+            certificateFilesRenamed = true;
             BackUpExistingCertFiles();
             ActivateNewCertFiles();
         }
