@@ -70,7 +70,7 @@ public class StandaloneUpdaterTests
 
     private static string StatusLog(AgentHome home, string updateId = UpdateId)
     {
-        return home.PathOf("Logs", "system-update", updateId, "system-update.log");
+        return home.PathOf("logs", "system-update", updateId, "system-update.log");
     }
 
     private static string Shell(string script)
@@ -149,7 +149,7 @@ openssl ca -batch -config ca.cnf -cert ca.cert -keyfile ca.key -in https.csr -ou
             string[][] lines = ZenUpdaterTests.StatusLines(StatusLog(home));
             string[] last = lines.Last(l => l[0] != "DEBUG");
             Assert.Equal(new[] { "zenupdater", "FINISHED" }, new[] { last[3], last[8] });
-            Assert.Contains(lines, l => l[7].StartsWith("Launching ZENUpdater with argmuments: -v -c \"" + home.PathOf("Logs", "system-update", UpdateId, "update_commands.xml")));
+            Assert.Contains(lines, l => l[7].StartsWith("Launching ZENUpdater with argmuments: -v -c \"" + home.PathOf("logs", "system-update", UpdateId, "update_commands.xml")));
             Assert.Equal("", Record(home, "updates-inprocess"));
             // The package's files were marked for deletion at reboot first, then deleted at the end.
             Assert.Contains("MoveFileEx delete-at-reboot " + Path.Combine(pkg, "update.xml"), File.ReadAllText(home.PathOf("reboot-requests.log")));
@@ -306,7 +306,7 @@ openssl ca -batch -config ca.cnf -cert ca.cert -keyfile ca.key -in https.csr -ou
             Assert.Contains("trying uri: " + dead + "talsario-systemupdate/\nattempting to ping the service to validate its up\nCould not ping service", output.Replace("\r", ""));
             Assert.Contains("Fetching commands from " + server.HttpUrl + "talsario-systemupdate/", output);
             Assert.Equal("a", File.ReadAllText(home.PathOf("data", "b.txt")));
-            Assert.True(File.Exists(home.PathOf("Logs", "system-update", CertUpdateId, "update_commands_from_server.xml")));
+            Assert.True(File.Exists(home.PathOf("logs", "system-update", CertUpdateId, "update_commands_from_server.xml")));
         }
     }
 

@@ -35,7 +35,7 @@ public class SystemCommandTests
     private static int Update(AgentHome home, string switches, out string log, params string[] commands)
     {
         string control = home.Write("update-" + Guid.NewGuid().ToString("N") + ".xml", ControlFile(commands));
-        log = home.PathOf("Logs", "system-update", UpdateId, "system-update.log");
+        log = home.PathOf("logs", "system-update", UpdateId, "system-update.log");
         Directory.CreateDirectory(Path.GetDirectoryName(log));
         string output;
         int exit = home.Run("zenupdater.exe", "-c " + control + " -f " + log + " -g " + DeviceId + " -w " + switches, out output);

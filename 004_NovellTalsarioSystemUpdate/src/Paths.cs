@@ -34,7 +34,7 @@ namespace Novell.Talsario.SystemUpdate
 
 		public static string GetBaseStatusDir()
 		{
-			return System.IO.Path.Combine(System.IO.Path.Combine(TalsarioDir,"Logs"),"system-update");
+			return System.IO.Path.Combine(System.IO.Path.Combine(TalsarioDir,"logs"),"system-update");
 		}
 	}
 }
