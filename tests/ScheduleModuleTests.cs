@@ -7,6 +7,7 @@ using Xunit;
 public class ScheduleModuleTests
 {
     private const string UpdateId = "5000000000F4084983F7A1B722B70240";
+    private const string DeviceId = "0123456789abcdef0123456789abcdef";
 
     /// <summary>A schedule of the agent's scheduler stand-in, due at the given time.</summary>
     public static string Schedule(string uniqueId, string startTime)
@@ -84,6 +85,57 @@ public class ScheduleModuleTests
             Assert.Contains("Error adding Activation/Verification schedule to agent scheduler", output);
             Assert.Contains("Refresh CertificateSchedulerRefreshHandler: Failure", output);
             Assert.DoesNotContain("Scheduled", output);
+        }
+    }
+
+    /// <summary>
+    /// Both events start the activator with the schedule's values and wait for it; the server
+    /// says a cancel of the remint is in progress, so each run ends there.
+    /// </summary>
+    [Fact]
+    public void ActivationAndVerificationEventsRunTheActivator()
+    {
+        using (AgentHome home = new AgentHome())
+        using (StubServer server = new StubServer())
+        {
+            server.AddDevice(DeviceId, "device-password", home, UpdateId);
+            server.Write("canceled-remints", UpdateId + " REMINT_CANCEL_STARTED\n");
+            ProcessStartInfo sync = new ProcessStartInfo("cert-sync", "--user " + server.PathOf("ca", "ca.cert")) { UseShellExecute = false, RedirectStandardOutput = true };
+            sync.EnvironmentVariables["HOME"] = home.PathOf("home");
+            Process.Start(sync).WaitForExit();
+            home.Write("cache/zmd/settings/SystemUpdate.xml", "<SystemUpdate><CertificateActivatorLogLevel>0</CertificateActivatorLogLevel></SystemUpdate>");
+            string servers = "srv.example[" + new Uri(server.HttpsUrl).Authority + "]";
+            home.Write("conf/CertificateActivator.xml", RemintFile(
+                "<UpdateGUID>" + UpdateId + "</UpdateGUID><AltHostNames>" + servers + "</AltHostNames>",
+                "<CAType>Internal</CAType><RemintType>Zone</RemintType><ZoneCAExpired>false</ZoneCAExpired>",
+                "<CertActivationSchedule>" + Schedule("ACTIVATE", "2020-01-01T02:00:00") + "</CertActivationSchedule>",
+                "<CertVerificationSchedule>" + Schedule("VERIFY", "2020-01-02T02:00:00") + "</CertVerificationSchedule>"));
+
+            string output = RunHost(home);
+            string arguments = "Arguments : -s -g " + UpdateId + " -a " + servers + " -catype Internal -reminttype Zone -caexpired false -p PROXYNOTCONFIGURED";
+            Assert.Contains(arguments + "\n", output);
+            Assert.Contains(arguments + " -checkCert\n", output);
+            string log = File.ReadAllText(home.PathOf("logs", "system-update", UpdateId, "certificate-activator.log"));
+            Assert.Equal(2, log.Split(new[] { "The remint cancel has been initiated and is in progress" }, StringSplitOptions.None).Length - 1);
+        }
+    }
+
+    /// <summary>
+    /// A value missing from the schedule file leaves its switch out; without the alternative host
+    /// names the activator has no server to ask and ends there.
+    /// </summary>
+    [Fact]
+    public void MissingAltHostNamesLeaveTheActivatorWithoutAServer()
+    {
+        using (AgentHome home = new AgentHome())
+        {
+            home.Write("conf/CertificateActivator.xml", RemintFile("<UpdateGUID>" + UpdateId + "</UpdateGUID><CAType>Internal</CAType>",
+                "<CertActivationSchedule>" + Schedule("ACTIVATE", "2020-01-01T02:00:00") + "</CertActivationSchedule>"));
+
+            string output = RunHost(home);
+            Assert.Contains("Arguments : -s -g " + UpdateId + " -catype Internal -p PROXYNOTCONFIGURED\n", output);
+            Assert.Contains("Unable to parse commandline arguments to retrieve server uri", File.ReadAllText(home.PathOf("logs", "certificate-activator-init.log")));
+            Assert.True(File.Exists(home.PathOf("conf", "CertificateActivator.xml")));
         }
     }
 
