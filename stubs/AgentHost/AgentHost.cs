@@ -41,8 +41,8 @@ namespace AgentHost
             ScheduleEntry entry;
             while ((entry = Scheduler.Instance.TakeNext()) != null && entry.Due <= end)
             {
-                TimeSpan wait = entry.Due - DateTime.Now;
-                if (wait > TimeSpan.Zero)
+                TimeSpan wait;
+                while ((wait = entry.Due - DateTime.Now) > TimeSpan.Zero)
                 {
                     Thread.Sleep(wait);
                 }
