@@ -181,6 +181,7 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 						try 
 						{
 							conn.Open();
+							new SqliteCommand(ObjectDbSchema, (SqliteConnection)conn).ExecuteNonQuery();
 							sqliteTransaction = conn.BeginTransaction();
 							CacheEntry ce = (CacheEntry)objectEntry;
 							PutCacheEntry(conn, sqliteTransaction, ce);
@@ -967,7 +968,7 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
             {
                 string sqliteDir = null;
                 sqliteDir = Path.Combine(CacheDirectory, "metaData");
-                Directory.Exists(sqliteDir);
+                Directory.CreateDirectory(sqliteDir);
                 return sqliteDir;
             }
         }

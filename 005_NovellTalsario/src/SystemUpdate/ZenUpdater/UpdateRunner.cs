@@ -78,8 +78,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater
             string currentLoggedInUser = GetCurrentLoggedInUser();
             ZENUpdater.debugMessage("Current logged in user in agent is: " + currentLoggedInUser);
 
-			// With a null command list no command runs, yet SetStatus(0) above has already divided
-			// by update.commands.Length.
+			// With a null command list no command runs.
 			if (update.commands != null)
 			{
                 ArrayList missingContent = new ArrayList();
@@ -238,7 +237,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater
 											RebootCommandRunner.SuppressReboot;
 										if ( suppressReboot )
 										{
-											ZENUpdater.args["s"] = Boolean.TrueString;
+											ZENUpdater.args["s"] = "true";
 										}
 
 										ZENUpdater.debugMessage( string.Format("Reboot after update is {0} suppressed.", 
@@ -352,7 +351,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater
 		/// </summary>
 		private void SetStatus( int count )
 		{
-			float ratioCompleted = (float) count/update.commands.Length;
+			float ratioCompleted = (count == 0) ? 0 : (float) count/update.commands.Length;
 			
 			int completionPct = (int) ( ratioCompleted * 100 );
 

@@ -818,6 +818,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater {
 			sb.Append("[ " + Thread.CurrentThread.ManagedThreadId + " ]");
 			sb.Append("[ " + message + " ]");
 
+			Directory.CreateDirectory(Path.GetDirectoryName(fileName));
 			using (TextWriter tw = new StreamWriter(fileName, true))
 			{
 				tw.WriteLine(sb.ToString());
@@ -871,6 +872,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater {
 					String logMessage = Logger.GetLogMessage(status, messageKey, msgParamsStr);
 					if (args["f"] != null)
 					{
+						Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(args["f"])));
 						using (StreamWriter sw = new StreamWriter(new FileStream(args["f"], FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
 						{
 							sw.WriteLine(logMessage);
