@@ -354,24 +354,27 @@ public class ZenUpdaterWatcherJobTests
 {
     private const string UpdateId = ZenUpdaterJobTests.UpdateId;
 
-    /// <summary>A program named as the watcher, which zenupdater finds running.</summary>
-    private static Process RunningWatcher(AgentHome home)
+    /// <summary>
+    /// A stand-in for the watcher in the bin folder: it records the arguments it was started with
+    /// in bin/watcher-args and, given a number alone, runs for that many seconds.
+    /// </summary>
+    private static void FakeWatcher(AgentHome home)
     {
-        File.Copy("/bin/sleep", home.PathOf("ZENUpdateWatcher"));
-        return Process.Start(new ProcessStartInfo(home.PathOf("ZENUpdateWatcher"), "60") { UseShellExecute = false });
+        string exe = home.PathOf("bin", "ZENUpdateWatcher.exe");
+        File.Delete(exe);
+        File.WriteAllText(exe + ".cs", "class Watcher { static void Main(string[] a) { System.IO.File.AppendAllText(System.IO.Path.Combine(" +
+            "System.AppDomain.CurrentDomain.BaseDirectory, \"watcher-args\"), string.Join(\" \", a) + \"\\n\"); int s; " +
+            "if (a.Length == 1 && int.TryParse(a[0], out s)) System.Threading.Thread.Sleep(s * 1000); } }");
+        ZenUpdaterJobTests.Shell("mcs -out:" + exe + " " + exe + ".cs");
     }
 
-    private static readonly Lazy<string> FakeWatcher = new Lazy<string>(() =>
+    private static Process RunningWatcher(AgentHome home)
     {
-        string folder = Path.Combine(Path.GetTempPath(), "fake-watcher-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "watcher.cs"), "class Watcher { static void Main(string[] args) { System.IO.File.AppendAllText(" +
-            "System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, \"watcher-args\"), string.Join(\" \", args) + \"\\n\"); } }");
-        ZenUpdaterJobTests.Shell("mcs -out:" + folder + "/ZENUpdateWatcher.exe " + folder + "/watcher.cs");
-        return Path.Combine(folder, "ZENUpdateWatcher.exe");
-    });
+        FakeWatcher(home);
+        return home.Start("ZENUpdateWatcher.exe", "60");
+    }
 
-    /// <summary>The arguments each watcher started from the bin folder had, once count of them have started.</summary>
+    /// <summary>The arguments of each watcher started so far, once count of them have started.</summary>
     private static string[] WatcherArguments(AgentHome home, int count)
     {
         string file = home.PathOf("bin", "watcher-args");
@@ -387,9 +390,7 @@ public class ZenUpdaterWatcherJobTests
     {
         using (AgentHome home = new AgentHome())
         {
-            // A stand-in for the watcher that records the arguments it was started with.
-            File.Delete(home.PathOf("bin", "ZENUpdateWatcher.exe"));
-            File.Copy(FakeWatcher.Value, home.PathOf("bin", "ZENUpdateWatcher.exe"));
+            FakeWatcher(home);
             string log = ZenUpdaterJobTests.StatusLog(home, UpdateId);
             string output;
             Assert.Equal(0, ZenUpdaterJobTests.Update(home, UpdateId, "-w", out output));
@@ -397,24 +398,22 @@ public class ZenUpdaterWatcherJobTests
             Assert.Equal(0, ZenUpdaterJobTests.Update(home, UpdateId, "", out output));
             Assert.Equal(new[] { "-f " + log }, WatcherArguments(home, 1));
 
-            // In each user session with -y; a reboot command that suppresses the reboot has the
-            // watcher started again, for the reboot, with -s.
-            File.Delete(home.PathOf("bin", "watcher-args"));
+            // In each user session with -y.
             home.Write("sessions/1", "User=" + Environment.UserName + "\n");
+            Assert.Equal(0, ZenUpdaterJobTests.Update(home, UpdateId, "-w -y", out output));
+            Assert.Equal(new[] { "-f " + log, "-f " + log }, WatcherArguments(home, 2));
+
+            // When the update needs a reboot that a reboot command suppressed, the updater starts
+            // the watcher in each session, with -s. msiexec asks for the reboot (3010).
             File.Delete(home.PathOf("bin", "msiexec.exe"));
-            Shell("printf '#!/bin/sh\\nexit 194\\n' > " + home.PathOf("bin", "msiexec.exe") + " && chmod +x " + home.PathOf("bin", "msiexec.exe"));
-            int exit = ZenUpdaterJobTests.Update(home, UpdateId, "-w -y", out output,
+            ZenUpdaterJobTests.Shell("printf '#!/bin/sh\\nexit 194\\n' > " + home.PathOf("bin", "msiexec.exe") + " && chmod +x " + home.PathOf("bin", "msiexec.exe"));
+            int exit = ZenUpdaterJobTests.Update(home, UpdateId, "-w", out output,
                 Command("REGISTRY", "CREATE", ZenUpdaterJobTests.Options("", @"HKEY_LOCAL_MACHINE:SOFTWARE\Novell\ZCM\SystemUpdate:WaitForWatcher:False")),
                 Command("REBOOT", "REBOOT", ZenUpdaterJobTests.Options("", "SuppressReboot")),
                 Command("MSI", "-x {12345678-9ABC-DEF0-1234-56789ABCDEF0}"));
             Assert.Equal(254, exit);
-            Assert.Equal(new[] { "-f " + log, "-f " + log + " -s" }, WatcherArguments(home, 2));
+            Assert.Equal("-f " + log + " -s", WatcherArguments(home, 3).Last());
         }
-    }
-
-    private static string Shell(string command)
-    {
-        return ZenUpdaterJobTests.Shell(command);
     }
 
     [Fact]
@@ -424,51 +423,43 @@ public class ZenUpdaterWatcherJobTests
         {
             home.Write("cache/zmd/settings/SystemUpdate.xml", "<SystemUpdate><ShowPermissionPrompt>true</ShowPermissionPrompt>" +
                 "<PermissionPromptMaxWaitTime>1</PermissionPromptMaxWaitTime></SystemUpdate>");
-            // The status log where the launcher has it, beside the updater's own log folder.
-            string log = home.PathOf("Logs", "system-update", UpdateId, "system-update.log");
-            string control = home.Write("update.xml", ControlFile(Command("FILE_DELETE", home.PathOf("data", "a.txt"))));
-            Func<int> update = () =>
-            {
-                string output;
-                int exit = home.Run("zenupdater.exe", "-c " + control + " -f " + log + " -w", out output);
-                Assert.True(File.Exists(log), output);
-                return exit;
-            };
-            string file = home.Write("data/a.txt", "a");
             // Mono's own file watcher sees no file grow; its managed one does.
-            Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", "1");
+            home.Env["MONO_MANAGED_WATCHER"] = "1";
+            string log = home.PathOf("status", "system-update.log");
+            string control = home.Write("update.xml", ControlFile(Command("FILE_DELETE", home.PathOf("data", "a.txt"))));
             Process watcher = RunningWatcher(home);
             try
             {
-                Task<int> run = Task.Run(update);
+                home.Write("data/a.txt", "a");
+                Process run = home.Start("zenupdater.exe", "-c " + control + " -f " + log + " -w");
                 for (int i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains("[AWAITING_PERMISSION]")); i++)
                 {
                     Thread.Sleep(100);
                 }
                 File.AppendAllText(log, "[INFO] [12/14/2026 10:00:00.000] [1] [ZENUpdateWatcher] [] [user] [SystemUpdate] [USER_PERMISSION_GRANTED] [PERMISSION_GRANTED] [] [] [] [TalsaRio] \n");
-                Assert.Equal(0, run.Result);
-                Assert.False(File.Exists(file));
+                Assert.True(run.WaitForExit(30000));
+                Assert.Equal(0, run.ExitCode);
+                Assert.False(File.Exists(home.PathOf("data", "a.txt")));
                 Assert.Equal(new[] { "AWAITING_PERMISSION AWAITING_PERMISSION", "PERMISSION_GRANTED USER_PERMISSION_GRANTED" },
                     ZenUpdaterJobTests.Statuses(log).Take(2));
 
-                // Time is counted by the waits on the status log: one minute is twelve of them.
+                // Time is counted by the waits on the status log: a minute is twelve of them.
                 File.Delete(log);
-                file = home.Write("data/a.txt", "a");
-                run = Task.Run(update);
-                while (!run.Wait(100))
+                home.Write("data/a.txt", "a");
+                run = home.Start("zenupdater.exe", "-c " + control + " -f " + log + " -w");
+                for (int i = 0; i < 600 && !run.WaitForExit(100); i++)
                 {
                     if (File.Exists(log))
                     {
                         File.AppendAllText(log, "[DEBUG] [12/14/2026 10:00:00.000] [1] [ZENUpdateWatcher] [] [user] [SystemUpdate] [] [DEBUG] [waiting] [] [] [TalsaRio] \n");
                     }
                 }
-                Assert.Equal(252, run.Result);
-                Assert.True(File.Exists(file));
+                Assert.Equal(252, run.ExitCode);
+                Assert.True(File.Exists(home.PathOf("data", "a.txt")));
                 Assert.Equal(new[] { "AWAITING_PERMISSION AWAITING_PERMISSION", "ABORTED USER_PERMISSION_DENIED" }, ZenUpdaterJobTests.Statuses(log));
             }
             finally
             {
-                Environment.SetEnvironmentVariable("MONO_MANAGED_WATCHER", null);
                 if (!watcher.HasExited)
                 {
                     watcher.Kill();

@@ -638,6 +638,8 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater {
 			try
 			{
 				Process[] ZENUpdateWatcherProcesses = Process.GetProcessesByName("ZENUpdateWatcher");
+				// Under Mono the watcher runs as mono-sgen; its command line names the program.
+				if (ZENUpdateWatcherProcesses.Length == 0) ZENUpdateWatcherProcesses = Array.FindAll(Process.GetProcessesByName("mono-sgen"), w => File.Exists("/proc/" + w.Id + "/cmdline") && File.ReadAllText("/proc/" + w.Id + "/cmdline").Contains("ZENUpdateWatcher.exe"));
 				if( (ZENUpdateWatcherProcesses != null) && (ZENUpdateWatcherProcesses.Length > 0) )
 				{
 					foreach( Process p in ZENUpdateWatcherProcesses)
