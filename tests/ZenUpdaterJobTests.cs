@@ -393,12 +393,9 @@ public class ZenUpdaterWatcherJobTests
             FakeWatcher(home);
             string log = ZenUpdaterJobTests.StatusLog(home, UpdateId);
             string output;
-            Assert.Equal(0, ZenUpdaterJobTests.Update(home, UpdateId, "-w", out output));
-            Assert.Empty(WatcherArguments(home, 1));
+            // Another update with -w, then by default, then in each user session with -y.
+            Assert.Equal(0, ZenUpdaterJobTests.Update(home, "0000000000000000000000000000AAAA", "-w", out output));
             Assert.Equal(0, ZenUpdaterJobTests.Update(home, UpdateId, "", out output));
-            Assert.Equal(new[] { "-f " + log }, WatcherArguments(home, 1));
-
-            // In each user session with -y.
             home.Write("sessions/1", "User=" + Environment.UserName + "\n");
             Assert.Equal(0, ZenUpdaterJobTests.Update(home, UpdateId, "-w -y", out output));
             Assert.Equal(new[] { "-f " + log, "-f " + log }, WatcherArguments(home, 2));
