@@ -211,8 +211,8 @@ public class ZenUpdaterJobTests
         using (AgentHome home = new AgentHome())
         {
             string content = "<Contents><Content><name>a.msi</name><uid>C1</uid><location>" + home.PathOf("content") + "</location></Content></Contents>";
-            // A command type without a runner is skipped; its content is checked and kept all the same.
-            string command = Command("SCRIPT", "x").Replace("</UpdateCommand>", content + "</UpdateCommand>");
+            // A command of a type the updater does not know is skipped; its content is checked and kept all the same.
+            string command = Command("SHELL", "x").Replace("</UpdateCommand>", content + "</UpdateCommand>");
             string kept = home.PathOf("work", "ZeUS", UpdateId);
             string output;
 
