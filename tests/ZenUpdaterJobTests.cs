@@ -144,6 +144,8 @@ public class ZenUpdaterJobTests
         {
             server.AddDevice(DeviceId, "device-password", home);
             home.Write("conf/security/server.passphrase", "server-pass\n");
+            // The device's configuration servers, in host:port form, follow the command's IPLIST.
+            home.Write("logs/system-update/" + RemintId + "/configuration-servers.txt", "Configuration servers\n\n" + new Uri(server.HttpsUrl).Authority + "\n");
             string output;
             int exit = Update(home, RemintId, "", out output, Command("CREATECSR", "CREATECSR", Options(
                 "<ROLE NAME='ZEN_SERVER'/><CA TYPE='Internal'/><CERT_INFO KEYLENGTH='2048' CN='server.example'/><IPLIST IP='" +

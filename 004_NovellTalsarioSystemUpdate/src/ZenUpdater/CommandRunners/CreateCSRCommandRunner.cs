@@ -1003,6 +1003,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
                                 // configURI can be of the form '10.10.10.1:9655' and 'dns-name:9655'. We need to
                                 // form the URIs based on what type of URI it is. If there's no port configured
                                 // construct just the 'https://ip/talsario-ca-service'
+                                configURI = configURI.Contains("://") ? configURI : "https://" + configURI;
                                 int port = 443;
                                 if (SharedUtilities.GetPortFromURI(configURI) > 0)
                                 {
