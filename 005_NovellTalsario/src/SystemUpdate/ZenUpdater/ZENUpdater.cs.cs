@@ -638,6 +638,8 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater {
 			try
 			{
 				Process[] ZENUpdateWatcherProcesses = Process.GetProcessesByName("ZENUpdateWatcher");
+				// Under Mono the watcher runs as mono-sgen; its command line names the program.
+				if (ZENUpdateWatcherProcesses.Length == 0) ZENUpdateWatcherProcesses = Array.FindAll(Process.GetProcessesByName("mono-sgen"), w => File.Exists("/proc/" + w.Id + "/cmdline") && File.ReadAllText("/proc/" + w.Id + "/cmdline").Contains("ZENUpdateWatcher.exe"));
 				if( (ZENUpdateWatcherProcesses != null) && (ZENUpdateWatcherProcesses.Length > 0) )
 				{
 					foreach( Process p in ZENUpdateWatcherProcesses)
@@ -818,6 +820,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater {
 			sb.Append("[ " + Thread.CurrentThread.ManagedThreadId + " ]");
 			sb.Append("[ " + message + " ]");
 
+			Directory.CreateDirectory(Path.GetDirectoryName(fileName));
 			using (TextWriter tw = new StreamWriter(fileName, true))
 			{
 				tw.WriteLine(sb.ToString());
@@ -871,6 +874,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater {
 					String logMessage = Logger.GetLogMessage(status, messageKey, msgParamsStr);
 					if (args["f"] != null)
 					{
+						Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(args["f"])));
 						using (StreamWriter sw = new StreamWriter(new FileStream(args["f"], FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
 						{
 							sw.WriteLine(logMessage);
