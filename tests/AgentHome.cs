@@ -51,20 +51,9 @@ public sealed class AgentHome : IDisposable
     /// </summary>
     public int Run(string exe, string arguments, out string output, int timeoutSeconds = 120)
     {
-        ProcessStartInfo psi = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(Bin, exe) + "\" " + arguments);
-        psi.WorkingDirectory = Bin;
-        psi.UseShellExecute = false;
+        ProcessStartInfo psi = StartInfo(exe, arguments);
         psi.RedirectStandardOutput = true;
         psi.RedirectStandardError = true;
-        psi.EnvironmentVariables["MONO_IOMAP"] = "all";
-        psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = PathOf("registry");
-        psi.EnvironmentVariables["HOME"] = PathOf("home");
-        psi.EnvironmentVariables["SERVICE_STATE_DIR"] = PathOf("services");
-        psi.EnvironmentVariables["MSI_PRODUCT_DIR"] = PathOf("products");
-        psi.EnvironmentVariables["WTS_SESSION_DIR"] = PathOf("sessions");
-        psi.EnvironmentVariables["REBOOT_RECORD"] = PathOf("reboot-requests.log");
-        psi.EnvironmentVariables["WINDIR"] = PathOf("windows");
-        foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         StringBuilder sb = new StringBuilder();
         using (Process p = new Process())
         {
@@ -88,6 +77,15 @@ public sealed class AgentHome : IDisposable
     /// <summary>Starts a program of the bin folder with the environment Run gives, without waiting for it.</summary>
     public Process Start(string exe, string arguments)
     {
+        return Process.Start(StartInfo(exe, arguments));
+    }
+
+    /// <summary>
+    /// mono on a program of the bin folder, started there, with this tree's registry, service
+    /// states, products, sessions and reboot record.
+    /// </summary>
+    private ProcessStartInfo StartInfo(string exe, string arguments)
+    {
         ProcessStartInfo psi = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(Bin, exe) + "\" " + arguments);
         psi.WorkingDirectory = Bin;
         psi.UseShellExecute = false;
@@ -100,7 +98,7 @@ public sealed class AgentHome : IDisposable
         psi.EnvironmentVariables["REBOOT_RECORD"] = PathOf("reboot-requests.log");
         psi.EnvironmentVariables["WINDIR"] = PathOf("windows");
         foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
-        return Process.Start(psi);
+        return psi;
     }
 
     private static void Link(string target, string link)

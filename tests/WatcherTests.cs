@@ -171,6 +171,7 @@ public class WatcherTests
         if (!watcher.HasExited)
         {
             watcher.Kill();
+            watcher.WaitForExit(10000);
         }
     }
 
@@ -303,7 +304,8 @@ public class WatcherTests
                 Answer("space");
                 WaitFor(() => WatcherStatuses(home).Length > 0, "the answer");
                 Assert.Equal(new[] { "PERMISSION_GRANTED" }, WatcherStatuses(home));
-                Assert.Null(UserRegistryValue(home, @"software\novell\zcm\systemupdate", "UsedPostponePermissionPrompts"));
+                // Mono writes its registry to disk a moment after the change.
+                WaitFor(() => UserRegistryValue(home, @"software\novell\zcm\systemupdate", "UsedPostponePermissionPrompts") == null, "the postpones cleared");
             }
             finally
             {
@@ -487,7 +489,7 @@ public class WatcherTests
             try
             {
                 WaitFor(() => WatcherLog(home).Contains("Reboot is suppressed. Hence do not initiate a reboot."), "the end of the nag");
-                Assert.Equal("1", UserRegistryValue(home, @"software\novell\zcm\systemupdate\reboot", "UsedPostponeRebootPrompts"));
+                WaitFor(() => UserRegistryValue(home, @"software\novell\zcm\systemupdate\reboot", "UsedPostponeRebootPrompts") == "1", "the count");
                 Assert.Equal("", Reboots(home));
             }
             finally

@@ -637,9 +637,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater {
 			 */
 			try
 			{
-				Process[] ZENUpdateWatcherProcesses = Process.GetProcessesByName("ZENUpdateWatcher");
-				// Under Mono the watcher runs as mono-sgen; its command line names the program.
-				if (ZENUpdateWatcherProcesses.Length == 0) ZENUpdateWatcherProcesses = Array.FindAll(Process.GetProcessesByName("mono-sgen"), w => File.Exists("/proc/" + w.Id + "/cmdline") && File.ReadAllText("/proc/" + w.Id + "/cmdline").Contains("ZENUpdateWatcher.exe"));
+				Process[] ZENUpdateWatcherProcesses = GetWatcherProcesses();
 				if( (ZENUpdateWatcherProcesses != null) && (ZENUpdateWatcherProcesses.Length > 0) )
 				{
 					foreach( Process p in ZENUpdateWatcherProcesses)
@@ -1061,13 +1059,19 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater {
 			return !isWatcherRunning();
 		}
 
+		private static Process[] GetWatcherProcesses()
+		{
+			Process[] watchers = Process.GetProcessesByName("ZENUpdateWatcher");
+			// Under Mono the watcher runs as mono-sgen; its command line names the program.
+			if (watchers.Length == 0) watchers = Array.FindAll(Process.GetProcessesByName("mono-sgen"), w => File.Exists("/proc/" + w.Id + "/cmdline") && File.ReadAllText("/proc/" + w.Id + "/cmdline").Contains("ZENUpdateWatcher.exe"));
+			return watchers;
+		}
+
 		private static bool isWatcherRunning()
 		{
 			try
 			{
-                                Process[] ZENUpdateWatcherProcesses = Process.GetProcessesByName("ZENUpdateWatcher");
-                                // Under Mono the watcher runs as mono-sgen; its command line names the program.
-                                if (ZENUpdateWatcherProcesses.Length == 0) ZENUpdateWatcherProcesses = Array.FindAll(Process.GetProcessesByName("mono-sgen"), p => File.Exists("/proc/" + p.Id + "/cmdline") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains("ZENUpdateWatcher.exe"));
+                                Process[] ZENUpdateWatcherProcesses = GetWatcherProcesses();
                                 return ((ZENUpdateWatcherProcesses != null) && (ZENUpdateWatcherProcesses.Length > 0));
                         }
                         catch (Exception)
