@@ -98,15 +98,6 @@ public class StandaloneUpdaterTests
         Shell("cd " + home.Prefix + " && wixl -o pkg/" + name + " p.wxs");
     }
 
-    private static int FreePort()
-    {
-        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     /// <summary>
     /// A certificate update of a registered device (it has an initial-web-service file); its
     /// commands come from the server, which knows the device, when there are no device
@@ -300,7 +291,7 @@ openssl ca -batch -config ca.cnf -cert ca.cert -keyfile ca.key -in https.csr -ou
         using (StubServer server = new StubServer())
         {
             CertificateUpdate(home, server);
-            string dead = "http://127.0.0.1:" + FreePort() + "/";
+            string dead = "http://127.0.0.1:" + ZenUpdaterJobTests.FreePort() + "/";
             string output;
             Assert.True(Run(home, "server=" + dead + "," + server.HttpUrl, out output) == 0, output);
             Assert.Contains("trying uri: " + dead + "talsario-systemupdate/\nattempting to ping the service to validate its up\nCould not ping service", output.Replace("\r", ""));

@@ -126,9 +126,7 @@ namespace Novell.Talsario.SystemUpdate.Utils
             StringBuilder pem = new StringBuilder();
             foreach (X509Certificate cert in certs)
             {
-                pem.Append("-----BEGIN CERTIFICATE-----" + Environment.NewLine +
-                    Convert.ToBase64String(cert.GetRawCertData(), Base64FormattingOptions.InsertLineBreaks) + Environment.NewLine +
-                    "-----END CERTIFICATE-----" + Environment.NewLine);
+                pem.Append(Pem("CERTIFICATE", cert.GetRawCertData()));
             }
             File.WriteAllText(path, pem.ToString());
         }
@@ -193,9 +191,7 @@ namespace Novell.Talsario.SystemUpdate.Utils
         {
             try
             {
-                File.WriteAllText(path, "-----BEGIN CERTIFICATE-----" + Environment.NewLine +
-                    Convert.ToBase64String(cert.RawData, Base64FormattingOptions.InsertLineBreaks) + Environment.NewLine +
-                    "-----END CERTIFICATE-----" + Environment.NewLine);
+                File.WriteAllText(path, Pem("CERTIFICATE", cert.RawData));
             }
             catch (Exception e)
             {
@@ -235,14 +231,22 @@ namespace Novell.Talsario.SystemUpdate.Utils
                 }
                 MemoryStream der = new MemoryStream();
                 WriteDer(der, 0x30, sequence.ToArray());
-                File.WriteAllText(keyOut, "-----BEGIN RSA PRIVATE KEY-----" + Environment.NewLine +
-                    Convert.ToBase64String(der.ToArray(), Base64FormattingOptions.InsertLineBreaks) + Environment.NewLine +
-                    "-----END RSA PRIVATE KEY-----" + Environment.NewLine);
+                File.WriteAllText(keyOut, Pem("RSA PRIVATE KEY", der.ToArray()));
             }
             catch (Exception e)
             {
                 throw new CertificateConfigureException("Unable to write private key to " + keyOut + ": " + e.Message);
             }
+        }
+
+        /// <summary>
+        /// The PEM block of the given label holding der.
+        /// </summary>
+        private static string Pem(string label, byte[] der)
+        {
+            return "-----BEGIN " + label + "-----" + Environment.NewLine +
+                Convert.ToBase64String(der, Base64FormattingOptions.InsertLineBreaks) + Environment.NewLine +
+                "-----END " + label + "-----" + Environment.NewLine;
         }
 
         private static byte[] Concat(byte[] first, byte[] second)
