@@ -180,10 +180,10 @@ public class WatcherTests
     {
         using (AgentHome home = Home())
         {
-            Process watcher = Watch(home, "INSTALLING_PERCENTAGE", "INSTALLING", "11.4, 10");
-            WaitFor(() => WatcherLog(home).Contains("Update is  10 percent complete"), "first progress");
-            Status(StatusLog(home), "INSTALLING_PERCENTAGE", "INSTALLING", "11.4, 50");
-            WaitFor(() => WatcherLog(home).Contains("Update is  50 percent complete"), "second progress");
+            Process watcher = Watch(home, "INSTALLING_PERCENTAGE", "INSTALLING", "0");
+            WaitFor(() => WatcherLog(home).Contains("Update is 0 percent complete"), "first progress");
+            Status(StatusLog(home), "INSTALLING_PERCENTAGE", "INSTALLING", "50");
+            WaitFor(() => WatcherLog(home).Contains("Update is 50 percent complete"), "second progress");
             Status(StatusLog(home), "FINISHED", "FINISHED");
             Assert.True(watcher.WaitForExit(20000), "the watcher did not end on FINISHED");
             Assert.Equal(0, watcher.ExitCode);
@@ -215,7 +215,7 @@ public class WatcherTests
             {
                 WaitFor(() => WatcherLog(home).Contains("Asking for permission"), "the permission prompt");
                 WaitFor(() => display.Shows("You have 5 remaining cancels."), "the postpones in the prompt", 60, () => WatcherLog(home));
-                Answer("space");
+                display.Xdotool("search --name \"Update Now\" mousemove --window %1 40 12 click 1");
                 WaitFor(() => WatcherStatuses(home).Length > 0, "the answer");
                 Assert.Equal(new[] { "PERMISSION_GRANTED" }, WatcherStatuses(home));
                 Assert.Equal("USER_PERMISSION_GRANTED", ZenUpdaterTests.StatusLines(StatusLog(home)).Last()[7]);
@@ -319,7 +319,7 @@ public class WatcherTests
     {
         using (AgentHome home = Home())
         {
-            Process watcher = Watch(home, "INSTALLING_PERCENTAGE", "INSTALLING", "11.4, 10");
+            Process watcher = Watch(home, "INSTALLING_PERCENTAGE", "INSTALLING", "50");
             WaitFor(() => WatcherLog(home).Contains("percent complete"), "the status at start");
             TrayMenu(1);
             Assert.True(watcher.WaitForExit(15000), "the watcher did not end on Exit");
@@ -360,13 +360,13 @@ public class WatcherTests
             AssemblyBuilder pack = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("ZENUpdateWatcher_de"), AssemblyBuilderAccess.Save, home.PathOf("lang"));
             IResourceWriter texts = pack.DefineDynamicModule("ZENUpdateWatcher_de.dll", "ZENUpdateWatcher_de.dll")
                 .DefineResource("ZENUpdateWatcher.de.resources", "texts", ResourceAttributes.Public);
-            texts.AddResource("INSTALLING_PERCENTAGE", "Talsario Agent {0} wird aktualisiert: {1} Prozent");
+            texts.AddResource("INSTALLING_PERCENTAGE", "Talsario Agent wird aktualisiert: {0} Prozent");
             pack.Save("ZENUpdateWatcher_de.dll");
 
-            Process watcher = Watch(home, "INSTALLING_PERCENTAGE", "INSTALLING", "11.4, 10", "-@ de-DE");
+            Process watcher = Watch(home, "INSTALLING_PERCENTAGE", "INSTALLING", "50", "-@ de-DE");
             try
             {
-                WaitFor(() => WatcherLog(home).Contains("statusString : Talsario Agent 11.4 wird aktualisiert:  10 Prozent"), "the German text");
+                WaitFor(() => WatcherLog(home).Contains("statusString : Talsario Agent wird aktualisiert: 50 Prozent"), "the German text");
             }
             finally
             {

@@ -562,7 +562,9 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
                ZenWin8UtilsUIWrapper.ShowToast(Res.getString("STATUS_TITLE"), statusString, icon.ToString(), true);
             }
 
-            updateWatcherIcon.ShowBalloonTip(5000, Res.getString("STATUS_TITLE"), statusString, icon);
+            // The balloon is a window of the thread that shows it, drawn only by the UI thread's
+            // message loop; status changes arrive on other threads.
+            BeginInvoke(new MethodInvoker(delegate { updateWatcherIcon.ShowBalloonTip(5000, Res.getString("STATUS_TITLE"), statusString, icon); }));
          }
 
          if (logStatus)
@@ -855,12 +857,12 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
             }
             else if (postponesLeft == 1)
             {
-               formattedMessage = Res.getFormattedString("PERMISSION_MSG_POSTPONES_ONE_REMAINING", timeoutMinutes, postponesLeft + "");
+               appendedMessage = "\r\n\r\n" + Res.getFormattedString("PERMISSION_MSG_POSTPONES_ONE_REMAINING", postponesLeft + "");
                appendedMessage = appendedMessage + "\r\n\r\n" + Res.getString("RESUME_UPDATE_LATER");
             }
             else
             {
-               formattedMessage = Res.getFormattedString("PERMISSION_MSG_POSTPONES_REMAINING", timeoutMinutes, postponesLeft + "");
+               appendedMessage = "\r\n\r\n" + Res.getFormattedString("PERMISSION_MSG_POSTPONES_REMAINING", postponesLeft + "");
                appendedMessage = appendedMessage + "\r\n\r\n" + Res.getString("RESUME_UPDATE_LATER");
             }
          }
@@ -1355,11 +1357,11 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
             }
             else if (postponesLeft == 1)
             {
-               formattedMessage = Res.getFormattedString("REBOOT_MSG_POSTPONES_ONE_REMAINING", timeoutMinutes, postponesLeft + "");
+               appendedMessage = "\n\n" + Res.getFormattedString("REBOOT_MSG_POSTPONES_ONE_REMAINING", postponesLeft + "");
             }
             else
             {
-               formattedMessage = Res.getFormattedString("REBOOT_MSG_POSTPONES_REMAINING", timeoutMinutes, postponesLeft + "");
+               appendedMessage = "\n\n" + Res.getFormattedString("REBOOT_MSG_POSTPONES_REMAINING", postponesLeft + "");
             }
          }
       }

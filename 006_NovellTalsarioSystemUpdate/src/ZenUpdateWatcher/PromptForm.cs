@@ -63,6 +63,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
             msgBox.Width = width;
             messagePanel.Height = height + msgBox.Location.Y;
             buttonsPanel.Location = new Point(0, messagePanel.Height);
+            flowLayoutPanel1.Height += oldHeight;
             //adjust the form size based on the messagebox height
             this.Height += oldHeight;
         }
