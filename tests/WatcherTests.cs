@@ -215,7 +215,7 @@ public class WatcherTests
             {
                 WaitFor(() => WatcherLog(home).Contains("Asking for permission"), "the permission prompt");
                 WaitFor(() => display.Shows("You have 5 remaining cancels."), "the postpones in the prompt", 60, () => WatcherLog(home));
-                display.Xdotool("search --name \"Update Now\" mousemove --window %1 40 12 click 1");
+                display.Xdotool("search --sync --onlyvisible --name \"Update Now\" sleep 0.5 mousemove --window %1 40 12 click 1");
                 WaitFor(() => WatcherStatuses(home).Length > 0, "the answer");
                 Assert.Equal(new[] { "PERMISSION_GRANTED" }, WatcherStatuses(home));
                 Assert.Equal("USER_PERMISSION_GRANTED", ZenUpdaterTests.StatusLines(StatusLog(home)).Last()[7]);
@@ -296,7 +296,7 @@ public class WatcherTests
             Process watcher = Watch(home, "AWAITING_PERMISSION", "AWAITING_PERMISSION");
             try
             {
-                WaitFor(() => display.Shows("You have 5 remaining cancels."), "the first prompt");
+                WaitFor(() => display.Shows("You have 5 remaining cancels."), "the first prompt", 60, () => WatcherLog(home));
                 Answer("Escape");
                 WaitFor(() => WatcherLog(home).Contains("Update postponed"), "the postpone");
                 TrayMenu(0);
