@@ -197,11 +197,18 @@ public class WatcherTests
         using (AgentHome home = Home())
         {
             Process watcher = Watch(home, "AWAITING_PERMISSION", "AWAITING_PERMISSION");
-            WaitFor(() => WatcherLog(home).Contains("Asking for permission"), "the permission prompt");
-            Status(StatusLog(home), "USER_PERMISSION_DENIED", "ABORTED");
-            Assert.True(watcher.WaitForExit(15000), "the watcher did not end on ABORTED");
-            Assert.Equal(0, watcher.ExitCode);
-            Assert.Empty(WatcherStatuses(home));
+            try
+            {
+                WaitFor(() => WatcherLog(home).Contains("Asking for permission"), "the permission prompt");
+                Status(StatusLog(home), "USER_PERMISSION_DENIED", "ABORTED");
+                Assert.True(watcher.WaitForExit(15000), "the watcher did not end on ABORTED\n" + WatcherLog(home));
+                Assert.Equal(0, watcher.ExitCode);
+                Assert.Empty(WatcherStatuses(home));
+            }
+            finally
+            {
+                Stop(watcher);
+            }
         }
     }
 
@@ -488,7 +495,7 @@ public class WatcherTests
             Process watcher = Watch(home, "AWAITING_REBOOT", "AWAITING_REBOOT", "", switches);
             try
             {
-                WaitFor(() => WatcherLog(home).Contains("Reboot is suppressed. Hence do not initiate a reboot."), "the end of the nag");
+                WaitFor(() => WatcherLog(home).Contains("Reboot is suppressed. Hence do not initiate a reboot."), "the end of the nag", 60, () => WatcherLog(home));
                 WaitFor(() => UserRegistryValue(home, @"software\novell\zcm\systemupdate\reboot", "UsedPostponeRebootPrompts") == "1", "the count");
                 Assert.Equal("", Reboots(home));
             }
