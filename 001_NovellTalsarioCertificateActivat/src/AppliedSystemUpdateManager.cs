@@ -42,13 +42,13 @@ namespace Novell.Talsario.CertificateActivator
         {
             get
             {
-                // A cached FileInfo is dropped if its file has disappeared. The default path is
-                // then rebuilt and its folder created again.
+                // A cached FileInfo is kept even if its file has disappeared, and its folder is
+                // created again when missing. The default path is built only when none is set.
                 if (updateCompletedFile != null)
                 {
                     updateCompletedFile.Refresh();
-                    if (!updateCompletedFile.Exists)
-                        updateCompletedFile = null;
+                    if (!updateCompletedFile.Exists && !updateCompletedFile.Directory.Exists)
+                        updateCompletedFile.Directory.Create();
                 }
                 if (updateCompletedFile == null)
                 {
@@ -77,8 +77,8 @@ namespace Novell.Talsario.CertificateActivator
                 if (updateInProcessFile != null)
                 {
                     updateInProcessFile.Refresh();
-                    if (!updateInProcessFile.Exists)
-                        updateInProcessFile = null;
+                    if (!updateInProcessFile.Exists && !updateInProcessFile.Directory.Exists)
+                        updateInProcessFile.Directory.Create();
                 }
                 if (updateInProcessFile == null)
                 {
