@@ -528,7 +528,7 @@ namespace Novell.Talsario.CertificateActivator
                     if (Arguments.ContainsKey("-p"))
                     {
                         string port = Arguments["-p"];
-                        if (!string.IsNullOrEmpty(port))
+                        if (!string.IsNullOrEmpty(port) && !port.Equals(CertificateConstants.PROXY_NOT_CONFIGURED, StringComparison.OrdinalIgnoreCase))
                         {
                             hostnamesList = Array.ConvertAll(hostnamesList, delegate(string baseUri)
                             {
