@@ -31,7 +31,7 @@ namespace Novell.Talsario.CertificateActivator
             if (string.IsNullOrEmpty(serverCN))
             {
                 CertificateActivatorLogger.Debug(CertificateActivator.COMPONENT_NAME,
-                    "Could not add hosts for cert subject : " + cert.Subject + " could not obtain common name.");
+                    "Could not add hosts for cert subject : " + (cert == null ? "null" : cert.Subject) + " could not obtain common name.");
                 return;
             }
 
