@@ -19,7 +19,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
             for (int counter = 0; counter < args.Length; counter++)
             {
                 string currArg = args[counter];
-                string[] split = currArg.Split('=');
+                string[] split = currArg.Split(new char[] { '=' }, 2);
                 if (split.Length == 2)
                 {							
                     string argument = split[0];
