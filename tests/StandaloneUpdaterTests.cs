@@ -40,7 +40,8 @@ public class StandaloneUpdaterTests
         home.Write("pkg/update_commands_response.xml", "<Commands xmlns=\"" + Ns + "\" xmlns:t=\"" + TypeNs + "\"><SystemUpdateCommand>" +
             "<t:CommandUID>c1</t:CommandUID><t:Command>" + home.PathOf("data", "a.txt") + ";" + home.PathOf("data", "b.txt") + "</t:Command>" +
             "<t:Type>FILE_MOVE</t:Type></SystemUpdateCommand></Commands>");
-        home.Write("pkg/install-commands-metadata.xml", "<metadata>\n<SystemUpdateCommand>\n<uID>c1</uID>\n<platform>windows</platform>\n</SystemUpdateCommand>\n</metadata>");
+        // The metadata's elements follow each other without whitespace.
+        home.Write("pkg/install-commands-metadata.xml", "<metadata><SystemUpdateCommand><uID>c1</uID><platform>windows</platform></SystemUpdateCommand></metadata>");
         home.Write("pkg/ostargets.xml", "<ostargets>" +
             "<ostarget><name>win7</name><arch>i686</arch><detect><file>/no/such/file</file></detect></ostarget>" +
             "<ostarget><name>win10</name><arch>x86_64</arch><detect><or><file>/no/such/file</file><not>" +

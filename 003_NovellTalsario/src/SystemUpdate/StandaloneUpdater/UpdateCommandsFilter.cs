@@ -165,6 +165,7 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
                 bool skipRead = reader.Read();
                 CommandMetadata currMetadata = null;
                 string nodeName = null;
+                bool advanced = false;
                 while (skipRead)
                 {
                     XmlNodeType nodeType = reader.NodeType;
@@ -224,6 +225,8 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
                                         currMetadata.TargetTypes = new List<string>(value.Split(';'));
                                     }
                                 }
+                                advanced = "arch".Equals(nodeName) || "uID".Equals(nodeName) || "platform".Equals(nodeName)
+                                    || "osIncludes".Equals(nodeName) || "osExcludes".Equals(nodeName) || "targetType".Equals(nodeName);
                                 
                                 break;
                             }
@@ -242,7 +245,15 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
 
                     }
 
-                    skipRead = reader.Read();
+                    if (advanced)
+                    {
+                        advanced = false;
+                        skipRead = !reader.EOF;
+                    }
+                    else
+                    {
+                        skipRead = reader.Read();
+                    }
                 }
             }            
 
