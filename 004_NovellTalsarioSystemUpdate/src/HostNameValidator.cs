@@ -38,9 +38,9 @@ namespace Novell.Talsario.SystemUpdate
             }
             else
             {
-                // One side is a single label and the other has several. Containment in either
-                // direction is enough, so "host" matches "host.example.com".
-                if (!commonName.Contains(hostName) && !hostName.Contains(commonName))
+                // One side is a single label and the other has several. The single label must
+                // equal the first label of the other, so "host" matches "host.example.com".
+                if (!commonNames[0].Equals(hostNames[0]))
                 {
                     return false;
                 }
