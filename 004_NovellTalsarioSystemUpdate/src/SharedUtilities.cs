@@ -199,10 +199,17 @@ namespace Novell.Talsario.SystemUpdate
                         reader.Name.Equals(settingName,
                         StringComparison.OrdinalIgnoreCase))
                     {
-                        // Read until we hit a text element
+                        if (reader.IsEmptyElement)
+                        {
+                            break;
+                        }
+                        // Read until we hit a text element or the end of this one
                         while (reader.Read() &&
-                                reader.NodeType != XmlNodeType.Text);
-                        settingValue = reader.Value;
+                                reader.NodeType != XmlNodeType.Text && reader.NodeType != XmlNodeType.EndElement);
+                        if (reader.NodeType == XmlNodeType.Text)
+                        {
+                            settingValue = reader.Value;
+                        }
                         break;
                     }
                 }
@@ -484,15 +491,15 @@ namespace Novell.Talsario.SystemUpdate
             process.StartInfo = psi;
             process.Start();
 
-            // Standard output is read only after exit. A child that writes more than the pipe
-            // buffer holds can block on the full pipe, and the wait never returns.
+            // Standard output is read to the end before waiting for exit, so the child cannot
+            // block on a full pipe.
+            output = process.StandardOutput.ReadToEnd();
             while (!process.HasExited)
             {
                 process.WaitForExit();
             }
 
             sw.Stop();
-            output = process.StandardOutput.ReadToEnd();
             return process.ExitCode;
         }
 
@@ -778,10 +785,10 @@ namespace Novell.Talsario.SystemUpdate
 
             status = UpdateStatus.UNKNOWN;
             message = StatusMessage.UNKNOWN;
-            if (items != null)
+            if (items != null && items.Length > 8)
             {
                 // The status is taken from the ninth bracketed field and the message from the
-                // eighth. A line with fewer than nine brackets throws IndexOutOfRangeException,
+                // eighth. A line with fewer than nine brackets leaves both unknown,
                 // and an unknown status name throws from Enum.Parse.
                 status = (UpdateStatus)Enum.Parse(typeof(UpdateStatus), items[8]);
                 if (items.Length > 1)

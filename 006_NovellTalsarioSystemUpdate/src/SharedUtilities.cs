@@ -761,10 +761,10 @@ namespace Novell.Talsario.SystemUpdate
 
             status = UpdateStatus.UNKNOWN;
             message = StatusMessage.UNKNOWN;
-            if (matchString != null)
+            if (matchString != null && matchString.Length > 8)
             {
                 // Fields are positional: the ninth bracketed field holds the status and the eighth
-                // the message, so a line with fewer than nine fields throws out of this method,
+                // the message, so a line with fewer than nine fields leaves both unknown,
                 // whereas an unknown message name is swallowed.
                 status = (UpdateStatus)Enum.Parse(typeof(UpdateStatus), matchString[8]);
                 if (matchString.Length > 1)
