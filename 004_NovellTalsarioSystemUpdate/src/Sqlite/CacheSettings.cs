@@ -45,7 +45,7 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
                 // The efefctive way of dealing with problem was not to use the
                 // Novell/Talsario sub-directory structure but have something simple
                 // for example "cache/ZenCache".
-                dir = Path.Combine(BuildConfig.CACHE_PATH, "ZenCache").Replace('/', '\\');
+                dir = Path.Combine(BuildConfig.CACHE_PATH, "ZenCache").Replace('/', Path.DirectorySeparatorChar);
 
                 return dir;
             }
