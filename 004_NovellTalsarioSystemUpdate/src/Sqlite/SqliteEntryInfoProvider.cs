@@ -200,6 +200,7 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 							if (i == 0 && (sqlEx.Error == SqliteError.ERROR || sqlEx.Error == SqliteError.NOTADB))
 							{
 								retry = true;
+								result = false;
 							}
 							else
 							{
@@ -712,7 +713,7 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 						{
 							selectCommand.CommandText = String.Format(
 								"update EntryDescriptor set value = '{0}' where id = {1}" ,
-								DateTime.UtcNow,
+								Convert.ToString(DateTime.UtcNow, DateTimeFormatInfo.InvariantInfo),
 								lastAccessTimeDescId);
 							int rowsAffected = selectCommand.ExecuteNonQuery();
 							success = (rowsAffected == 1);
@@ -929,8 +930,9 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 			CacheEntry nce = null;
 			IDbCommand cmd = dbConn.CreateCommand();
             cmd.CommandText =	String.Format("select e.id as entryId, e.localPath, d.id as descriptorId, d.name, d.value, d.owner from Entry e, EntryDescriptor d" + 
-											  " where e.id = d.entryId and e.key='{0}'",
+											  " where e.id = d.entryId and e.key='{0}' and e.owner=@owner",
 												EscapeString(key));
+			((SqliteCommand)cmd).Parameters.AddWithValue("@owner", owner.RemoteId);
            
 			using (IDataReader rs = cmd.ExecuteReader())
 			{
@@ -949,7 +951,7 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 					}
 				}
 			}
-			return nce.LocalPath;
+			return nce != null ? nce.LocalPath : null;
 		}		
 		
         public string CacheDirectory
