@@ -13,8 +13,8 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 	{
 		/// <summary>
 		/// Serializers are cached because building an XmlSerializer is costly. Keys are built from
-		/// Type.Name only, so types with the same simple name in different namespaces share one
-		/// entry.
+		/// Type.FullName, so types with the same simple name in different namespaces get separate
+		/// entries.
 		/// </summary>
 		private static Hashtable serializerTable = new Hashtable();
 
@@ -197,7 +197,7 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 			if(type == null) { return null; }
 
 			XmlSerializer retSerializer = null;
-			string serializeKey = type.Name;
+			string serializeKey = type.FullName;
 
 			// The lookup and the store hold the lock separately, so two threads may both build a
 			// serializer; the last one stored is kept.
@@ -221,11 +221,11 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 			if(types == null) { return GetSerializerForType(type); }
 
 			XmlSerializer retSerializer = null;
-			string serializeKey = type.Name;
+			string serializeKey = type.FullName;
 
 			foreach(Type extraType in types)
 			{
-				serializeKey += "_" + extraType.Name;
+				serializeKey += "_" + extraType.FullName;
 			}
 
 			lock(serializerTable) {
@@ -249,7 +249,7 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 			if(defaultNamespace == null) { return GetSerializerForType(type); }
 
 			XmlSerializer retSerializer = null;
-			string serializeKey = type.Name + "_" + defaultNamespace;
+			string serializeKey = type.FullName + "_" + defaultNamespace;
 
 			lock(serializerTable) {
 				retSerializer = (XmlSerializer) serializerTable[serializeKey];
@@ -269,20 +269,19 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 		public static XmlSerializer GetSerializerForType(Type type, XmlAttributeOverrides overrides, Type[] extraTypes, XmlRootAttribute root, string defaultNamespace) 
 		{
 			XmlSerializer retSerializer = null;
-			string serializeKey = type.Name;
+			string serializeKey = type.FullName;
 
 			if(extraTypes != null)
 			{
 				foreach(Type extraType in extraTypes)
 				{
-					serializeKey += "_" + extraType.Name;
+					serializeKey += "_" + extraType.FullName;
 				}
 			}
 			if(root != null)
 			{
-				// Only the root's Namespace goes into the key, not its ElementName, so roots that
-				// differ only in name share one cached serializer.
-				serializeKey += "_" + root.Namespace;
+				// Both the root's ElementName and Namespace go into the key.
+				serializeKey += "_" + root.ElementName + "_" + root.Namespace;
 			}
 			if(defaultNamespace != null)
 			{
@@ -295,16 +294,8 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 
 			if(retSerializer == null)
 			{
-				if(root != null)
-				{
-					retSerializer = new XmlSerializer(type, overrides, extraTypes, root, defaultNamespace);
-				}
-				else
-				{
-					// Without a root, overrides, extraTypes and defaultNamespace are ignored, but
-					// extraTypes and defaultNamespace still change the key.
-					retSerializer = new XmlSerializer(type);
-				}
+				// Without a root, the type's own root is used.
+				retSerializer = new XmlSerializer(type, overrides, extraTypes, root, defaultNamespace);
 
 				lock(serializerTable) {
 					serializerTable[serializeKey] = retSerializer;
@@ -319,9 +310,8 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 			if(overrides == null) { return GetSerializerForType(type); }
 
 			XmlSerializer retSerializer = null;
-			// The key ignores the overrides, so this may return a serializer built without them,
-			// and a serializer built with overrides then answers the plain type lookup.
-			string serializeKey = type.Name;
+			// The key holds both the type and the overrides instance.
+			object serializeKey = new DictionaryEntry(type, overrides);
 
 			lock(serializerTable) {
 				retSerializer = (XmlSerializer) serializerTable[serializeKey];
@@ -341,20 +331,20 @@ namespace Novell.Talsario.SystemUpdate.Sqlite
 		private static XmlSerializer GetSerializerForType(Type type, Type[] types, XmlRootAttribute root) 
 		{
 			XmlSerializer retSerializer = null;
-			string serializeKey = type.Name;
+			string serializeKey = type.FullName;
 
 			if(root != null)
 			{
 				// The namespace is added before the extra types; the public overloads add extra
 				// types first, so the same inputs can give different key orders.
-				serializeKey += "_" + root.Namespace;
+				serializeKey += "_" + root.ElementName + "_" + root.Namespace;
 			}
 
 			if(types != null)
 			{
 				foreach(Type extraType in types)
 				{
-					serializeKey += "_" + extraType.Name;
+					serializeKey += "_" + extraType.FullName;
 				}
 			}
 
