@@ -295,17 +295,20 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
                         outThread.Start();
                         errThread.Start();
                     }
-                    // A timeout does not stop the wait on the reader threads below; the Joins can
-                    // still block until the child closes its streams.
-                    p.WaitForExit(theTimeout);
+                    // The reader threads are only joined below when the process exited within
+                    // the timeout.
+                    bool exited = p.WaitForExit(theTimeout);
                     if (logfile != null)
                     {
                         try
                         {
                             // Joining before writing makes sure outputText and errorText hold the
                             // complete output.
-                            outThread.Join();
-                            errThread.Join();
+                            if (exited)
+                            {
+                                outThread.Join();
+                                errThread.Join();
+                            }
                             //execution of the target process has completed, time to record the output
                             File.AppendAllText(logfile, String.Format("Running '{0}' with arguments '{1}'\nStandard Output:\n", process, arguments),
                                 Encoding.UTF8);                            
