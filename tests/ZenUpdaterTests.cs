@@ -53,6 +53,28 @@ public class ZenUpdaterTests
         }
     }
 
+    /// <summary>
+    /// A move whose source is missing fails the update, and with DO_NOT_BACKUP the existing target
+    /// stays as it was.
+    /// </summary>
+    [Fact]
+    public void FileMoveWithoutItsSourceKeepsTheTarget()
+    {
+        using (AgentHome home = new AgentHome())
+        {
+            string target = home.Write("data/b.txt", "b");
+            string control = home.Write("update.xml", ControlFile(Command("FILE_MOVE", home.PathOf("data", "a.txt") + ";" + target,
+                ZenUpdaterJobTests.Options("<DO_NOT_BACKUP/>"))));
+            string log = home.PathOf("status.log");
+
+            string output;
+            home.Run("zenupdater.exe", "-c " + control + " -f " + log + " -g " + DeviceId + " -w", out output);
+
+            Assert.Equal("b", File.ReadAllText(target));
+            Assert.Equal(new[] { "ERROR_MOVING_FILE", "ERROR_DURING_INSTALL" }, StatusLines(log).Where(l => l[8] != "INSTALLING").Select(l => l[7]).ToArray());
+        }
+    }
+
     [Fact]
     public void SampleControlFileIsWrittenAndAccepted()
     {

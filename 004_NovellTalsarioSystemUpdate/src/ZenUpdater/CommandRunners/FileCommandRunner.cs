@@ -167,6 +167,8 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
 							// are applied to the new file once it is copied in.
 							if (dont_backup)
 							{
+								if (!File.Exists(sourceFile))
+									throw new FileNotFoundException("Could not find source file '" + sourceFile + "'.", sourceFile);
 								debugMessage("File '" + target + "'already exists, deleting existing file");
 								this._deleteFile(target);
 
@@ -426,9 +428,19 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
                 debugMessage("looking in " + dir.FullName + " for " + match);
 
                 // The match uses standard wildcard rules and looks only at the top level, not
-                // recursively. A missing folder makes this call throw, and nothing here catches
-                // it.
-                DirectoryInfo[] matches = dir.GetDirectories(match);
+                // recursively. A missing folder makes this call throw, and the command then fails
+                // with an error status.
+                DirectoryInfo[] matches;
+                try
+                {
+                    matches = dir.GetDirectories(match);
+                }
+                catch (Exception e)
+                {
+                    debugMessage("Exception deleting directory matches: " + e.Message);
+                    setStatus(UpdateStatus.ERROR, StatusMessage.ERROR_DELETING_FILE, new string[] { zenupdateFile, e.Message });
+                    return false;
+                }
 
                 //delete all the matching directories
                 foreach (DirectoryInfo directory in matches)
