@@ -123,7 +123,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
 
 		private void MarkRebootlessSystemUpdate()
 		{
-			int regResult=0;
+			IntPtr regResult=IntPtr.Zero;
 			RegResult createOpenResult = RegResult.CreatedNewKey;
 			IntPtr securityAttributes = IntPtr.Zero;
 			try
@@ -186,7 +186,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
 		[DllImport("advapi32.dll", CharSet = CharSet.Auto)]
 		static extern int RegCreateKeyEx(IntPtr hKey, string lpSubKey,
 			int Reserved, string lpClass, RegOption dwOptions, RegSAM samDesired,
-			IntPtr lpSecurityAttributes, out int phkResult, out RegResult lpdwDisposition); 
+			IntPtr lpSecurityAttributes, out IntPtr phkResult, out RegResult lpdwDisposition); 
 
 		#endregion externs
 	}
