@@ -66,8 +66,9 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
         public bool startService()
         {
             bool ret = true;
+            bool allStarted = true;
             // The command text is a semicolon-separated list of service names; each one is started
-            // in turn, and a later success overwrites an earlier failure in the returned value.
+            // in turn, and any service that fails makes the returned value false.
             string[] services = command.command.Split(';');
             foreach (string service in services)
             {
@@ -94,10 +95,14 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
                                     {
                                         sc.Start();
                                     }
-                                    // This wait has no timeout, so a service that never reaches
-                                    // Running blocks this thread.
-                                    sc.WaitForStatus(ServiceControllerStatus.Running);
+                                    // This wait times out, so a service that never reaches
+                                    // Running goes to the retry path.
+                                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(SERVICE_CONTROL_TIMEOUT_SECONDS));
                                     debugMessage(service + " started");
+                                }
+                                catch (System.ServiceProcess.TimeoutException)
+                                {
+                                    throw;
                                 }
                                 catch (Exception ex1)
                                 {
@@ -156,6 +161,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
                 }
                 if (ret == false)
                 {
+                    allStarted = false;
                     // When no exception was recorded, the failure came from getService returning
                     // null, which is reported as a missing service.
                     if (ex != null)
@@ -168,7 +174,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
                     }
                 }
             }
-            return ret;
+            return allStarted;
         }
 
         /// <summary>
@@ -201,6 +207,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
         {
             UInt32 pid = 0;
             bool ret = true;
+            bool allStopped = true;
             string[] services = command.command.Split(';');
 
             bool optionFound = false;
@@ -391,6 +398,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
                 }
                 if (ret == false)
                 {
+                    allStopped = false;
                     if (ex != null)
                     {
                         setStatus(UpdateStatus.ERROR, StatusMessage.ERROR_STOPPING_SERVICE, new string[] { service, ex.Message });
@@ -401,7 +409,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
                     }
                 }
             }
-            return ret;
+            return allStopped;
         }
 
         /// <summary>
