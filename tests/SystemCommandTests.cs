@@ -198,7 +198,7 @@ public class SystemCommandTests
             int exit = Update(home, "", out log, WithContent("MSI", "${content.0.path}", "setup.exe", home.Prefix,
                 Options("<PRODUCT_INFO ProductName='Test Product' ProductVersion='1.5'/>", "/quiet")));
             Assert.Equal(0, exit);
-            Assert.Equal("/quiet", File.ReadAllText(home.PathOf("setup-args")).Trim());
+            Assert.Equal("/quiet INSTALLDRIVERS=0", File.ReadAllText(home.PathOf("setup-args")).Trim());
             Assert.Equal("FINISHED", LastStatus(log));
         }
     }

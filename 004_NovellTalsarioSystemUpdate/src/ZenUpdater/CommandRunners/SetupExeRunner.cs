@@ -120,11 +120,11 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
             bool ret = true;
             String file = resolveString(command.command);
             String options = cmd_options;
-            options = resolveString(options);
+            options = resolveString(options) + getZESMInstallParam();
             debugMessage("Calling setup.exe");
             debugMessage("Installdrivers parameter to zesm setup.exe = " + options);
-            // The installer arguments come only from the command; getZESMInstallParam is not
-            // called here.
+            // The installer arguments come from the command, followed by the value from
+            // getZESMInstallParam.
             ret = installMSI(file, options);
             return ret;
         }
