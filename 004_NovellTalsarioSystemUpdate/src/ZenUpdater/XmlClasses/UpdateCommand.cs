@@ -126,7 +126,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.XmlClasses
     {
 		private String _command;
 		/// <summary>
-		/// parseOldOption lower-cases the whole token and looks it up here, so entries must be
+		/// parseOldOption lower-cases the name part of each token (before any ':') and looks it up here, so entries must be
 		/// lower case. Tokens not found become command arguments.
 		/// </summary>
 		public static List<String> optionsNameList;
@@ -399,7 +399,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.XmlClasses
 					if (optionStr.Trim().Length == 0)
 						continue;
 
-					if (optionsNameList.Contains(optionStr.ToLower()))
+					if (optionsNameList.Contains(optionStr.Split(':')[0].ToLower()))
 					{
 						Dictionary<String, String> attributes = new Dictionary<string, string>();
 
