@@ -17,6 +17,7 @@ public class ServerTests
         using (StubServer server = new StubServer())
         {
             server.AddDevice(DeviceId, "device-password", home, UpdateId);
+            string url = server.TrustedBy(home);
             string source = home.Write("data/a.txt", "a");
             string control = home.Write("update.xml", ZenUpdaterTests.ControlFile(
                 ZenUpdaterTests.Command("FILE_MOVE", source + ";" + home.PathOf("data", "b.txt"))));
@@ -24,7 +25,7 @@ public class ServerTests
 
             string output;
             int exit = home.Run("zenupdater.exe", "-c " + control + " -f " + log + " -g " + DeviceId + " -w -u " +
-                server.HttpsUrl + "talsario-systemupdate/", out output);
+                url + "talsario-systemupdate/", out output);
 
             Assert.True(exit == 0, output);
             // The first status goes out once more when the service is first reached.

@@ -304,8 +304,9 @@ openssl ca -batch -config ca.cnf -cert ca.cert -keyfile ca.key -in https.csr -ou
 
     /// <summary>
     /// The zone CA has expired, and the server's chain with it: only -a with that CA lets the
-    /// certificate update reach the server of closest_servers.txt, whose commands then run and to
-    /// which zenupdater reports. Without -a the package has no commands to fall back on.
+    /// certificate update reach the server of closest_servers.txt, whose commands then run;
+    /// zenupdater, which accepts no such chain, sends it no status. Without -a the package has no
+    /// commands to fall back on.
     /// </summary>
     [Theory]
     [InlineData(true, 0)]
@@ -323,8 +324,7 @@ openssl ca -batch -config ca.cnf -cert ca.cert -keyfile ca.key -in https.csr -ou
             string output;
             Assert.True(Run(home, accept ? "-a " + ca : "", out output) == exit, output);
             Assert.Equal(accept, File.Exists(home.PathOf("data", "b.txt")));
-            string statuses = server.PathOf("statuses", DeviceId, CertUpdateId);
-            Assert.Equal(accept ? "FINISHED" : null, File.Exists(statuses) ? File.ReadAllLines(statuses).Last().Split('\t')[0] : null);
+            Assert.False(File.Exists(server.PathOf("statuses", DeviceId, CertUpdateId)));
         }
     }
 

@@ -68,6 +68,18 @@ public sealed class StubServer : IDisposable
         }
     }
 
+    /// <summary>
+    /// Makes the user of the install tree trust the server's CA, as a device trusts its zone's, and
+    /// gives the HTTPS base URL by the name its certificate passes under (Mono matches no IP address).
+    /// </summary>
+    public string TrustedBy(AgentHome home)
+    {
+        ProcessStartInfo sync = new ProcessStartInfo("cert-sync", "--user " + PathOf("ca", "ca.cert")) { UseShellExecute = false, RedirectStandardOutput = true };
+        sync.EnvironmentVariables["HOME"] = home.PathOf("home");
+        Process.Start(sync).WaitForExit();
+        return HttpsUrl.Replace("127.0.0.1", "localhost");
+    }
+
     public void Dispose()
     {
         try

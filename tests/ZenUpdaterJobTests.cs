@@ -95,13 +95,14 @@ public class ZenUpdaterJobTests
         using (StubServer server = new StubServer())
         {
             server.AddDevice(DeviceId, "device-password", home, UpdateId);
+            string url = server.TrustedBy(home);
             string control = home.Write("update.xml", ControlFile(Command("FILE_DELETE", home.Write("data/a.txt", "a"))));
             // The folder of the status log does not exist yet when the first debug line is written.
             string log = home.PathOf("new", "status.log");
             string dead = "http://127.0.0.1:" + FreePort() + "/talsario-systemupdate/";
             string output;
             int exit = home.Run("zenupdater.exe", "-c " + control + " -f " + log + " -g " + DeviceId + " -w -v -u \"" + dead + ";" +
-                server.HttpsUrl + "talsario-systemupdate/\"", out output);
+                url + "talsario-systemupdate/\"", out output);
 
             Assert.True(exit == 0, output);
             Assert.Equal("ZENUpdater starting", StatusLines(log)[0][9]);
@@ -143,13 +144,14 @@ public class ZenUpdaterJobTests
         using (StubServer server = new StubServer())
         {
             server.AddDevice(DeviceId, "device-password", home);
+            string authority = new Uri(server.TrustedBy(home)).Authority;
             home.Write("conf/security/server.passphrase", "server-pass\n");
             // The device's configuration servers, in host:port form, follow the command's IPLIST.
-            home.Write("logs/system-update/" + RemintId + "/configuration-servers.txt", "Configuration servers\n\n" + new Uri(server.HttpsUrl).Authority + "\n");
+            home.Write("logs/system-update/" + RemintId + "/configuration-servers.txt", "Configuration servers\n\n" + authority + "\n");
             string output;
             int exit = Update(home, RemintId, "", out output, Command("CREATECSR", "CREATECSR", Options(
                 "<ROLE NAME='ZEN_SERVER'/><CA TYPE='Internal'/><CERT_INFO KEYLENGTH='2048' CN='server.example'/><IPLIST IP='" +
-                new Uri(server.HttpsUrl).Authority + "'/><CAServer GUID='ca-server'/>")));
+                authority + "'/><CAServer GUID='ca-server'/>")));
 
             Assert.True(exit == 0, output);
             X509Certificate2 signed = new X509Certificate2(home.PathOf("conf", "security", RemintId, "server.cert.tmp"));

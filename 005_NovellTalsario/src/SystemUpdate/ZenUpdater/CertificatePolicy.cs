@@ -43,9 +43,9 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater
 
             if (requireValidCerts == false)
             {
-                // if we are in this path then the callback is set, but we don't want to use valid certs
-                // so we need to just set this to true and not worry
-                retVal = true;
+                // if we are in this path then the callback is set, but we don't want to use known certs
+                // so we only accept certificates that pass the standard platform validation
+                retVal = (sslPolicyErrors == System.Net.Security.SslPolicyErrors.None);
             }
             else  // requireCerts == true
             {
