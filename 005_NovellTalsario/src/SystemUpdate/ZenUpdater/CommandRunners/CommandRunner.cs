@@ -313,8 +313,11 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
                         try
                         {
                             // make sure reads are completed
-                            outThread.Join();
-                            errThread.Join();
+                            if (app.HasExited)
+                            {
+                                outThread.Join();
+                                errThread.Join();
+                            }
 
                             File.AppendAllText(logfile, String.Format("Running '{0}' with arguments '{1}'\nStandard Output:\n", process, arguments), Encoding.UTF8);
                             File.AppendAllText(logfile, outputText, Encoding.UTF8);
