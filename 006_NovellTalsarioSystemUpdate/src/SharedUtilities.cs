@@ -186,10 +186,17 @@ namespace Novell.Talsario.SystemUpdate
                 {
                     if (reader.NodeType == XmlNodeType.Element && reader.Name.Equals(settingName, StringComparison.OrdinalIgnoreCase))
                     {
-                        while (reader.Read() && reader.NodeType != XmlNodeType.Text);
+                        if (reader.IsEmptyElement)
+                        {
+                            break;
+                        }
+                        while (reader.Read() && reader.NodeType != XmlNodeType.Text && reader.NodeType != XmlNodeType.EndElement);
                         // The first element whose name matches, ignoring case, wins, wherever it
                         // sits in the file.
-                        settingValue = reader.Value;
+                        if (reader.NodeType == XmlNodeType.Text)
+                        {
+                            settingValue = reader.Value;
+                        }
                         break;
                     }
                 }
@@ -479,15 +486,15 @@ namespace Novell.Talsario.SystemUpdate
             proc.StartInfo = info;
             proc.Start();
 
-            // Standard output is read only after exit, so a child writing more than the pipe
-            // buffer can block before exiting.
+            // Standard output is read before waiting, so a child writing more than the pipe
+            // buffer cannot block before exiting.
+            output = proc.StandardOutput.ReadToEnd();
             while (proc.HasExited == false)
             {
                 proc.WaitForExit();
             }
             sw.Stop();
 
-            output = proc.StandardOutput.ReadToEnd();
             return proc.ExitCode;
         }
 
