@@ -91,7 +91,7 @@ namespace Novell.Talsario.SystemUpdate.Utils
                 string key = line.Substring(0, index).Trim();
                 string value = line.Substring(index + 1).Trim();
 
-                if ((value.StartsWith("\"") && value.EndsWith("\"")) || (value.StartsWith("'") && value.EndsWith("'")))
+                if (value.Length >= 2 && ((value.StartsWith("\"") && value.EndsWith("\"")) || (value.StartsWith("'") && value.EndsWith("'"))))
                 {
                     value = value.Substring(1, value.Length - 2);
                 }
