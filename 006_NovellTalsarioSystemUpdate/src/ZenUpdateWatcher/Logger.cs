@@ -181,8 +181,8 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
         }
 
         /// <summary>
-        /// Appends to the named file. A missing file reroutes the message to the default log, and a
-        /// write failure is rethrown after being printed.
+        /// Appends to the named file. A missing file reroutes the message to the default log, a
+        /// missing default log is created again, and a write failure is rethrown after being printed.
         /// </summary>
         public static void logMessage(string msg, string logger)
         {
@@ -194,7 +194,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
                 return;
             }
 
-            if (!isFileExist(logger))
+            if (!isFileExist(logger) && !(LOGGER_INITIALIZED && logger == logFile))
             {
                 logMessage("Invalid log file path provided to log the message. Hence it is redirected to default log file. " + msg);
                 return;
