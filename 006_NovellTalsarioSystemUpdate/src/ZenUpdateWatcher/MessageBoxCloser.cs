@@ -50,7 +50,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
             // "#32770" is the system dialog class that MessageBox windows use; windows of other
             // classes are not closed.
             if (sb.ToString() != "#32770")
-                return false;
+                return true;
             // SendMessage waits until the dialog has handled WM_CLOSE before enumeration moves on.
             SendMessage(hWnd, 0x0010/*WM_CLOSE*/, IntPtr.Zero, IntPtr.Zero);
             return true;
