@@ -23,13 +23,13 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater
         #endregion
         #region win32 apis
         [DllImport("Advapi32.dll", SetLastError = true)]
-        private static extern bool OpenProcessToken(int pHandle, int desired, ref int accessTok);
+        private static extern bool OpenProcessToken(IntPtr pHandle, int desired, ref IntPtr accessTok);
 
         [DllImport("Advapi32.dll", SetLastError = true)]
         private static extern bool LookupPrivilegeValue(string computer, string privName, ref LUID luid);
 
         [DllImport("Advapi32.dll", SetLastError = true)]
-        private static extern bool AdjustTokenPrivileges(int hToken, bool disableAll, ref TOKEN_PRIVILEGES tkp, int bufferLen,
+        private static extern bool AdjustTokenPrivileges(IntPtr hToken, bool disableAll, ref TOKEN_PRIVILEGES tkp, int bufferLen,
             int prevState, int prevStateSizeOut);
 
         [DllImport("Advapi32.dll", SetLastError = true)]
@@ -103,11 +103,11 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater
         private bool setShutdownPrivilege()
         {
 
-            int hToken = 0;
+            IntPtr hToken = IntPtr.Zero;
             TOKEN_PRIVILEGES tkp = new TOKEN_PRIVILEGES();
 
             // -1 is the pseudo-handle for the current process.
-            bool val = OpenProcessToken(-1, TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref hToken);
+            bool val = OpenProcessToken(new IntPtr(-1), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, ref hToken);
             if (!val)
             {
                 int errCode = Marshal.GetLastWin32Error();
