@@ -1123,7 +1123,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
       [DllImport("advapi32.dll", EntryPoint = "RegCreateKeyEx", SetLastError = true)]
       public static extern int RegCreateKeyEx(IntPtr hKey, string lpSubKey, int Reserved,
                string lpClass, Form1.RegOption dwOptions, Form1.RegSAM samDesired, 
-               IntPtr lpSecurityAttributes, out int phkResult, out Form1.RegResult lpdwDisposition);
+               IntPtr lpSecurityAttributes, out IntPtr phkResult, out Form1.RegResult lpdwDisposition);
 
       [DllImport("user32", EntryPoint = "SetForegroundWindow")]
       public static extern int SetForegroundWindow(IntPtr hwnd);
@@ -1140,7 +1140,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdateWatcher
          {
             IntPtr subKeyHandle = IntPtr.Zero;
             RegResult dwStatus = RegResult.CreatedNewKey;
-            int result = 0;
+            IntPtr result = IntPtr.Zero;
             // The key is created with REG_OPTION_VOLATILE, so the reboot postpone count lasts only
             // until the user hive is unloaded and starts again from zero after a restart. If the
             // key already exists, RegCreateKeyEx opens it as it is and ignores the option. The
