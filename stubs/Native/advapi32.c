@@ -27,7 +27,7 @@ char *winstub_session_user(int session);
 static int32_t next_key = 0;
 
 int32_t RegCreateKeyEx(intptr_t key, const char *subkey, int32_t reserved, const char *class_name, int32_t options,
-    int32_t access, void *security, int32_t *result, int32_t *disposition)
+    int32_t access, void *security, intptr_t *result, int32_t *disposition)
 {
     char *root;
     const char *store = getenv("MONO_REGISTRY_PATH");
@@ -50,7 +50,7 @@ int32_t RegCreateKeyEx(intptr_t key, const char *subkey, int32_t reserved, const
     return failed ? errno : ERROR_SUCCESS;
 }
 
-int32_t OpenProcessToken(int32_t process, int32_t access, int32_t *token)
+int32_t OpenProcessToken(intptr_t process, int32_t access, intptr_t *token)
 {
     *token = 1;
     errno = 0;
@@ -71,7 +71,7 @@ int32_t LookupPrivilegeValue(const char *system, const char *name, int32_t luid[
 }
 
 /* Succeeds; the last error tells whether the privilege was held, as on Windows. */
-int32_t AdjustTokenPrivileges(int32_t token, int32_t disable_all, void *privileges, int32_t length, int32_t previous, int32_t previous_length)
+int32_t AdjustTokenPrivileges(intptr_t token, int32_t disable_all, void *privileges, int32_t length, int32_t previous, int32_t previous_length)
 {
     errno = geteuid() == 0 ? 0 : ERROR_NOT_ALL_ASSIGNED;
     return 1;
