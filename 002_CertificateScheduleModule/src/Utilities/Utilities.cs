@@ -230,15 +230,14 @@ namespace CertificateScheduleModule.Utilities
             process.StartInfo = psi;
             process.Start();
 
-            // Polling in one-second steps; standard output is read only after exit, so a process
-            // that fills the redirected output pipe can block before exiting.
+            // Standard output is read to the end before polling for exit in one-second steps, so
+            // a process cannot block on a full output pipe.
+            output = process.StandardOutput.ReadToEnd();
             while (!process.HasExited)
             {
                 process.WaitForExit(1000);
             }
             sw.Stop();
-            // ReadToEnd runs after exit, so the whole output is returned at once.
-            output = process.StandardOutput.ReadToEnd();
             int result = process.ExitCode;
             return result;
         }
