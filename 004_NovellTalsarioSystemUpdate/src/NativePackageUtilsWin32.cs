@@ -153,7 +153,7 @@ namespace Novell.Talsario.SystemUpdate
 			StringBuilder nameBuf = new StringBuilder(bufLength);
 			StringBuilder versionBuf = new StringBuilder(bufLength);
 
-			string log34ProdVrsn = null;
+			string installedVersion = null;
 
 			do
 			{
@@ -172,7 +172,7 @@ namespace Novell.Talsario.SystemUpdate
 							retVal = MsiGetProductInfo(productBuf.ToString(), INSTALLPROPERTY_VERSIONSTRING, versionBuf, ref bufLength);
 							if (ERROR_SUCCESS == retVal)
 							{
-								log34ProdVrsn = versionBuf.ToString();
+								installedVersion = versionBuf.ToString();
 							}
 							else
 							{
@@ -202,7 +202,7 @@ namespace Novell.Talsario.SystemUpdate
 				DebugMessage("Did not find " + packageName + " in the MSI database");
 			}
 
-			return log34ProdVrsn;
+			return installedVersion;
 		}
 
         // Caters to case where an update changes the product name or GUID for a package, (like sr7->sp1 and 10.0.3 -> 10.0.4 HF upgrades)
