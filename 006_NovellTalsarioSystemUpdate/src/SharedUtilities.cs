@@ -881,7 +881,7 @@ namespace Novell.Talsario.SystemUpdate
 
         public static uint parseIP(String IPNumber)
         {
-            uint ipNr = (uint)0;
+            uint ipNr = 0;
             String[] sParseIP = IPNumber.Split(new Char[] { '.' });
             // Anything other than four dotted parts yields 0, which makes every client match a
             // mask of 0.
@@ -900,7 +900,7 @@ namespace Novell.Talsario.SystemUpdate
         {
             /* Subnet mask initialization to 0xFFFFFFFF maximum number for 4 bytes*/
 
-            uint subnetMask = (uint)0;
+            uint subnetMask = 0;
             uint maskNumber = 0xFFFFFFFF;
 
             if (mask.Contains("."))
