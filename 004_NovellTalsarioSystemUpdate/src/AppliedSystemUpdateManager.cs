@@ -27,8 +27,9 @@ namespace Novell.Talsario.SystemUpdate
 
         private FileInfo _appliedUpdatesFile;
         /// <summary>
-        /// Refresh picks up deletion by another process. If the file has gone, the default path
-        /// WORKING_PATH/system-update/updates-completed is rebuilt and its directory recreated.
+        /// Refresh picks up deletion by another process. A file that has gone is kept and its
+        /// directory recreated; the default path WORKING_PATH/system-update/updates-completed is
+        /// built only when none is set.
         /// </summary>
         public FileInfo appliedUpdatesFile
         {
@@ -38,9 +39,9 @@ namespace Novell.Talsario.SystemUpdate
                 {
                     // Check to see if the file has been updated.
                     _appliedUpdatesFile.Refresh();
-                    if (!_appliedUpdatesFile.Exists)
+                    if (!_appliedUpdatesFile.Exists && !_appliedUpdatesFile.Directory.Exists)
                     {
-                        _appliedUpdatesFile = null;
+                        _appliedUpdatesFile.Directory.Create();
                     }
                 }
 
