@@ -165,9 +165,9 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
                 bool skipRead = reader.Read();
                 CommandMetadata currMetadata = null;
                 string nodeName = null;
-                bool advanced = false;
                 while (skipRead)
                 {
+                    bool advanced = false;
                     XmlNodeType nodeType = reader.NodeType;
                     switch (nodeType)
                     {
@@ -245,15 +245,8 @@ namespace Novell.Talsario.SystemUpdate.StandaloneUpdater
 
                     }
 
-                    if (advanced)
-                    {
-                        advanced = false;
-                        skipRead = !reader.EOF;
-                    }
-                    else
-                    {
-                        skipRead = reader.Read();
-                    }
+                    // ReadElementContentAsString has already moved the reader to the next node.
+                    skipRead = advanced ? !reader.EOF : reader.Read();
                 }
             }            
 
