@@ -100,9 +100,7 @@ public class ScheduleModuleTests
         {
             server.AddDevice(DeviceId, "device-password", home, UpdateId);
             server.Write("canceled-remints", UpdateId + " REMINT_CANCEL_STARTED\n");
-            ProcessStartInfo sync = new ProcessStartInfo("cert-sync", "--user " + server.PathOf("ca", "ca.cert")) { UseShellExecute = false, RedirectStandardOutput = true };
-            sync.EnvironmentVariables["HOME"] = home.PathOf("home");
-            Process.Start(sync).WaitForExit();
+            server.TrustedBy(home);
             home.Write("cache/zmd/settings/SystemUpdate.xml", "<SystemUpdate><CertificateActivatorLogLevel>0</CertificateActivatorLogLevel></SystemUpdate>");
             string servers = "srv.example[" + new Uri(server.HttpsUrl).Authority + "]";
             home.Write("conf/CertificateActivator.xml", RemintFile(
