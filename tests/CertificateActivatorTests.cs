@@ -93,13 +93,13 @@ public class CertificateActivatorTests
     }
 
     /// <summary>A CA of an outside authority and a server certificate with its key (DER) that it signed.</summary>
-    private static void ExternalCertificates(AgentHome home, string caName)
+    private static void ExternalCertificates(AgentHome home, string caName, string serverName = "satellite.example")
     {
         string dir = home.PathOf("external");
         Directory.CreateDirectory(dir);
         Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -subj \"/CN=" + caName + "/O=Outside\" -addext basicConstraints=critical,CA:TRUE" +
             " -keyout " + dir + "/ca.key -out " + dir + "/ca.pem");
-        Run("openssl", "req -newkey rsa:2048 -nodes -subj /CN=satellite.example -keyout " + dir + "/server.key -out " + dir + "/server.csr");
+        Run("openssl", "req -newkey rsa:2048 -nodes -subj /CN=" + serverName + " -keyout " + dir + "/server.key -out " + dir + "/server.csr");
         Run("openssl", "x509 -req -days 20 -in " + dir + "/server.csr -CA " + dir + "/ca.pem -CAkey " + dir + "/ca.key -CAcreateserial -out " + dir + "/server.pem");
         Run("openssl", "pkey -in " + dir + "/server.key -outform DER -out " + dir + "/key.der");
     }
@@ -164,6 +164,39 @@ public class CertificateActivatorTests
             Assert.False(File.Exists(home.PathOf("conf", "CertificateActivator.xml")));
             Assert.Empty(Directory.GetFiles(home.PathOf("remint-repo")));
             Assert.False(Directory.Exists(home.PathOf("conf", "security")));
+        }
+    }
+
+    /// <summary>
+    /// A zone remint takes the server's certificate for the initial-web-service file only from a
+    /// host that the certificate names or that is known for it (srv.example at 127.0.0.1 here),
+    /// even when the new zone CA issued it.
+    /// </summary>
+    [Fact]
+    public void ZoneRemintRefusesACertificateForAnotherHost()
+    {
+        using (AgentHome home = new AgentHome())
+        using (StubServer server = new StubServer(data =>
+        {
+            ExternalCertificates(home, "Zone CA", "srv.example");
+            Directory.CreateDirectory(Path.Combine(data, "ca"));
+            foreach (string[] pair in new[] { new[] { "ca.pem", "ca.cert" }, new[] { "ca.key", "ca.key" }, new[] { "server.pem", "https.cert" }, new[] { "server.key", "https.key" } })
+            {
+                File.Copy(home.PathOf("external", pair[0]), Path.Combine(data, "ca", pair[1]));
+            }
+        }))
+        {
+            Device(home, server, false);
+            home.Write("remint-repo/ca.cert", File.ReadAllText(server.PathOf("ca", "ca.cert")));
+            home.Write("logs/system-update/" + UpdateId + "/RegistryOut.txt", "CN=Old Zone CA, O=Talsario\n");
+            string url = server.HttpsUrl.Replace("127.0.0.1", "localhost") + "zenworks-registration/registration";
+            string webService = home.Write("conf/initial-web-service", url + "\nregistration-key\n");
+            home.Write("conf/security/" + UpdateId + "/agentActivationCPR", "AGENT_SERVICE_RESTART=True\n");
+
+            string log = Activate(home, server, "-catype Internal -reminttype Zone -caexpired false");
+
+            Assert.Equal(url + "\nregistration-key\n", File.ReadAllText(webService));
+            Assert.Contains("does not match the known certificate for host : localhost", log);
         }
     }
 

@@ -350,6 +350,14 @@ namespace Novell.Talsario.CertificateActivator
                         "Remote Certificate chain error");
                 result = false;
             }
+            else if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) ==
+                SslPolicyErrors.RemoteCertificateNameMismatch && httpWebRequest != null &&
+                !IsKnownCertForHost(certificate, httpWebRequest.RequestUri.Host))
+            {
+                CertificateActivatorLogger.Info(CertificateActivator.COMPONENT_NAME,
+                    "The certificate presented by the server does not match the known certificate for host : " +
+                    httpWebRequest.RequestUri.Host);
+            }
             else if (httpWebRequest != null)
             {
                 if (CertificateActivatorConstants.ZONE_REMINT.Equals(ArgumentParser.RemintType,
