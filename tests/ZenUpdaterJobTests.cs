@@ -192,8 +192,12 @@ public class ZenUpdaterJobTests
         {
             Directory.CreateDirectory(home.PathOf("conf"));
             home.Write("zone/initial-web-service", "https://zone.example/\n");
-            X509Certificate2 ca = CACertificate(home, "zone/ca.cert");
+            // An unreadable CA certificate leaves the device unjoined, so a later run can join it.
+            home.Write("zone/ca.cert", "not a certificate");
             string output;
+            Update(home, UpdateId, "-w -z " + home.PathOf("zone"), out output);
+            Assert.False(File.Exists(home.PathOf("conf", "initial-web-service")), output);
+            X509Certificate2 ca = CACertificate(home, "zone/ca.cert");
             int exit = Update(home, UpdateId, "-w -z " + home.PathOf("zone"), out output);
             using (X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine))
             {

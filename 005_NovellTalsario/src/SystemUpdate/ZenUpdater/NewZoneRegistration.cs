@@ -43,16 +43,16 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater
 				return;
 			}
 
-			// Steps run in order and are not rolled back. If the certificate cannot be loaded
-			// after the copy, the web service file stays in place and later calls return early as
-			// already registered.
+			// Steps run in order and are not rolled back. The certificate is loaded before the
+			// copy, so one that cannot be loaded leaves the device unregistered for a later call.
 			try
 			{
+				X509Certificate newCA = new X509Certificate(newCACert.FullName);
+
 				//copy over the initial web service file
 				File.Copy(newTrustedRoot.FullName, currentTrustedRoot.FullName);
 
 				//let's add the new CA cert subject to the registry
-				X509Certificate newCA = new X509Certificate(newCACert.FullName);
 				// A registry failure is logged inside the callee and does not stop the store
 				// install below.
 				AddCACertNameToRegistry(newCA);
