@@ -146,7 +146,7 @@ public class SystemCommandTests
             string key = @"HKEY_LOCAL_MACHINE:SOFTWARE\Test";
             string log;
             int exit = Update(home, "", out log,
-                Command("REGISTRY", "CREATE", Options("", key + ":Count:5:DWord", key + ":Name:old", key + @"\Gone:Flag:1")),
+                Command("REGISTRY", "CREATE", Options("", key + ":Count:5:DWord", key + ":Name:old", key + @"\Gone:Flag:1", key + ":Path:%TEMP%:ExpandString")),
                 Command("REGISTRY", "UPDATE", Options("", key + ":Count:7")),
                 Command("REGISTRY", "EXPORT", Options("", key + @";SOFTWARE\Test:Count:count.txt")),
                 Command("REGISTRY", "DELETE", Options("", key + ":Name", key + @"\Gone:Flag", key + @"\Gone")));
@@ -155,6 +155,7 @@ public class SystemCommandTests
             string values = File.ReadAllText(home.PathOf("registry", "LocalMachine", "software", "test", "values.xml"));
             Assert.Contains("name=\"Count\"", values);
             Assert.Contains("type=\"int\">7<", values);
+            Assert.Contains("type=\"expand\">%TEMP%<", values);
             Assert.DoesNotContain("Name", values);
             Assert.False(Directory.Exists(home.PathOf("registry", "LocalMachine", "software", "test", "gone")));
             Assert.Equal("7", File.ReadAllText(Path.Combine(Path.GetDirectoryName(log), "count.txt")).Trim());

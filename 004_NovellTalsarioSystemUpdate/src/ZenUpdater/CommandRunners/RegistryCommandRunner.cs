@@ -184,7 +184,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
 				}
 
 				debugMessage("RegistryKey: " + commandArray[2] + " RegistryValueKind: " + kind);
-				parentKey.SetValue(commandArray[2], this.marshalRegistryValue(kind, commandArray[3]));
+				parentKey.SetValue(commandArray[2], this.marshalRegistryValue(kind, commandArray[3]), kind);
 			}
 			finally
 			{
@@ -301,7 +301,7 @@ namespace Novell.Talsario.SystemUpdate.ZenUpdater.CommandRunners
 				case RegistryValueKind.ExpandString:
 					return value;
 			}
-			// Other kinds, such as Unknown or None, are stored as the raw string.
+			// Other kinds, such as Unknown or None, are given the raw string.
 			return value;
 		}
 	}
